@@ -1,0 +1,77 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Brivato.Internal;
+
+namespace Brivato.Internal
+{
+	internal interface IComMethod
+	{
+		invocation this [string methodName]
+		{
+			get;
+		}
+	}
+
+	internal interface IComProperty
+	{
+		object this [string propertyName]
+		{
+			get;
+		}
+	}
+
+	internal sealed class comobject : IComMethod, IComProperty, IDisposable
+	{
+		public readonly object rcw;
+		readonly Type tt;
+		
+		public IComMethod Method {
+			get { return this; }
+		}
+		public IComProperty Property {
+			get { return this; }
+		}
+		
+		public comobject (object rcw)
+		{
+			this.rcw = rcw;
+			this.tt = rcw.GetType ();
+		}
+
+		public void Dispose()
+		{
+			Marshal.ReleaseComObject (rcw);
+		}
+		
+		invocation IComMethod.this [string methodName]
+		{
+			get {
+				return delegate (object[] args) {
+					return tt.InvokeMember (
+						methodName, 
+							BindingFlags.InvokeMethod |
+							BindingFlags.Public |
+							BindingFlags.Instance |
+							BindingFlags.FlattenHierarchy |
+							BindingFlags.OptionalParamBinding, 
+						null, rcw, args);
+				};
+			}
+		}
+
+		object IComProperty.this [string propertyName]
+		{
+			get {
+				return tt.InvokeMember (propertyName,
+						BindingFlags.Public |
+						BindingFlags.Instance |
+						BindingFlags.FlattenHierarchy |
+						BindingFlags.GetProperty,
+					null, rcw, null);
+			}
+		}
+	}
+
+	internal delegate object invocation (params object[] args);
+}

@@ -1,0 +1,264 @@
+using System;
+using System.Reflection;
+using Brivato.Internal.NLog;
+
+namespace Brivato.Internal
+{
+    [AddinName("FR")]
+    class FR: IDisposable
+    {
+        static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        public FR() { }
+
+        private readonly ConnectionPool devices = new ConnectionPool();
+
+        #region пример
+        [AddinMethod]
+        public int Разделить(int делимое, int делитель)
+        {
+            return делимое / делитель;
+        }
+
+        [AddinMethod]
+        public void Сложить(int a, int b, out int result)
+        {
+            result = a + b;
+        }
+
+        [AddinMethod]
+        public int УвеличитьЗначениеНа(ref int a, int b)
+        {
+            a += b;
+            return a;
+        }
+        #endregion
+
+        [AddinMethod("GetVersion", "ПолучитьНомерВерсии")]
+        public string GetVersion()
+        {
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
+        }
+
+        /// <summary>
+        /// Article mode 2 is required; if switching fails with both SOFTNREP and SOFTPROTOC in the
+        /// message, a readable configuration error replaces it.
+        /// </summary>
+        [AddinMethod("Open", "Подключить", ReturnsTrueOnSuccess = true)]
+        public void Open(string connectionString, out string DeviceID)
+        {
+            try
+            {
+                var frf = open(connectionString);
+                if (frf.ArticleMode != 2)
+                    try
+                    {
+                        frf.SetArticleMode(2);
+                    }
+                    catch (EkkrOperationErrorException x)
+                    {
+                        if (x.ContainsMessage("SOFTNREP") && x.ContainsMessage("SOFTPROTOC"))
+                            throw new InvalidOperationException("Конфигурация ЭККА не соответствует требованиям. Для работы требуется режим '2' артикульной таблицы");
+                        throw;
+                    }
+                // The device is added to the pool only after the mode check, so a failed open
+                // leaves nothing registered.
+                DeviceID = devices.Add(frf);
+            }
+            catch (Exception)
+            {
+                DeviceID = null;
+                throw;
+            }
+        }
+
+        private static M304ManagerApplication open(string connectionString)
+        {
+            var cs = new ConnectionString(connectionString);
+            var frf = new M304ManagerApplication()
+            {
+                ThrowExceptionsOnError = true,
+                ShowErrorMessages = Msgs.Never,
+            };
+            frf.Open(cs.Port, cs.OperatorName, cs.Password);
+            return frf;
+        }
+
+        [AddinMethod("Close", "Отключить", ReturnsTrueOnSuccess = true)]
+        public void Close(string DeviceID)
+        {
+            devices.CloseAndRemove(DeviceID);
+        }
+
+        [AddinMethod("PrintXReport", "НапечататьОтчетБезГашения", ReturnsTrueOnSuccess = true)]
+        public void PrintXReport(string DeviceID)
+        {
+            devices[DeviceID].XReport();
+        }
+
+        [AddinMethod("PrintZReport", "НапечататьОтчетСГашением", ReturnsTrueOnSuccess = true)]
+        public void PrintZReport(string DeviceID)
+        {
+            devices[DeviceID].ZReport();
+        }
+
+        [AddinMethod("CashInOutcome", "НапечататьЧекВнесенияВыемки", ReturnsTrueOnSuccess = true)]
+        public void CashInOutcome(string DeviceID, double Amount)
+        {
+            // The sign picks deposit or withdrawal, so zero has no meaning. Amounts become kopecks
+            // by truncation: 12.34 gives 1234.
+            if (Amount == 0)
+                throw new ArgumentException("Сумма не может быть нулевой");
+            if (Amount > 0)
+                devices[DeviceID].MoveCash(cashMove.Внесение, (int)(1E2 * Amount), null);
+            else
+                devices[DeviceID].MoveCash(cashMove.Выемка, (int)(1E2 * -Amount), null);
+        }
+
+        [AddinMethod("OpenCheck", "ОткрытьЧек", ReturnsTrueOnSuccess = true)]
+        public void OpenCheck(
+            string DeviceID,
+            bool IsFiscalCheck,
+            bool IsReturnCheck,
+            bool CancelOpenedCheck,
+            out int CheckNumber,
+            out int SessionNumber)
+        {
+            var frf = devices[DeviceID];
+            // отменяем открытый ранее чек
+            if (CancelOpenedCheck)
+                frf.AbortCheck();
+            if (IsFiscalCheck)
+            {
+                if (!IsReturnCheck)
+                    frf.OpenCheck(null);
+                else
+                    frf.OpenReturnCheck(null);
+            }
+            else
+                frf.OpenTextDocument();
+
+            // Fiscal receipts report the next check number, text documents the next document
+            // number.
+            CheckNumber = IsFiscalCheck ? frf.NextCheckNumber : frf.NextDocumentNumber;
+            SessionNumber = frf.NextZNumber;
+        }
+
+        [AddinMethod("PrintFiscalString", "НапечататьФискСтроку", ReturnsTrueOnSuccess = true)]
+        public void PrintFiscalString(
+            string DeviceID,
+            string Name,
+            double Quantity,
+            double Price,
+            double Sum,
+            int Department = 0,
+            double НДС = 20)
+        {
+            var Qty = (decimal)Quantity;
+            // Price, sum and the НДС rate are rounded to two places, halves away from zero: 2.345
+            // gives 2.35.
+            var TotalPrice = Decimal.Round((decimal)Price, 2, MidpointRounding.AwayFromZero);
+            var TotalSum = Decimal.Round((decimal)Sum, 2, MidpointRounding.AwayFromZero);
+            var Dept = (decimal)НДС;
+            var Tax = Decimal.Round(Dept, 2, MidpointRounding.AwayFromZero);
+
+            // Whole quantities are sent as indivisible; fractional ones let the device choose.
+            if (Qty % 1 == 0)
+                devices[DeviceID].FiscalLine(Name, Qty, TotalPrice, TotalSum, Tax, null, null, FiscalLineOptions.Indivisible);
+            else
+                devices[DeviceID].FiscalLine(Name, Qty, TotalPrice, TotalSum, Tax, null, null, FiscalLineOptions.Auto);
+        }
+
+        [AddinMethod("CloseCheck", "ЗакрытьЧек", ReturnsTrueOnSuccess = true)]
+        public void CloseCheck(
+            string DeviceID,
+            double Cash = 0,
+            double PayByCard = 0,
+            double PayByCredit = 0)
+        {
+            var frf = devices[DeviceID];
+            frf.CloseCheck((decimal)Cash, (decimal)PayByCard, (decimal)PayByCredit, 0, null);
+        }
+
+        [AddinMethod("CancelCheck", "ОтменитьЧек", ReturnsTrueOnSuccess = true)]
+        public void CancelCheck(string DeviceID)
+        {
+            devices[DeviceID].AbortCheck();
+        }
+
+        #region печать
+        [AddinMethod("PrintNonFiscalString", "НапечататьНефискСтроку", ReturnsTrueOnSuccess = true)]
+        public void PrintNonFiscalString(string DeviceID, string TextString)
+        {
+            devices[DeviceID].FreeTextLine(TextString, false, false);
+        }
+
+        [AddinMethod("OpenCashDrawer", "ОткрытьДенежныйЯщик", ReturnsTrueOnSuccess = true)]
+        public void OpenCashDrawer(string DeviceID)
+        {
+            devices[DeviceID].OpenCashBox();
+        }
+        #endregion
+
+        [AddinMethod("DeviceTest", "ТестУстройства")]
+        public bool DeviceTest(string ConnectionString, out string AdditionalDescription)
+        {
+            try
+            {
+                string PrinterSerialNumber;
+                // Opens a connection of its own outside the pool and disposes it after reading the
+                // serial number.
+                using (var frf = open(ConnectionString))
+                    PrinterSerialNumber = frf.GetPrinterSerialNumber();
+                AdditionalDescription = "Тест пройден, з/н: " + PrinterSerialNumber;
+                return true;
+            }
+            catch (Exception E)
+            {
+                AdditionalDescription = E.Message;
+                return false;
+            }
+        }
+
+        [AddinMethod("GetLineLength", "ПолучитьШиринуСтроки", ReturnsTrueOnSuccess = true)]
+        public void GetLineLength(string DeviceID, out int LineLength)
+        {
+            LineLength = 43;
+        }
+
+        [AddinMethod("PrintPReportDate", "НапечататьПериодическийОтчетПоДатам", ReturnsTrueOnSuccess = true)]
+        public void PrintPReportDate(string DeviceID, DateTime DateBegin, DateTime DateEnd, bool IsShort)
+        {
+            // The device flag means full report, so it is the inverse of IsShort.
+            devices[DeviceID].PeriodicalFiscalReportDateEx(DateBegin, DateEnd, !IsShort);
+        }
+
+        [AddinMethod("PrintPReportNumber", "НапечататьПериодическийОтчетПоНомерам", ReturnsTrueOnSuccess = true)]
+        public void PrintPReportNumber(string DeviceID, int NumberBegin, int NumberEnd, bool IsShort)
+        {
+            devices[DeviceID].PeriodicalFiscalReportEx(NumberBegin, NumberEnd, !IsShort);
+        }
+
+        [AddinMethod("PrintNullReceipt", "НапечататьНулевойЧек", ReturnsTrueOnSuccess = true)]
+        public void PrintNullReceipt(string DeviceID)
+        {
+            devices[DeviceID].NullCheck();
+        }
+
+        [AddinMethod("PrintSoldReport", "НапечататьОтчетОПроданныхТоварах", ReturnsTrueOnSuccess = true)]
+        public void PrintSoldReport(string DeviceID)
+        {
+            devices[DeviceID].ArticleReport();
+        }
+
+        /// <summary>
+        /// Disposing closes every pooled device connection.
+        /// </summary>
+        void IDisposable.Dispose()
+        {
+            Console.WriteLine("{0}.Dispose()", GetType());
+            devices.Dispose();
+        }
+
+    }
+}

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Brivato.EKKR;
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato {
     [Guid("4B6E0E22-D26F-41AD-BAFE-E2BB95125B6F"), ComVisible(true), DebuggerDisplay("{Name}")]

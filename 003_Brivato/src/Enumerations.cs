@@ -75,7 +75,7 @@ namespace Brivato {
     /// <summary>
     /// The values match the symbology names (13, 128), and Raw is 0.
     /// </summary>
-    internal enum BarcodeFormat {
+    public enum BarcodeFormat {
         Raw = 0,
         EAN13 = 13,
         Code128 = 128,
@@ -84,6 +84,7 @@ namespace Brivato {
     [ComVisible(true)]
     [Flags]
     public enum BarcodeOptions {
+        DEFAULT = 0,
         ForceEAN13 = 1,
         ForceCode128 = 1 << 1,
         PlaceBeforeFiscalPart = 1 << 2,
@@ -91,7 +92,7 @@ namespace Brivato {
         WithText = 1 << 4,
     }
 
-    internal enum BarcodePlacement {
+    public enum BarcodePlacement {
         BeforeContent = 0,
         AfterContent = 1,
     }
@@ -429,6 +430,39 @@ namespace Brivato {
         PLN = 985,
         [Description("Бразильський реал")]
         BRL = 986,
+    }
+
+    /// <summary>
+    /// How the two taxes of an amount combine; the digit goes out in PSUM.
+    /// </summary>
+    [ComVisible(true)]
+    public enum TaxCombiningMode {
+        Default = 0,
+    }
+
+    [ComVisible(true)]
+    [Flags]
+    public enum FiscalLineOptions {
+        Auto = 0,
+        Divisible = 1,
+        Indivisible = 2,
+        HideQuantity = 4,
+    }
+
+    /// <summary>
+    /// Send opens the transfer receipt with PPRE, Receive with PPRE1.
+    /// </summary>
+    [ComVisible(true)]
+    public enum TransferReceiptDirection {
+        Send = 0,
+        Receive = 1,
+    }
+
+    [ComVisible(true)]
+    public enum Hardware {
+        Unknown = 0,
+        M301,
+        M304,
     }
 
     /// <summary>

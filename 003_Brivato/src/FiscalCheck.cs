@@ -16,7 +16,7 @@ namespace Brivato
    [ComVisible(true)]
    public sealed class FiscalCheck : XMLDocument, IEnumerable<FiscalLine>
    {
-      private static readonly Internal.NLog.Logger logger = Internal.NLog.LogManager.GetCurrentClassLogger();
+      private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
       private readonly Lazy<FiscalLine[]> _lines;
       private readonly Lazy<Payments> _payments;

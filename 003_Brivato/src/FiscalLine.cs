@@ -1,3 +1,5 @@
+using Brivato.Internal;
+
 namespace Brivato
 {
 	using System;

@@ -17,7 +17,7 @@ namespace Brivato
    [Guid("074D3010-FC88-4645-91D8-3B66E803A42B")]
    public class КСЕФ : IКСЕФ
    {
-      private static readonly Internal.NLog.Logger logger = Internal.NLog.LogManager.GetCurrentClassLogger();
+      private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
       static readonly Encoding cp1251 = Encoding.GetEncoding(1251);
       private readonly EKKR.Connection ekkr;
 

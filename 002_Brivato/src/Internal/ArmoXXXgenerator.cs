@@ -1,5 +1,5 @@
 using Brivato.Internal.Helpers.Translate;
-using Brivato.Internal.NLog;
+using NLog;
 using System;
 
 namespace Brivato.Internal

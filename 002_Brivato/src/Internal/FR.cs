@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.Internal
 {
@@ -260,5 +260,22 @@ namespace Brivato.Internal
             devices.Dispose();
         }
 
+    }
+
+    /// <summary>
+    /// Values of ShowErrorMessages.
+    /// </summary>
+    static class Msgs
+    {
+        public const int Never = 0;
+    }
+
+    /// <summary>
+    /// Directions of MoveCash.
+    /// </summary>
+    static class cashMove
+    {
+        public const int Внесение = 0;
+        public const int Выемка = 1;
     }
 }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Brivato;
 using System.Collections.Generic;
 using Brivato.Internal;
-using Brivato.Internal.NLog;
+using NLog;
 
 
 namespace Brivato.Internal {

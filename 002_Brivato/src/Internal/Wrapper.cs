@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Brivato.Internal.NLog;
+using NLog;
 using Brivato.Internal;
 using Brivato;
 

@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml.Linq;
-using Gma.QrCodeNet.Encoding;
+using Brivato.Internal.Gma.QrCodeNet.Encoding;
 using NLog;
 using Brivato.EKKR;
 using Brivato.EKKR.Data;
@@ -170,49 +170,18 @@ namespace Brivato.Internal
     	}
     }
 
-    internal static class convert {
+    internal static partial class convert {
     	/// <summary>
     	/// The rate is sent as a four-digit fixed-point number with two decimals, so a rate of 20
     	/// becomes "2000"; a null tax yields six zeros.
     	/// </summary>
     	public static string ToFISCparam(this tax t) { return t==null ? "000000" : "{0}{1}{2:D4}".FormatWith(t.shortName, (int)t.type, toInt32(t.rate, 4, 2)); }
 
-    	/// <summary>
-    	/// Powers of ten from 10^0 to 10^19; 10^19 still fits in a long, so the table cannot hold
-    	/// more entries without overflow.
-    	/// </summary>
-    	private static readonly long[] _1eN = generate10X(20).ToArray();
-
-    	private static IEnumerable<long> generate10X(int count) {
-    		long x = 1L;
-    		for (int i=0; i<count; i++) {
-    			yield return x;
-    			x *= 10L;
-    		}
-    	}
-
-    	internal static char vat(int index) {
+    	internal static char vat(this int index) {
     		// Index 0 means no VAT group; indexes 1 to 8 map to letter groups and anything larger
     		// throws.
     		return "0АБВГДЕЖЗ"[index];
     	}
-
-    	/// <summary>
-    	/// max_digits indexes _1eN at max_digits+1, so the bound is 10^(max_digits+1), not
-    	/// 10^max_digits; max_digits must stay at or below 18 or the lookup runs past the 20-entry
-    	/// table. The decimal cast truncates toward zero, so 12.9 becomes 12.
-    	/// </summary>
-    	public static int toInt32   (decimal value, int? max_digits = null) { var x = (int)value  ; if(max_digits.HasValue && x >= _1eN[max_digits.Value+1]) throw new ArgumentOutOfRangeException("Значение {0} превышает максимально допустимое".FormatWith(value)); return x; }
-    	public static long toInt64  (decimal value, int? max_digits = null) { var x = (long)value ; if(max_digits.HasValue && x >= _1eN[max_digits.Value+1]) throw new ArgumentOutOfRangeException("Значение {0} превышает максимально допустимое".FormatWith(value)); return x; }
-    	private static ulong toUInt64(decimal value, int? max_digits = null) { var x = (ulong)value; if(max_digits.HasValue && x >= (ulong)_1eN[max_digits.Value+1]) throw new ArgumentOutOfRangeException("Значение {0} превышает максимально допустимое".FormatWith(value)); return x; }
-    	/// <summary>
-    	/// Scales by 10^decimals before truncating, e.g. value 12.345 with decimals 2 gives 1234;
-    	/// fractional digits beyond decimals are dropped, not rounded.
-    	/// </summary>
-    	public static ulong toUInt64(decimal value, int maxdigits, int decimals) { return toUInt64(value*_1eN[decimals], maxdigits); }
-
-    	public static long toInt64(decimal value, int maxdigits, int decimals) { return toInt64(value*_1eN[decimals], maxdigits); }
-    	public static int toInt32(decimal value, int maxdigits, int decimals) { return toInt32(value*_1eN[decimals], maxdigits); }
 
     	internal static ErrorCorrectionLevel toErrorCorrectionLevel(int error_correction_level) {
     		switch (error_correction_level) {
@@ -226,37 +195,6 @@ namespace Brivato.Internal
     		}
     	}
 
-    	internal static Bitmap to_monochrome(Bitmap src, bool invert) {
-    		var bmp = new Bitmap(src);
-    		System.Drawing.Imaging.BitmapData data = bmp.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-    		// Stride already includes any row padding, so the whole locked buffer is walked in
-    		// four-byte pixel groups.
-    		int unsigned = Math.Abs(data.Stride) * src.Height;
-    		var buffer = new byte[unsigned];
-    		Marshal.Copy(data.Scan0, buffer, 0, unsigned);
-    		byte replace_fg = invert ? (byte)255 : (byte)0;
-    		byte replace_bg = invert ? (byte)0   : (byte)255;
-
-    		for (int i=0; i<unsigned;) {
-    			int B = i++, G = i++, R = i++, A = i++;
-    			// A pixel counts as foreground only if mostly opaque and at least one channel is
-    			// dark; transparent pixels always become background.
-    			if (buffer[A] > 128 && (buffer[R] < 128 || buffer[G] < 128 || buffer[B] < 128)) {
-    				buffer[A] = 255;
-    				buffer[R] = replace_fg;
-    				buffer[G] = replace_fg;
-    				buffer[B] = replace_fg;
-    			} else {
-    				buffer[A] = 255;
-    				buffer[R] = replace_bg;
-    				buffer[G] = replace_bg;
-    				buffer[B] = replace_bg;
-    			}
-    		}
-    		Marshal.Copy(buffer, 0, data.Scan0, unsigned);
-    		bmp.UnlockBits(data);
-    		return bmp;
-    	}
     }
 
     [XPaymentAdjustmentType(XPA.Advance)]
@@ -331,30 +269,6 @@ namespace Brivato.Internal
     	}
 
     	private readonly Dictionary<key, int> storage = new Dictionary<key, int>();
-    }
-
-    internal class BadКСЕФDataException : EkkrDataException {
-    	public BadКСЕФDataException() : base("Недопустимый формат данных КЛЭФ") {}
-    }
-
-    internal sealed class comobject : IComMethod, IComProperty, IDisposable {
-    	public readonly object rcw;
-    	private readonly Type tt;
-
-    	public IComMethod   Method   { get { return this; } }
-    	public IComProperty Property { get { return this; } }
-
-    	public comobject(object rcw) {
-    		this.rcw = rcw;
-    		tt = rcw.GetType();
-    	}
-
-    	public void Dispose() {
-    		Marshal.ReleaseComObject(rcw);
-    	}
-
-    	invocation IComMethod  .this[string methodName] { get { return args => tt.InvokeMember(methodName, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance | BindingFlags.OptionalParamBinding | BindingFlags.FlattenHierarchy, null, rcw, args); } }
-    	    object IComProperty.this[string propertyName] { get { return                  tt.InvokeMember(propertyName, BindingFlags.GetProperty | BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy,  null, rcw, null); } }
     }
 
     internal static class CommandBuilder {

@@ -1,6 +1,6 @@
-using Brivato.Internal.Castle.DynamicProxy;
+using Castle.DynamicProxy;
 using Brivato.EKKR.Data;
-using Brivato.Internal.NLog;
+using NLog;
 using Brivato.Internal;
 using Brivato.Internal.BLToolkit.Common;
 using Brivato.Internal.KKM;
@@ -242,6 +242,19 @@ namespace Brivato.Internal
             if (E is AggregateException && (E as AggregateException).InnerExceptions.Count == 1)
                 return (E as AggregateException).InnerExceptions[0];
             return E;
+        }
+
+        /// <summary>
+        /// Null, DBNull, a missing COM argument, a blank string and a numeric zero count as not given.
+        /// </summary>
+        public static bool is_empty_or_missing_or_zero(this object value)
+        {
+            if (value == null || value is DBNull || value is Missing)
+                return true;
+            var tc = Type.GetTypeCode(value.GetType());
+            if (tc == TypeCode.String)
+                return ((string)value).Trim() == "";
+            return tc >= TypeCode.SByte && tc <= TypeCode.Decimal && System.Convert.ToDecimal(value) == 0;
         }
 
         public static string Cut(this string s, int maxlen)

@@ -5,7 +5,6 @@ using System.Linq;
 using Brivato.EKKR;
 
 using Brivato.EKKR.Data;
-using Резонанс.ОФД;
 
 namespace Brivato.Internal
 {

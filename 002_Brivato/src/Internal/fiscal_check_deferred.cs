@@ -50,7 +50,7 @@ namespace Brivato.Internal
 
 		bool наложеный_д(int taxindex)
 		{
-			return taxes_config.IsDefined(taxindex) && taxes_config[taxindex].type == тип_налогообложения.наложеный_д;
+			return taxes_config.IsDefined(taxindex) && taxes_config[taxindex].type == EKKR.Data.ТипНалога.Наложеный_с_добавлением;
 		}
 
 		protected override void close_check_internal()

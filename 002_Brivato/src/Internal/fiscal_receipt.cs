@@ -1,12 +1,17 @@
 using Brivato.EKKR;
 using Brivato.EKKR.Data;
-using Brivato.Internal.NLog;
+using NLog;
 using System;
 using System.Globalization;
 using System.Linq;
 
 namespace Brivato.Internal
 {
+    /// <summary>
+    /// Marks the receipts maria_internal keeps open: fiscal receipts and the transfer receipt.
+    /// </summary>
+    internal interface IReceipt { }
+
     /// <summary>
     /// Base for one receipt on the register. The constructor sends the optional BCHN and PREP, so a
     /// new instance is already open. Subclasses decide how item lines and the close reach the
@@ -372,7 +377,7 @@ namespace Brivato.Internal
                 string fopl_cmd = payments.FOPL;
                 if (fopl_cmd != null) ekkr.Command(fopl_cmd);
                 string comp_cmd = payments.COMP(r, rr, RRN);
-                string _COMP = ekkr.Command(comp_cmd).GetMessageStartsWith("COMP").Substring(4);
+                string _COMP = ekkr.Command(comp_cmd).GetMessageStartsWith("COMP").Text.Substring(4);
                 COMP = _COMP;
                 IsOpen = false;
                 return _COMP;

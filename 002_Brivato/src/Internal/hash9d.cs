@@ -3,8 +3,8 @@ using System.IO;
 using System.Security.Cryptography;
 using Brivato.EKKR;
 using Brivato.EKKR.Data;
-using Brivato.EKKR.Message;
-using Brivato.Internal.NLog;
+using static Brivato.EKKR.Message;
+using NLog;
 
 namespace Brivato.Internal
 {

@@ -12,10 +12,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Brivato.EKKR;
 using Brivato.EKKR.Data;
-using Brivato.Internal.Castle.DynamicProxy;
+using Castle.DynamicProxy;
 using Brivato.Internal.BLToolkit.Common;
 using Brivato.Internal.OnlinePayment;
-using Brivato.Internal.NLog;
+using NLog;
 using Brivato.Internal.Properties;
 using Brivato.Internal.Validation;
 using Brivato.Internal.XML;
@@ -23,7 +23,7 @@ using Data = Brivato.EKKR.Data;
 namespace Brivato.Internal
 {
 	[ComVisible(false)]
-	sealed class maria_internal : IEkkrConfig, IDisposable
+	sealed partial class maria_internal : IEkkrConfig, IDisposable
 	{
 		//transfer receipt
 		transfer_receipt _tr;
@@ -368,7 +368,7 @@ namespace Brivato.Internal
 			if (receipt == null || receipt.FiscalLines == 0)
 				return 0;
 			else
-				return Convert.ToInt32(receipt.LastLineTaxes);
+				return System.Convert.ToInt32(receipt.LastLineTaxes);
 		}
 
 		public int GetPrinterKeyPosition()
@@ -425,7 +425,7 @@ namespace Brivato.Internal
 		/// </summary>
 		void silently_switch_to_ARMO2()
 		{
-			if (ekkr.Model >= HardwareModel.M301 && ekkr.Model <= HardwareModel.M304) //Only M30x
+			if (ekkr.Model >= Model.M301 && ekkr.Model <= Model.M304) //Only M30x
 				return;
 			var config = ekkr.GetCONf(false);
 
@@ -675,7 +675,7 @@ namespace Brivato.Internal
 		private int VAT_to_taxNumber(decimal VAT)
 		{
 			if (VAT == 0) return 0;
-			var nalog = Taxes.SingleOrDefault(a => a.type == TaxType.Налог && a.rate == VAT);
+			var nalog = Taxes.SingleOrDefault(a => a.type == ТипНалога.Вложеный && a.rate == VAT);
 			if (nalog == null)
 				throw new InvalidOperationException("НДС {0}% не запрограммирован в ЭККА".FormatWith(VAT));
 			return nalog.number;
@@ -1214,21 +1214,6 @@ namespace Brivato.Internal
 		private mdmd_protocol_version mdmd_version = mdmd_protocol_version.Unknown;
 
 		// control
-		public maria_internal()
-		{
-			ekkr = new Connection {RetryLimit = 10};
-			ekkr.ReceiveResponse += ekkr_ReceiveResponse;
-			pos_printer = new POSPrinter(ekkr);
-
-			var jx = new JournalImpl(ekkr);
-			var ip = new proxy_interceptor_ксеф(this);
-			var target_type = typeof(JournalImpl);
-			// The journal is a class proxy over the real JournalImpl. The ekkr argument feeds the
-			// proxy's base constructor, and calls are routed through the interceptor.
-			var journal = (JournalImpl)ProxyGenerator.CreateClassProxyWithTarget(target_type, null, jx, ip.Options, new object[] { ekkr }, ip);
-			_ксеф = journal;
-		}
-
 		internal string GetValue(string cmd)
 		{
 			return ekkr.GetValue(cmd);
@@ -2155,8 +2140,6 @@ namespace Brivato.Internal
 			ekkr.Close();
 		}
 
-		private JournalImpl _ксеф;
-
 		/// <summary>
 		/// While COMP is expected, the stored check number is lowered by one. Example: stored 57
 		/// with COMP pending gives 56, and NextCheckNumber gives 57.
@@ -2234,8 +2217,6 @@ namespace Brivato.Internal
 				return checked((int)(conf.IsSmenaClosed ? conf.Znumber + 1 : conf.Znumber));
 			}
 		}
-
-		public JournalImpl КСЕФ { get { return _ксеф; } }
 
 		/// <summary>
 		/// Tries the command up to max_retries + 1 times, under the same lock as ZReport and the

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
-using Brivato.Internal.Castle.DynamicProxy;
+using Castle.DynamicProxy;
 
 namespace Brivato.Internal
 {
@@ -126,8 +126,8 @@ namespace Brivato.Internal
         }
         protected override void validate_parameters(MethodInfo intercepted, MethodInfo target, object[] actual_parameters)
         {
-            // File names among the arguments are validated as well as the other parameters.
-            Validation.ValidationAttribute.ValidateParameters(intercepted, target, actual_parameters, validate_filenames: true);
+            // Arguments missing from the call are reported as warnings.
+            Validation.ValidationAttribute.ValidateParameters(intercepted, target, actual_parameters, warn_on_missing_params: true);
         }
     }
 }

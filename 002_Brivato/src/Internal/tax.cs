@@ -1,3 +1,8 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Brivato.Internal
 {
     internal class tax
@@ -6,7 +11,7 @@ namespace Brivato.Internal
 
         // Должны быть публичными из-за xserializer
         public int number;
-        public тип_налогообложения type;
+        public EKKR.Data.ТипНалога type;
         public decimal rate;
         public string name;
         /// <summary>
@@ -18,6 +23,36 @@ namespace Brivato.Internal
         {
             return "Налог {0}: {1:0.##}%".FormatWith(shortName, rate);
         }
+    }
+
+    /// <summary>
+    /// The taxes programmed in the register. CNAL holds 14 characters a slot: date (8), number (1),
+    /// type (1) and rate (4, two decimals); CNAM holds the names of the slots in fields of equal width.
+    /// </summary>
+    internal class taxes_config : IEnumerable<tax>
+    {
+        readonly tax[] taxes;
+
+        public taxes_config(string cnal, string cnam)
+        {
+            var n = cnal.Length / 14;
+            var width = n > 0 && cnam != null && cnam.Length % n == 0 ? cnam.Length / n : 0;
+            taxes = Enumerable.Range(0, n).Select(i => cnal.Substring(14 * i, 14)).Select((s, i) => new tax
+            {
+                number = s[8] - '0',
+                type = (EKKR.Data.ТипНалога)(s[9] - '0'),
+                rate = int.Parse(s.Substring(10, 4)) * 0.01m,
+                name = width > 0 ? cnam.Substring(i * width, width).Trim() : null,
+            }).ToArray();
+        }
+
+        public tax this[int number] { get { return taxes.First(t => t.number == number); } }
+
+        public bool IsDefined(int number) { return taxes.Any(t => t.number == number); }
+
+        public IEnumerator<tax> GetEnumerator() { return ((IEnumerable<tax>)taxes).GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return taxes.GetEnumerator(); }
     }
 
     // Класс для разбора свойства TaxRates и получения конфигурации по буквенному идентификатору налога

@@ -20,6 +20,7 @@ namespace Brivato.EKKR
 		public event Action<string> SendRequest;
 		public event Action<string, ResponseMessage> ReceiveResponse;
 		public event Action<string, ResponseMessageList> CommandExecuted;
+		public event Action Connected;
 
 		private Func<Transport> connection_factory;
 		private CancellationTokenSource cts;
@@ -35,7 +36,7 @@ namespace Brivato.EKKR
 			this.connection_factory = factory;
 		}
 
-		static readonly Brivato.Internal.NLog.Logger logger = Brivato.Internal.NLog.LogManager.GetCurrentClassLogger();
+		static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 		static readonly TimeSpan _infinite_ = TimeSpan.FromMilliseconds(Timeout.Infinite);
 
 		/// <summary>
@@ -111,8 +112,8 @@ namespace Brivato.EKKR
 
 		void OnCommandExecuted(string command, ResponseMessageList response)
 		{
-			// Saved before the success check, so GetCONf(caching) can also see a failed CONf
-			// reply; it checks for the CONF message first.
+			// Saved before the success check, so GetCONf(cache) can also see a failed CONf
+			// reply; it checks for the CONf message first.
 			last_cmd = new executed_command(command, response);
 
 			CommandExecuted.InvokeIfNotNull(command, response);
@@ -164,7 +165,7 @@ namespace Brivato.EKKR
 				}
 				catch (EkkrConnectionException e)
 				{
-					logger.Warn<Compact>("{0}", e);
+					logger.Warn("{0}", (Compact)e);
 					continue;
 				}
 			}
@@ -310,7 +311,7 @@ namespace Brivato.EKKR
 					}
 					catch (EkkrConnectionException e)
 					{
-						logger.Warn<Compact>("{0}", e);
+						logger.Warn("{0}", (Compact)e);
 						if (attempt == RetryLimit - 1)
 							throw;
 						continue;
@@ -331,7 +332,7 @@ namespace Brivato.EKKR
 					}
 					catch (EkkrConnectionException e)
 					{
-						logger.Warn<Compact>("{0}", e);
+						logger.Warn("{0}", (Compact)e);
 						continue;
 					}
 					break;
@@ -364,16 +365,14 @@ namespace Brivato.EKKR
 		/// <summary>
 		/// Считывает запись конфигурации и возвращает результат
 		/// </summary>
-		/// <param name="caching">Если true - используется результат последней выполненной команды, если это "CONf".</param>
+		/// <param name="cache">Если true - используется результат последней выполненной команды, если это "CONf".</param>
 		/// <returns>Запись конфигурации</returns>
-		public Data.CONf GetCONf(bool caching = false)
+		public Data.CONf GetCONf(bool cache = false)
 		{
-			if (caching)
+			if (cache)
 			{
 				var local_last_cmd = last_cmd;
-				// This checks for "CONF" but then reads "CONf"; the two must match for the cached
-				// reply to be used.
-				if (local_last_cmd != null && local_last_cmd.request == "CONf" && local_last_cmd.response.ContainsMessageStartsWith("CONF"))
+				if (local_last_cmd != null && local_last_cmd.request == "CONf" && local_last_cmd.response.ContainsMessageStartsWith("CONf"))
 					return Serializer.Unserialize<Data.CONf>(local_last_cmd.response.GetMessageStartsWith("CONf").Text, 4);
 			}
 			return GetValue<Data.CONf>();
@@ -597,7 +596,7 @@ namespace Brivato.EKKR
 							}
 							try
 							{
-								if (Rs232Transport.try_read_ready(sp, ct, resp_try_count: 50, resp_timeout: 30))
+								if (Rs232Transport.try_read_ready(sp, ct, timeout0: 50, timeout1: 30))
 								{
 									logger.Trace("TryOpenAndHandshake('{0}'): получено READY после {1}", port, new String('U', i + 2));
 									return sp;
@@ -709,6 +708,7 @@ namespace Brivato.EKKR
 					// rechecks.
 					_conn = conn;
 					connected.Set();	// connected
+					Connected.InvokeIfNotNull();
 				}
 				catch (Exception e)
 				{

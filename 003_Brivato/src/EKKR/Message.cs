@@ -16,7 +16,7 @@ namespace Brivato.EKKR
         /// <summary>0xFF - запрещен</summary>
         internal const byte InvalidByte = 0xFF;
 
-        protected static readonly Brivato.Internal.NLog.Logger logger = Brivato.Internal.NLog.LogManager.GetCurrentClassLogger();
+        protected static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// A frame with no payload. The start byte repeats, and the stop byte is followed by more

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Brivato.Internal.NLog;
+using NLog;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
@@ -193,12 +193,12 @@ namespace Brivato.EKKR
 					break;
 				}
 				// A new START byte drops any half-built frame and starts again.
-				if (x == Message.START)
+				if (x == Message.StartByte)
 				{
 					b = new MemoryStream(32);
-					b.WriteByte(Message.START);
+					b.WriteByte(Message.StartByte);
 				}
-				else if (x == Message.END)
+				else if (x == Message.StopByte)
 				{
 					if (b != null)
 					{
@@ -406,13 +406,13 @@ namespace Brivato.EKKR
 
 			while (p < top)
 			{
-				if (buf[p] == Message.END)
+				if (buf[p] == Message.StopByte)
 				{
 					var n = buf[p - 1];
 					if (n != 00)
 					{
 						var b = p - n - 1;
-						if (b >= ofs && buf[b] == Message.START)
+						if (b >= ofs && buf[b] == Message.StartByte)
 						{
 							// The CRC over the frame plus its two checksum bytes must come out to
 							// zero.

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Linq;
 using Brivato.EKKR.DynamicProxy;
-using Brivato.Internal.Castle.DynamicProxy;
+using Castle.DynamicProxy;
 
 namespace Brivato.EKKR
 {
@@ -25,7 +25,7 @@ namespace Brivato.EKKR
         /// <param name="data_offset">Смещение данных для чтения</param>
         /// <returns>Объект, представляющий данные</returns>
         [EditorBrowsableAttribute(EditorBrowsableState.Never)]
-        public static T Unserialize<T>(string response, int data_offset) where T : class
+        public static T Unserialize<T>(string response, int data_offset = 0) where T : class
         {
             if (response == null)
                 throw new ArgumentNullException();
@@ -39,7 +39,7 @@ namespace Brivato.EKKR
             else throw new TypeInitializationException(typeof(T).FullName,
                         new NotSupportedException("Тип {0} должен быть интерфейсом или абстрактным классом".FormatWith(typeof(T).Name)));
         }
-        private static readonly Brivato.Internal.Castle.DynamicProxy.ProxyGenerator PG = new Brivato.Internal.Castle.DynamicProxy.ProxyGenerator();
+        private static readonly Castle.DynamicProxy.ProxyGenerator PG = new Castle.DynamicProxy.ProxyGenerator();
 
         public static string GetEkkrCommand<T1>(params object[] parameters)
         {

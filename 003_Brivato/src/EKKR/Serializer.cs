@@ -6,6 +6,11 @@ namespace Brivato.EKKR
 	/// Number and Length locate a field in a device record. Exponent is the number of fractional
 	/// digits, e.g. Exponent 2 turns "12345" into 123.45.
 	/// </summary>
+	/// <summary>
+	/// Marks the attributes that place a property in a device record.
+	/// </summary>
+	internal interface IFieldAttribute { }
+
 	[System.AttributeUsage(System.AttributeTargets.Property, AllowMultiple = false)]
 	internal class FieldAttribute : System.Attribute, IFieldAttribute
 	{

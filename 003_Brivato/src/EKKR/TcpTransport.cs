@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.IO;
 using System.Diagnostics;
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.EKKR
 {
@@ -150,7 +150,7 @@ namespace Brivato.EKKR
 				// inside the buffer.
 				for (int pos = Math.Max(bufofs, 2); pos < length; pos++)
 				{
-					if (rbuf[pos] == Message.END)
+					if (rbuf[pos] == Message.StopByte)
 					{
 						// The length byte is one more than the text length; START sits at pos - n
 						// - 2.
@@ -158,7 +158,7 @@ namespace Brivato.EKKR
 						int start = pos - n - 2;
 						if (start >= 0)
 						{
-							if (rbuf[start] == Message.START)
+							if (rbuf[start] == Message.StartByte)
 							{
 								//! это сообщение: xx fd <data> fe xx
 								var dbv1 = Message.GetString(rbuf, start + 1, n);

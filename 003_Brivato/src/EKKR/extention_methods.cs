@@ -6,9 +6,20 @@ using System.Threading;
 
 namespace Brivato.EKKR
 {
+    enum SerialPortMode { Disable_DataReceived_Event }
+
     static class extention_methods
     {
-        static readonly Brivato.Internal.NLog.Logger logger = Brivato.Internal.NLog.LogManager.GetCurrentClassLogger();
+        /// <summary>
+        /// Disable_DataReceived_Event: the port raises no DataReceived, since its threshold is never reached.
+        /// </summary>
+        public static void TurboMode(this System.IO.Ports.SerialPort sp, SerialPortMode mode)
+        {
+            if (mode == SerialPortMode.Disable_DataReceived_Event)
+                sp.ReceivedBytesThreshold = int.MaxValue;
+        }
+
+        static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         #region keepalive options
         /// <summary>

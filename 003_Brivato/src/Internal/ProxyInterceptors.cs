@@ -3,8 +3,8 @@ using System.Reflection;
 using System.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Forms;
-using Brivato.Internal.Castle.DynamicProxy;
-using Brivato.Internal.NLog;
+using Castle.DynamicProxy;
+using NLog;
 using Brivato.EKKR;
 using Brivato.Internal.Validation;
 using System.Diagnostics;
@@ -242,117 +242,5 @@ namespace Brivato.Internal
 			return result;
 		}
 
-	}
-
-	class proxy_interceptor_ole : proxy_interceptor
-	{
-		static Logger logger = LogManager.GetCurrentClassLogger();
-		public proxy_interceptor_ole( maria_internal M, object comobj ) : base( M, comobj )
-		{
-		}
-
-
-		protected override MethodInfo findMethod( IInvocation invocation )
-		{
-			MethodInfo target = find_exact_match( invocation );
-			if( target != null )
-				return target;
-
-			// Property accessors map get_X/set_X to GetX/SetX; explicit hints and stubs are tried
-			// only when no exact match exists.
-			if( invocation.Method.IsSpecialName )
-			{
-				if( invocation.Method.Name.StartsWith( "get_" ) )
-				{
-					string method_to_call = "Get" + invocation.Method.Name.Substring( 4 );
-					var m = typeof( maria_internal ).GetMethod( method_to_call );
-					if( m != null )
-						return m;
-				}
-				else if( invocation.Method.Name.StartsWith( "set_" ) )
-				{
-					string method_to_call = "Set" + invocation.Method.Name.Substring( 4 );
-					var m = typeof( maria_internal ).GetMethod( method_to_call );
-					if( m != null )
-						return m;
-				}
-			}
-			var hint = invocation.Method.GetAttribute<ProxyHintAttribute>();
-			if( hint != null )
-			{
-				// можно явно указать метод, внутренний но повторящий семантику вызова
-				var m = typeof( maria_internal ).GetMethod( hint.MethodName );
-				if( m != null )
-					return m;
-			}
-
-			if( invocation.Method.GetAttribute<StubAttribute>() != null )
-				return new StubMethodInfo( invocation.Method );
-
-			return null;
-		}
-
-
-
-		protected override ExceptionHandlingMode OnException(IInvocation invocation, Exception E)
-		{
-			base.OnException(invocation, E);
-			if (target.ThrowExceptionsOnError)
-				return ExceptionHandlingMode.Throw;
-
-			// In non-throwing mode a failure returns a neutral value for the COM return type: 0,
-			// OperationResult.Error, null, false or 0M.
-			invocation.ReturnValue = return_error(invocation);
-			return ExceptionHandlingMode.Return;
-		}
-		static object return_error(IInvocation invocation)
-		{
-			// Enums with an int underlying type report TypeCode.Int32, hence the separate check
-			// against OperationResult; any other type throws NotSupportedException.
-			switch (Type.GetTypeCode(invocation.Method.ReturnType))
-			{
-				case TypeCode.Int32:
-					if (invocation.Method.ReturnType == typeof(int))
-						return 0;
-					if (invocation.Method.ReturnType == typeof(OperationResult))
-						return OperationResult.Error;
-					break;
-				case TypeCode.String:
-				case TypeCode.Object:
-					return null;
-				case TypeCode.Boolean:
-					return false;
-				case TypeCode.Decimal:
-					return 0M;
-			}
-			if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
-			throw new NotSupportedException();
-		}
-		protected override object marshal_result( object result, IInvocation invocation, MethodInfo m )
-		{
-			var vx = invocation.Method;
-			var vi = m;
-			// A void internal method called through a COM member returning int, bool or
-			// OperationResult reports success as 1, true or Success.
-			if( vx.ReturnType == typeof( int ) && vi.ReturnType == typeof( void ) )
-				return 1;
-			if( vx.ReturnType == typeof( bool ) && vi.ReturnType == typeof( void ) )
-				return true;
-			if( vx.ReturnType == typeof( OperationResult ) && vi.ReturnType == typeof( void ) )
-				return OperationResult.Success;
-			if ( vx.ReturnType == vi.ReturnType )
-				return result;
-
-			if ( vx.ReturnType.IsInstanceOfType(result) )
-				return result;
-
-			if( System.Diagnostics.Debugger.IsAttached ) System.Diagnostics.Debugger.Break();
-			throw new NotSupportedException();
-		}
-		protected override void validate_parameters( MethodInfo intercepted, MethodInfo target,
-													 object[] actual_parameters )
-		{
-			ValidationAttribute.ValidateParameters( intercepted, target, actual_parameters, validateGenericTypes: true );
-		}
 	}
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.Internal
 {

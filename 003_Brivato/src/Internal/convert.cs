@@ -9,19 +9,17 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml.Serialization;
 using Brivato.Internal.Gma.QrCodeNet.Encoding;
-using Brivato.Internal.Gma.QrCodeNet.Encoding.Windows.Render;
-using Brivato.Internal.Ionic.Zlib;
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.Internal {
-	internal static class convert
+	internal static partial class convert
 	{
 		/// <summary>
 		/// Entry n holds 10 to the power n, for n from 0 to 19. The digit limits and decimal
 		/// scaling below look values up here by exponent.
 		/// </summary>
 		private static readonly long[] _1eN = generate10X(20).ToArray();
-		private static readonly Brivato.Internal.NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+		private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 		private static IEnumerable<long> generate10X(int count) {
 			for (long value = 1, i = 0; i < count; i++, value *= 10)
 				yield return value;
@@ -70,35 +68,9 @@ namespace Brivato.Internal {
 		{
 			return toInt64(value * _1eN[decimals], maxdigits);
 		}
-		public static int toInt32(decimal value, int maxdigits, int decimals)
+		public static int toInt32(this decimal value, int maxdigits, int decimals)
 		{
 			return toInt32(value * _1eN[decimals], maxdigits);
-		}
-		/// <summary>
-		/// Преобразует MapInternal2Level в ErrorCorrectionLevel
-		/// </summary>
-		internal static Brivato.Internal.Gma.QrCodeNet.Encoding.ErrorCorrectionLevel toErrorCorrectionLevel(int error_correction_level)
-		{
-			// Accepts both plain 1 to 4 and the MapInternal2Level values. Since duplicate case
-			// labels don't compile, the enum values must differ from 1 to 4. Any other input falls
-			// back to M.
-			switch (error_correction_level)
-			{
-				case 1:
-				case (int)QRCodeFiscalMapService.MapInternal2Level.L:
-					return Brivato.Internal.Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.L;
-				case 2:
-				case (int)QRCodeFiscalMapService.MapInternal2Level.M:
-					return Brivato.Internal.Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.M;
-				case 3:
-				case (int)QRCodeFiscalMapService.MapInternal2Level.Q:
-					return Brivato.Internal.Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.Q;
-				case 4:
-				case (int)QRCodeFiscalMapService.MapInternal2Level.H:
-					return Brivato.Internal.Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.H;
-				default:
-					return Brivato.Internal.Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.M;
-			}
 		}
 		/// <summary>
 		/// Функция преобразует изображение src в монохромное и создает новый объект на основе

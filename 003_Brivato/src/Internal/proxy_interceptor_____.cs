@@ -1,9 +1,8 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using Brivato.Internal.Castle.DynamicProxy;
-using Brivato.Internal.NLog;
-using Brivato.Internal.protector;
+using Castle.DynamicProxy;
+using NLog;
 
 namespace Brivato.Internal
 {

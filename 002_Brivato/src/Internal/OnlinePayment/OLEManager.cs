@@ -26,6 +26,10 @@ namespace Brivato.Internal.OnlinePayment
         /// </summary>
         Auto = 0,
         /// <summary>
+        /// No terminal: the value a configuration without a device holds.
+        /// </summary>
+        NON = Auto,
+        /// <summary>
         /// ECRCommX takes the value of Ingenico, so both names stand for 1 and parsing or printing
         /// the value 1 may yield either name; keep them equal if either changes.
         /// </summary>

@@ -17,7 +17,7 @@ namespace Brivato.Internal.OnlinePayment {
 
 		Thread gui_thread;
 
-		static Brivato.Internal.NLog.Logger logger=Brivato.Internal.NLog.LogManager.GetCurrentClassLogger();
+		static NLog.Logger logger=NLog.LogManager.GetCurrentClassLogger();
 
 		[DllImport("user32.dll")]
 		static extern uint GetWindowThreadProcessId(IntPtr hWnd, IntPtr ProcessId=default(IntPtr));

@@ -1,5 +1,5 @@
 using System;
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.Internal.OnlinePayment
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.Internal.Validation
 {
@@ -98,6 +98,6 @@ namespace Brivato.Internal.Validation
             }
         }
 
-        static readonly Brivato.Internal.NLog.Logger logger = Brivato.Internal.NLog.LogManager.GetCurrentClassLogger();
+        static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
     }
 }

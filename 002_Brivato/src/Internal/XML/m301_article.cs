@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using Brivato.EKKR;
-using Fiscal.Standards;
 
 namespace Brivato.Internal.XML
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Brivato.EKKR;
-using Fiscal.Standards;
 
 namespace Brivato.Internal.XML
 {

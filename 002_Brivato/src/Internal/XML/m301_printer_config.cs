@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using Fiscal;
 using Brivato.EKKR;
 using Brivato.EKKR.Data;
 

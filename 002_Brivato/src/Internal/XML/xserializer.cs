@@ -135,7 +135,7 @@ namespace Brivato.Internal.XML
             return serialize_xd(get_serializer<T>().ToXD(items, tree_struct));
         }
 
-        internal static System.Collections.Generic.IEnumerable<System.Xml.Linq.XAttribute> get_attributes<T>(T obj)
+        internal static System.Collections.Generic.IEnumerable<System.Xml.Linq.XAttribute> get_attributes<T>(this T obj)
         {
             return get_serializer<T>().get_attributes(obj);
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.Obsolete.M301Manager
 {
@@ -35,7 +35,7 @@ namespace Brivato.Obsolete.M301Manager
 			var realobj = new Internal.maria_internal();
 
 			//создаём proxi в обход стандарт. com
-			var proxy_generator = new Internal.Castle.DynamicProxy.ProxyGenerator();
+			var proxy_generator = new Castle.DynamicProxy.ProxyGenerator();
 			// The interceptor receives both the real object and this wrapper instance.
 			var proxy_interceptor = new Internal.proxy_interceptor_com(realobj, this);
 

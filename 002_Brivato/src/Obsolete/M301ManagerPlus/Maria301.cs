@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Brivato.Internal.NLog;
+using NLog;
 
 namespace Brivato.Obsolete.M301ManagerPlus
 {
@@ -37,7 +37,7 @@ namespace Brivato.Obsolete.M301ManagerPlus
 			var realobj = new Internal.maria_internal();
 
 			//создаём proxi в обход стандарт. com
-			var proxy_generator = new Internal.Castle.DynamicProxy.ProxyGenerator();
+			var proxy_generator = new Castle.DynamicProxy.ProxyGenerator();
 			var proxy_interceptor = new Internal.proxy_interceptor_com(realobj, this);
 
 			//расширенный интерфейса для той версии dll, которую вернул realobj

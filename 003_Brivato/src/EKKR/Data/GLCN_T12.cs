@@ -4,7 +4,6 @@ using System.Linq;
 using Brivato.EKKR.DynamicProxy;
 using Brivato.Internal.BLToolkit.Common;
 
-using Оборудование;
 namespace Brivato.EKKR.Data
 {
     /// <summary>

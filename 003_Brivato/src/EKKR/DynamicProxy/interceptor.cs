@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Brivato.Internal.Castle.DynamicProxy;
+using Castle.DynamicProxy;
 using System.Reflection;
 
 namespace Brivato.EKKR.DynamicProxy

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Brivato.Internal.Castle.DynamicProxy;
+using Castle.DynamicProxy;
 
 namespace Brivato.EKKR.DynamicProxy
 {
@@ -27,13 +27,13 @@ namespace Brivato.EKKR.DynamicProxy
 
         static HashSet<MethodInfo> create_hashset()
         {
-            return (from p in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            return System.extention_methods.ToHashSet(from p in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                     where p.CanRead
                     let getter = p.GetGetMethod(true)
                     where getter.IsAbstract
                     let attributes = p.GetAttributes<Attribute>()
                     where attributes.OfType<IFieldAttribute>().Any()
-                    select getter).ToHashSet();
+                    select getter);
         }
 
         /// <summary>

@@ -518,7 +518,7 @@ namespace System {
 		/// <summary>
 		/// Compares two byte arrays using `memcmp` library function (http://msdn.microsoft.com/en-us/library/z50k9bft(VS.80).aspx)
 		/// </summary>
-		public static bool Compare(byte[] a, byte[] b) {
+		public static bool Compare(this byte[] a, byte[] b) {
 			// Two references to the same array, or two nulls, are equal without a memcmp call.
 			if (a == b) return true;
 			if (a == null || b == null) return false;
@@ -577,6 +577,8 @@ namespace System {
 		}
 
 	}
+	internal enum Options { None, Compact }
+
 	[System.Diagnostics.DebuggerDisplay("{Text}")]
 	internal class Compact {
 		public string Text {
@@ -823,4 +825,10 @@ namespace Brivato.Internal.JetBrains.Annotations {
 		[UsedImplicitly]
 		public ImplicitUseTargetFlags TargetFlags { get; private set; }
 	}
+
+	[Flags]
+	internal enum ImplicitUseKindFlags { Default = 0 }
+
+	[Flags]
+	internal enum ImplicitUseTargetFlags { Default = 0 }
 }

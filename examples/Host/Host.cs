@@ -1,0 +1,79 @@
+// The COM host's part, played as a point-of-sale program plays it: creates the object by its ProgId
+// (the first argument) and makes late-bound calls, one a line of standard input, printing each result.
+//   Name arg ...           a call; strings quoted, numbers, true/false, null, [a, b] for an array
+//   Name = value           a property set
+//   Part.Name arg ...      a call on what Part returns
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Microsoft.VisualBasic;
+
+static class Host
+{
+	static readonly Regex token = new Regex(@"""(?:[^""\\]|\\.)*""|\[[^\]]*\]|[^\s,\[\]]+");
+
+	static void Main(string[] args)
+	{
+		// Loads the library, so that CreateObject finds the classes by their ProgIds.
+		typeof(Brivato.M301ManagerApplication).Assembly.GetTypes();
+		var app = Interaction.CreateObject(args[0]);
+		string line;
+		while ((line = Console.ReadLine()) != null)
+		{
+			line = line.Trim();
+			if (line == "" || line.StartsWith("#"))
+				continue;
+			try
+			{
+				Console.WriteLine(show(run(app, line)));
+			}
+			catch (Exception e)
+			{
+				while (e.InnerException != null)
+					e = e.InnerException;
+				Console.WriteLine("! {0}: {1}", e.GetType().Name, e.Message);
+			}
+		}
+	}
+
+	static object run(object app, string line)
+	{
+		var m = Regex.Match(line, @"^([^\s=]+)\s*(=)?\s*(.*)$");
+		var path = m.Groups[1].Value.Split('.');
+		var target = path.Take(path.Length - 1).Aggregate(app, (o, name) => Interaction.CallByName(o, name, CallType.Get));
+		var name = path.Last();
+		var args = token.Matches(m.Groups[3].Value).Cast<Match>().Select(t => value(t.Value)).ToArray();
+		if (m.Groups[2].Success)
+		{
+			Interaction.CallByName(target, name, CallType.Let, args);
+			return args[0];
+		}
+		return Interaction.CallByName(target, name, CallType.Method, args);
+	}
+
+	static object value(string t)
+	{
+		if (t.StartsWith("\""))
+			return Regex.Unescape(t.Substring(1, t.Length - 2));
+		if (t.StartsWith("["))
+			return token.Matches(t.Substring(1, t.Length - 2)).Cast<Match>().Select(a => value(a.Value)).ToArray();
+		if (t == "null")
+			return null;
+		if (t == "true" || t == "false")
+			return t == "true";
+		if (int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i))
+			return i;
+		return decimal.Parse(t, CultureInfo.InvariantCulture);
+	}
+
+	static string show(object result)
+	{
+		if (result == null)
+			return "null";
+		if (result is string || !(result is IEnumerable))
+			return Convert.ToString(result, CultureInfo.InvariantCulture);
+		return "[" + string.Join(", ", ((IEnumerable)result).Cast<object>().Select(show)) + "]";
+	}
+}

@@ -1447,6 +1447,16 @@ namespace Brivato.Internal
 			}
 		}
 
+		[Description("Подключение РРО")]
+		public void InitEx(string PortName, string CashierName, string CashierPassword, bool showStatusDialogs, string CallerApplicationName, string RemoteHostName)
+		{
+			if (ekkr.IsConnected)
+				throw new InvalidOperationException("Соединие с ЭККА уже установлено");
+			if (!is_local_hostname(RemoteHostName))
+				throw new NotSupportedException("Сетевое подключение не поддерживается");
+			Init(PortName, CashierName, CashierPassword, showStatusDialogs, CallerApplicationName);
+		}
+
 		/// <summary>
 		/// Empty or blank names count as local. A leading \\ is stripped, then ".", "localhost",
 		/// the machine name (case-insensitive) and loopback IP addresses are accepted.

@@ -238,7 +238,7 @@ namespace Brivato.EKKR
 				// exists, e.g. "20050208/T10+20100831". Any exception while reading conf also
 				// gives Unknown.
 				var model_key = version != ""
-					? "{0}/{1}".FormatWith(date, version)
+					? "{0}/{1}".FormatWith(date.ToString(), version)
 					: date.ToString();
 				switch (model_key)
 				{

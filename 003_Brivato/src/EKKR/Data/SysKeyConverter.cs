@@ -19,6 +19,8 @@ namespace Brivato.EKKR.Data
                 case '2': return SysKey.X;
                 case '\x0004':
                 case '4': return SysKey.Z;
+                case '\x0008':
+                case '8': return SysKey.Программирование;
 
                 case '\x000F':
                 case '?': return SysKey.Не_задано;

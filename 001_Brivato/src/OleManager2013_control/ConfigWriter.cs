@@ -70,7 +70,7 @@ namespace OleManager2013_control
 				try {
 					instance.SetLogFile (value);
 					if (value != null)
-						NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration (value);
+						NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration (nlog.config);
 					else
 						NLog.LogManager.Configuration = null;
 					return;
@@ -106,7 +106,7 @@ namespace OleManager2013_control
 				instance.SetLogFile (value);
 
 				if (value != null)
-					NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration (value);
+					NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration (nlog.config);
 				else
 					NLog.LogManager.Configuration = null;
 			}

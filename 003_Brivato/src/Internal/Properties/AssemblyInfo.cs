@@ -7,3 +7,4 @@ using System.Runtime.InteropServices;
 [assembly: ComVisible(false)]
 [assembly: InternalsVisibleTo("DynamicProxyGenAssembly2")]
 [assembly: InternalsVisibleTo("Brivato.Tests")]
+[assembly: InternalsVisibleTo("OleManager2013_control")]

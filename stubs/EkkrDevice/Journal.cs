@@ -1,5 +1,5 @@
 // The electronic journal (КСЕФ): one XML document for each receipt, cash operation and Z report,
-// read back with XMLS{yyyyMMdd} (the first on or after that day) and XMLX (the next one). The shapes
+// read back with XMLS{yyyyMMdd} (the first of that day) and XMLX (the next one). The shapes
 // are those 003 XMLDocument, FiscalCheck, FiscalLine, CashOperationDocument and ZReportDocument read.
 using System;
 using System.Collections.Generic;
@@ -68,7 +68,7 @@ namespace EkkrDevice
 			if (k == "XMLS")
 			{
 				var day = date(a);
-				s.Cursor = docs.FindIndex(d => d.Time.Date >= day);
+				s.Cursor = docs.FindIndex(d => d.Time.Date == day);
 			}
 			else if (a != "")
 				throw new Soft("SOFTPARAM");

@@ -7,6 +7,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic;
 
@@ -42,15 +43,29 @@ static class Host
 	{
 		var m = Regex.Match(line, @"^([^\s=]+)\s*(=)?\s*(.*)$");
 		var path = m.Groups[1].Value.Split('.');
-		var target = path.Take(path.Length - 1).Aggregate(app, (o, name) => Interaction.CallByName(o, name, CallType.Get));
+		var target = path.Take(path.Length - 1).Aggregate(app, (o, name) => call(o, name, CallType.Get));
 		var name = path.Last();
 		var args = token.Matches(m.Groups[3].Value).Cast<Match>().Select(t => value(t.Value)).ToArray();
 		if (m.Groups[2].Success)
 		{
-			Interaction.CallByName(target, name, CallType.Let, args);
+			call(target, name, CallType.Let, args);
 			return args[0];
 		}
-		return Interaction.CallByName(target, name, CallType.Method, args);
+		return call(target, name, CallType.Method, args);
+	}
+
+	/// <summary>
+	/// Mono's late binding finds a member case-insensitively, which it can do for ASCII names only,
+	/// so a name such as КСЕФ is looked up by reflection, as written.
+	/// </summary>
+	static object call(object target, string name, CallType type, params object[] args)
+	{
+		if (name.All(c => c < 128))
+			return Interaction.CallByName(target, name, type, args);
+		var method = target.GetType().GetMember(name).OfType<MethodInfo>().FirstOrDefault(m => m.GetParameters().Length >= args.Length);
+		if (method == null)
+			return target.GetType().InvokeMember(name, type == CallType.Let ? BindingFlags.SetProperty : BindingFlags.GetProperty, null, target, args);
+		return method.Invoke(target, args.Concat(method.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray());
 	}
 
 	static object value(string t)

@@ -2011,7 +2011,7 @@ namespace Brivato.Internal
 			ZReportAsync();
 		}
 
-		public void ConfigureAutoSettlement(int minutes)
+		public void ConfigureAutoSettlement([NonNegative] int minutes)
 		{
 			if (minutes > 0)
 				MDMD(36, BitConverter.GetBytes(minutes)).ThrowIfNotOk(66);

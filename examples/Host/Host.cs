@@ -7,6 +7,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic;
 
@@ -50,7 +51,24 @@ static class Host
 			Interaction.CallByName(target, name, CallType.Let, args);
 			return args[0];
 		}
-		return Interaction.CallByName(target, name, CallType.Method, args);
+		return call(target, name, args);
+	}
+
+	/// <summary>
+	/// Mono's late binder misses members whose names are not ASCII (the Russian aliases): those are
+	/// called by their exact name, optional arguments left out as CallByName leaves them.
+	/// </summary>
+	static object call(object target, string name, object[] args)
+	{
+		try
+		{
+			return Interaction.CallByName(target, name, CallType.Method, args);
+		}
+		catch (MissingMemberException) when (name.Any(c => c > 127))
+		{
+			return target.GetType().InvokeMember(name, BindingFlags.InvokeMethod | BindingFlags.GetProperty | BindingFlags.Public
+				| BindingFlags.Instance | BindingFlags.OptionalParamBinding, null, target, args);
+		}
 	}
 
 	static object value(string t)

@@ -12,7 +12,7 @@ namespace Brivato.Internal.XML
         public abstract int index { get; }
         [Field(2, 24, Trim = true), XmlAttribute]
         public abstract string name { get; }
-        [Field(3, 1)]
+        [Field(3, 1, CustomConverter = typeof(Brivato.EKKR.Data.ARTD_Делимость_Converter))]
         public abstract bool делимость { get; set; }
         [Field(4, 8)]
         protected abstract string taxes_string { get; }

@@ -82,6 +82,10 @@ namespace Brivato.Internal.OnlinePayment
 			foreach (var hwnd in head)
 				yield return hwnd;
 
+			// user32 is there only on Windows; elsewhere the given handles are all there is.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				yield break;
+
 			yield return GetForegroundWindow();
 			
 			// cbSize must be set before the call or GetGUIThreadInfo fails; thread id 0 asks about
@@ -149,6 +153,11 @@ namespace Brivato.Internal.OnlinePayment
 					op_ctx.Purchase(nonckeck_pay) :
 					op_ctx.Refund(nonckeck_pay, RRN);
 
+				// The receipt closes with the RRN of the card transaction that paid it; the
+				// caller's RRN (a refund's original) comes back when it does not close.
+				var caller_rrn = RRN;
+				RRN = payment_info.RRN;
+
 				for(;;)
 				{
 					try
@@ -168,6 +177,7 @@ namespace Brivato.Internal.OnlinePayment
 								ekkr.FailSafeCommand("CANC");
 								continue;
 							default:
+								RRN = caller_rrn;
 								op_ctx.Void(payment_info);
 								throw;
 						}

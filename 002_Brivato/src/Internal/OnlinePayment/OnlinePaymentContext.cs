@@ -75,7 +75,8 @@ namespace Brivato.Internal.OnlinePayment {
 			ManualResetEvent showed=null;
 
 			// HACK: Не показываем окно оплаты при работе через GBS-сервер
-			if(Environment.UserInteractive) {
+			// Mono answers UserInteractive false always; there a display stands for an operator.
+			if(Environment.UserInteractive || Environment.OSVersion.Platform==PlatformID.Unix && Environment.GetEnvironmentVariable("DISPLAY")!=null) {
 
 				form=new OnlinePaymentForm();
 				form.StartPosition=parent_window==null? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;

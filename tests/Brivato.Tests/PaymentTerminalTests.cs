@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Brivato.Tests
+{
+	/// <summary>
+	/// Receipts opened by OpenCheckEx/OpenReturnCheckEx: paid through the payment terminal emulator,
+	/// whose form a task here answers as the operator would, or deferred until the close.
+	/// </summary>
+	public class PaymentTerminalTests : IClassFixture<Register>
+	{
+		readonly Register register;
+		readonly StringWriter sent = new StringWriter();
+
+		public PaymentTerminalTests(Register register)
+		{
+			this.register = register;
+			register.Device.Log = TextWriter.Synchronized(sent);
+		}
+
+		/// <summary>
+		/// Waits for the payment form to show a control of the given text and clicks the button
+		/// named by press.
+		/// </summary>
+		static Task Operator(Func<Control, bool> when, string press)
+		{
+			return Task.Run(() =>
+			{
+				for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until; Thread.Sleep(100))
+				{
+					var form = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "OnlinePaymentForm");
+					var controls = form?.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Concat(new[] { c })).ToArray();
+					if (controls == null || !controls.Any(when))
+						continue;
+					var button = (Button)controls.First(c => c.Text == press);
+					form.Invoke((Action)button.PerformClick);
+					return;
+				}
+				throw new TimeoutException("Нет окна оплаты");
+			});
+		}
+
+		[Fact]
+		public void A_card_payment_through_the_emulator_closes_the_receipt_with_its_RRN_and_slip()
+		{
+			var app = register.Connect<M301ManagerApplication>();
+			var before = app.LastCheckNumber;
+			app.PaymentTerminal = "Emulator";
+
+			Assert.Equal(1, app.OpenCheckEx(null, true));
+			Assert.Equal(2500, app.FiscalLine("Хліб", 2, 1250, 0, 1, 0, 101));
+			Assert.Equal(1, app.AddPayment(2500, 2));
+			var confirm = Operator(c => c.Text == "Подтвердить" && c.Visible, "Подтвердить");
+			Assert.Equal(2500, app.CloseCheck());
+			confirm.Wait();
+
+			Assert.Equal(before + 1, int.Parse(app.GetCheckResult().Split(';')[0]));
+			var log = sent.ToString();
+			// sales 25.00, no returns, 25.00 in payment form 2, then the emulator's RRN
+			Assert.Contains("COMP0000002500" + "0000000000" + "0000000000" + "0000002500" + "0000000000" + "0000000000" + "456 ", log);
+			// the terminal's slip goes out before the receipt, and its copy after
+			Assert.Equal(2, log.Split('\n').Count(l => l.Contains("TEXT000") && l.Contains("Purchase(25.00)")));
+			app.Done();
+		}
+
+		[Fact]
+		public void A_deferred_receipt_reaches_the_register_only_at_the_close()
+		{
+			var app = register.Connect<M301ManagerApplication>();
+
+			Assert.Equal(1, app.OpenReturnCheckEx(null, false));
+			Assert.Equal(3999, app.FiscalLine("Молоко", 1, 3999, 0, 1, 0, 102));
+			Assert.Equal(1, app.AddPayment(3999, 2));
+			Assert.DoesNotContain("Молоко", sent.ToString());
+			Assert.Equal(3999, app.CloseCheck());
+
+			var result = app.GetCheckResult().Split(';');
+			Assert.Equal(3999, int.Parse(result[5]));
+			app.Done();
+		}
+
+		[Fact]
+		public void A_payment_cancelled_on_the_form_leaves_no_closed_receipt()
+		{
+			var app = register.Connect<M301ManagerApplication>();
+			var before = app.LastCheckNumber;
+			app.PaymentTerminal = "Emulator";
+
+			Assert.Equal(1, app.OpenCheckEx(null, true));
+			Assert.Equal(1250, app.FiscalLine("Хліб", 1, 1250, 0, 1, 0, 101));
+			Assert.Equal(1, app.AddPayment(1250, 1));
+			var cancel = Operator(c => c.Text.StartsWith("[Эмулятор]"), "Отмена");
+			Assert.Equal(0, app.CloseCheck());
+			cancel.Wait();
+
+			Assert.EndsWith(new OperationCanceledException().Message, app.LastErrorMessage);
+			Assert.Equal(before, app.LastCheckNumber);
+			Assert.DoesNotContain("COMP", sent.ToString());
+			app.Done();
+		}
+	}
+}

@@ -7,6 +7,9 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic;
 
@@ -50,7 +53,23 @@ static class Host
 			Interaction.CallByName(target, name, CallType.Let, args);
 			return args[0];
 		}
-		return Interaction.CallByName(target, name, CallType.Method, args);
+		return call(target, name, args);
+	}
+
+	/// <summary>
+	/// As IDispatch finds it: the one method of that name, in any case, that COM sees (overloads marked
+	/// ComVisible(false) left out), the arguments converted by the late binder, the omitted ones defaulted.
+	/// </summary>
+	static object call(object target, string name, object[] args)
+	{
+		var seen = target.GetType().GetMethods().Where(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)
+			&& x.GetCustomAttribute<ComVisibleAttribute>()?.Value != false).ToArray();
+		if (seen.Length != 1)
+			return Interaction.CallByName(target, name, CallType.Method, args);
+		var p = seen[0].GetParameters();
+		var type = Expression.GetDelegateType(p.Select(x => x.ParameterType).Concat(new[] { seen[0].ReturnType }).ToArray());
+		var all = args.Concat(p.Skip(args.Length).Select(x => x.DefaultValue)).ToArray();
+		return Interaction.CallByName(Delegate.CreateDelegate(type, target, seen[0]), "Invoke", CallType.Method, all);
 	}
 
 	static object value(string t)

@@ -153,14 +153,16 @@ namespace EkkrDevice
 		/// <summary>
 		/// VLOP{op}{ccc}…: 1 buy, 2 buy reversal, 3 sale, 4 sale reversal (with 3 tax flags; 2 and 4 with the
 		/// rate), 5/7 unused national currency and reversal (with the rate), 6/8 conversion and reversal
-		/// ({c2}{s1}{s2}{fee}, 8 with the rate); all end with the client as LLLV. Each is a receipt.
+		/// ({c2}{s1}{s2}{fee}, 8 with the rate); all end with the client as LLLV. Each is a receipt; its second
+		/// sum must be the first at the rate given, or else at the register's buy, sell or cross rate.
 		/// </summary>
 		void operation(string a)
 		{
 			idle();
 			work();
 			int op = (int)N(a, 0, 1), c1 = known(a, 1), c2 = 0, p;
-			long s1, s2, fee = 0;
+			long s1, s2, fee = 0, rate;
+			long[] v;
 			if (op == 6 || op == 8)
 			{
 				c2 = known(a, 4); s1 = N(a, 7, 10); s2 = N(a, 17, 10); fee = N(a, 27, 10);
@@ -181,12 +183,18 @@ namespace EkkrDevice
 				throw new Soft("SOFTPARAM");
 			if (op != 1 && op != 3 && op != 6)
 			{
-				N(a, p, 12);	// the rate of the operation reversed or of the national currency
+				rate = N(a, p, 12);	// the rate of the operation reversed or of the national currency
 				p += 12;
 			}
+			else if (op == 6)
+				cross.TryGetValue(c1 * 1000 + c2, out rate);
+			else
+				rate = rates.TryGetValue(c1, out v) ? v[op / 2] : 0;	// the buy rate on 1, the sell rate on 3
 			lv(a, ref p, 3);
 			if (s1 == 0 || s2 == 0 || p != a.Length)
 				throw new Soft("SOFTPARAM");
+			if (s2 != round(s1 * (decimal)rate / 100000000))
+				throw new Soft("SOFTCHECK");	// the second sum is the first at the rate
 			shift();
 			// foreign currency comes in on a buy, a sale reversal, a reversal of 5 and a conversion
 			int g = op == 1 || op == 4 || op == 7 || op == 6 ? 1 : -1;

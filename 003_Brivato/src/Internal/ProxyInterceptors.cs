@@ -180,7 +180,7 @@ namespace Brivato.Internal
 		}
 		/// <summary>
 		/// Chooses by name, then by compatibility with the call; if several overloads are
-		/// compatible, SingleOrDefault throws rather than picking one.
+		/// compatible, the one of the call's own parameter types is taken, else SingleOrDefault throws.
 		/// </summary>
 		protected static internal MethodInfo find_exact_match( IInvocation invocation )
 		{
@@ -197,7 +197,8 @@ namespace Brivato.Internal
 
 					return null;
 				default:
-					MethodInfo m2 = target_methods.Where( m => m.is_compatible_with( invocation ) ).SingleOrDefault();
+					var compatible = target_methods.Where( m => m.is_compatible_with( invocation ) ).ToArray();
+					MethodInfo m2 = compatible.FirstOrDefault( m => invocation.Method.GetParameters().is_compatible_with( m.GetParameters() ) ) ?? compatible.SingleOrDefault();
 					if( m2 != null )
 						return m2;
 

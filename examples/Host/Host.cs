@@ -7,7 +7,9 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic;
 
@@ -55,17 +57,25 @@ static class Host
 	}
 
 	/// <summary>
-	/// Mono's late binding finds a member case-insensitively, which it can do for ASCII names only,
-	/// so a name such as КСЕФ is looked up by reflection, as written.
+	/// As IDispatch finds it: the one method of that name, in any case, that COM sees (overloads marked
+	/// ComVisible(false) left out), the arguments converted by the late binder, the omitted ones defaulted.
+	/// Mono's late binding finds other members case-insensitively, which it can do for ASCII names only,
+	/// so a property such as КСЕФ is read by reflection, as written.
 	/// </summary>
-	static object call(object target, string name, CallType type, params object[] args)
+	static object call(object target, string name, CallType call_type, params object[] args)
 	{
-		if (name.All(c => c < 128))
-			return Interaction.CallByName(target, name, type, args);
-		var method = target.GetType().GetMember(name).OfType<MethodInfo>().FirstOrDefault(m => m.GetParameters().Length >= args.Length);
-		if (method == null)
-			return target.GetType().InvokeMember(name, type == CallType.Let ? BindingFlags.SetProperty : BindingFlags.GetProperty, null, target, args);
-		return method.Invoke(target, args.Concat(method.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray());
+		var seen = target.GetType().GetMethods().Where(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)
+			&& x.GetCustomAttribute<ComVisibleAttribute>()?.Value != false).ToArray();
+		if (call_type != CallType.Method || seen.Length != 1)
+		{
+			if (name.All(c => c < 128))
+				return Interaction.CallByName(target, name, call_type, args);
+			return target.GetType().InvokeMember(name, call_type == CallType.Let ? BindingFlags.SetProperty : BindingFlags.GetProperty, null, target, args);
+		}
+		var p = seen[0].GetParameters();
+		var type = Expression.GetDelegateType(p.Select(x => x.ParameterType).Concat(new[] { seen[0].ReturnType }).ToArray());
+		var all = args.Concat(p.Skip(args.Length).Select(x => x.DefaultValue)).ToArray();
+		return Interaction.CallByName(Delegate.CreateDelegate(type, target, seen[0]), "Invoke", CallType.Method, all);
 	}
 
 	static object value(string t)

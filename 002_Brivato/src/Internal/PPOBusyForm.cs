@@ -46,6 +46,9 @@ namespace Brivato.Internal
 
 		static IDisposable CreateContext(string text, IWin32Window owner)
 		{
+			// A context opened while the dialog already shows (Init inside InitEx) keeps that one.
+			if (current != null)
+				return null;
 			var form = new PPOBusyForm(text);
 			var shown = new ManualResetEvent(false);
 			form.Shown += (o, e) => shown.Set();
@@ -73,8 +76,9 @@ namespace Brivato.Internal
 				current = null;
 			try
 			{
+				// Hidden first: a window only closed as its thread's loop ends can stay on the screen.
 				if (!IsDisposed)
-					Invoke((Action)Close);
+					Invoke((Action)(() => { Hide(); Close(); }));
 			}
 			catch (ObjectDisposedException) { }
 			catch (InvalidOperationException) { }

@@ -3,8 +3,11 @@
 //   Name arg ...           a call; strings quoted, numbers, true/false, null, [a, b] for an array
 //   Name = value           a property set
 //   Part.Name arg ...      a call on what Part returns
+//   $n                     the n-th value a call gave back in an array argument in place of a null
+//                          (out parameters), counted from 1 over the run; printed after the result
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -12,6 +15,7 @@ using Microsoft.VisualBasic;
 
 static class Host
 {
+	static readonly List<object> given = new List<object>();
 	static readonly Regex token = new Regex(@"""(?:[^""\\]|\\.)*""|\[[^\]]*\]|[^\s,\[\]]+");
 
 	static void Main(string[] args)
@@ -50,7 +54,11 @@ static class Host
 			Interaction.CallByName(target, name, CallType.Let, args);
 			return args[0];
 		}
-		return Interaction.CallByName(target, name, CallType.Method, args);
+		var nulls = args.OfType<object[]>().Select(a => a.Select(v => v == null).ToArray()).ToArray();
+		var result = Interaction.CallByName(target, name, CallType.Method, args);
+		var back = args.OfType<object[]>().SelectMany((a, i) => a.Where((v, j) => nulls[i][j] && v != null)).ToArray();
+		given.AddRange(back);
+		return back.Length == 0 ? result : show(result) + " " + show(back);
 	}
 
 	static object value(string t)
@@ -59,6 +67,8 @@ static class Host
 			return Regex.Unescape(t.Substring(1, t.Length - 2));
 		if (t.StartsWith("["))
 			return token.Matches(t.Substring(1, t.Length - 2)).Cast<Match>().Select(a => value(a.Value)).ToArray();
+		if (t.StartsWith("$"))
+			return given[int.Parse(t.Substring(1)) - 1];
 		if (t == "null")
 			return null;
 		if (t == "true" || t == "false")

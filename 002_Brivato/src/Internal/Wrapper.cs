@@ -2,13 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using NLog;
 using Brivato.Internal;
 using Brivato;
 
 namespace Brivato.Internal
 {
-    internal class Wrapper : IDisposable
+    /// <summary>
+    /// The FR add-in as a host creates it: the host finds a method by name, then calls it by number.
+    /// </summary>
+    [ProgId("AddIn.FR")]
+    [Guid("8CF7F4F0-7146-449B-8E91-45027C038E7F")]
+    [ClassInterface(ClassInterfaceType.AutoDispatch)]
+    [ComVisible(true)]
+    public class Wrapper : IDisposable
     {
         static readonly Logger logger = LogManager.GetCurrentClassLogger();
 

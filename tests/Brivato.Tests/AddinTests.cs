@@ -1,0 +1,58 @@
+using System.Reflection;
+using Microsoft.VisualBasic;
+using Xunit;
+
+namespace Brivato.Tests
+{
+	public class AddinTests : IClassFixture<Register>
+	{
+		readonly Register register;
+
+		public AddinTests(Register register) { this.register = register; }
+
+		/// <summary>As the host calls the add-in: the method's number by its name, then Call; out values come back in P.</summary>
+		static object call(Internal.Wrapper fr, string name, params object[] P)
+		{
+			return fr.Call(fr.FindMethod(name), P);
+		}
+
+		[Fact]
+		public void The_add_in_opens_sells_closes_reports_and_disconnects()
+		{
+			var fr = (Internal.Wrapper)Interaction.CreateObject("AddIn.FR");
+			var open = new object[] { "port=" + register.Address + ";operator=Касир;password=1111111111", null };
+
+			Assert.Equal(true, call(fr, "Open", open));
+			var id = open[1];
+			var check = new object[] { id, true, false, false, null, null };
+			Assert.Equal(true, call(fr, "OpenCheck", check));
+			Assert.Equal(true, call(fr, "PrintFiscalString", id, "Хліб", 2.0, 12.5, 25.0, 0, 20.0));
+			Assert.Equal(true, call(fr, "CloseCheck", id, 25.0, 0.0, 0.0));
+			Assert.Equal(true, call(fr, "PrintXReport", id));
+			Assert.Equal(true, call(fr, "Close", id));
+
+			var app = register.Connect<M304ManagerApplication>();
+			Assert.Equal(check[4], app.LastCheckNumber);
+			app.Done();
+		}
+
+		[Fact]
+		public void Methods_are_found_by_either_name_void_ones_answer_true_and_a_failure_is_kept_for_GetLastError()
+		{
+			var fr = new Internal.Wrapper();
+			var error = new object[] { null };
+
+			Assert.Equal(fr.FindMethod("CloseCheck"), fr.FindMethod("ЗакрытьЧек"));
+			Assert.Equal("ЗакрытьЧек", fr.GetMethodName(fr.FindMethod("closecheck"), 2));
+			var length = new object[] { "", null };
+			Assert.True(fr.HasRetVal(fr.FindMethod("GetLineLength")));
+			Assert.Equal(true, call(fr, "GetLineLength", length));
+			Assert.Equal(43, length[1]);
+			Assert.Equal(0, call(fr, "GetLastError", error));
+
+			Assert.Throws<TargetInvocationException>(() => call(fr, "PrintXReport", "closed"));
+			Assert.Equal(1, call(fr, "ПолучитьОшибку", error));
+			Assert.Equal("Нет соединения с устройством", error[0]);
+		}
+	}
+}

@@ -90,7 +90,7 @@ namespace EkkrDevice
 
 		void serve(TcpClient c)
 		{
-			var session = new Session();
+			var login = new Login();
 			var buf = new List<byte>();
 			var chunk = new byte[4096];
 			try
@@ -105,7 +105,7 @@ namespace EkkrDevice
 						string cmd;
 						bool crc_ok;
 						while ((cmd = next_frame(buf, out crc_ok)) != null)
-							answer(s, session, cmd, crc_ok);
+							answer(s, login, cmd, crc_ok);
 					}
 				}
 			}
@@ -139,10 +139,10 @@ namespace EkkrDevice
 			return null;
 		}
 
-		void answer(Stream s, Session session, string cmd, bool crc_ok)
+		void answer(Stream s, Login login, string cmd, bool crc_ok)
 		{
 			byte[] raw = null;
-			var frames = crc_ok ? reg.Execute(session, cmd, out raw) : new List<string> { "WAIT", "SOFTBADCS", "READY" };
+			var frames = crc_ok ? reg.Execute(login, cmd, out raw) : new List<string> { "WAIT", "SOFTBADCS", "READY" };
 			var log = Log;
 			if (log != null)
 				log.WriteLine("{0} => {1}{2}", cmd, string.Join(" | ", frames), raw != null ? " (+" + raw.Length + " bytes)" : "");

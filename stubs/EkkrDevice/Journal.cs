@@ -63,7 +63,7 @@ namespace EkkrDevice
 		}
 
 		/// <summary>The document as raw bytes between WAIT and DONE: =XMLFILE=xml=EOFXMLFILE=; none: SOFTpNODATA.</summary>
-		void journal(Session s, string k, string a)
+		void journal(Login s, string k, string a)
 		{
 			if (k == "XMLS")
 			{

@@ -9,7 +9,7 @@ using System.Linq;
 namespace EkkrDevice
 {
 	/// <summary>One client connection: who logged in (UPAS) and where it stands in the journal.</summary>
-	sealed class Session
+	sealed class Login
 	{
 		public string User;
 		public int Cursor = -1;
@@ -100,7 +100,7 @@ namespace EkkrDevice
 		}
 
 		/// <summary>Runs one command: WAIT, data frames, DONE (raw data before it), READY; or WAIT, error, READY.</summary>
-		public List<string> Execute(Session s, string cmd, out byte[] raw)
+		public List<string> Execute(Login s, string cmd, out byte[] raw)
 		{
 			var r = new List<string> { "WAIT" };
 			raw = null;
@@ -128,7 +128,7 @@ namespace EkkrDevice
 			return r;
 		}
 
-		void run(Session s, string c, List<string> r)
+		void run(Login s, string c, List<string> r)
 		{
 			if (c.Length < 4)
 				throw new Soft("SOFTCOMMAN");
@@ -317,7 +317,7 @@ namespace EkkrDevice
 		}
 
 		/// <summary>CONf: 148 fixed characters and the firmware version tail (003 EKKR/Data/CONf.cs).</summary>
-		string conf(Session s)
+		string conf(Login s)
 		{
 			char expected = rc != null ? '<' : textDoc ? '`' : '#';	// FISC|COMP|BFIS|MSEt, MSEt|DEND, PREP|DBEG|MSEt
 			return F("TS00000001", 10) + F("0000000001", 10) + F("ТОВ \"Стенд\" (заміна каси)", 36) + Now.ToString("yyyyMMddHHmmss", Inv)

@@ -1,6 +1,7 @@
 // The COM host's part, played as a point-of-sale program plays it: creates the object by its ProgId
 // (the first argument) and makes late-bound calls, one a line of standard input, printing each result.
-//   Name arg ...           a call; strings quoted, numbers, true/false, null, [a, b] for an array
+//   Name arg ...           a call; strings quoted, numbers (a fraction is a decimal, with d after it
+//                          a double), true/false, null, [a, b] for an array
 //   Name = value           a property set
 //   Part.Name arg ...      a call on what Part returns
 //   $n                     the n-th value a call gave back in an array argument in place of a null
@@ -100,6 +101,8 @@ static class Host
 			return t == "true";
 		if (int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i))
 			return i;
+		if (t.EndsWith("d"))
+			return double.Parse(t.TrimEnd('d'), CultureInfo.InvariantCulture);
 		return decimal.Parse(t, CultureInfo.InvariantCulture);
 	}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using NLog;
 
@@ -12,6 +13,7 @@ namespace Brivato.Internal
         public FR() { }
 
         private readonly ConnectionPool devices = new ConnectionPool();
+        private readonly HashSet<string> text_documents = new HashSet<string>();
 
         #region пример
         [AddinMethod]
@@ -105,14 +107,14 @@ namespace Brivato.Internal
         [AddinMethod("CashInOutcome", "НапечататьЧекВнесенияВыемки", ReturnsTrueOnSuccess = true)]
         public void CashInOutcome(string DeviceID, double Amount)
         {
-            // The sign picks deposit or withdrawal, so zero has no meaning. Amounts become kopecks
-            // by truncation: 12.34 gives 1234.
+            // The sign picks deposit or withdrawal, so zero has no meaning. Amounts are rounded to
+            // kopecks, halves away from zero: 19.99 gives 1999.
             if (Amount == 0)
                 throw new ArgumentException("Сумма не может быть нулевой");
             if (Amount > 0)
-                devices[DeviceID].MoveCash(cashMove.Внесение, (int)(1E2 * Amount), null);
+                devices[DeviceID].MoveCash(cashMove.Внесение, (int)Decimal.Round(100 * (decimal)Amount, MidpointRounding.AwayFromZero), null);
             else
-                devices[DeviceID].MoveCash(cashMove.Выемка, (int)(1E2 * -Amount), null);
+                devices[DeviceID].MoveCash(cashMove.Выемка, (int)Decimal.Round(100 * (decimal)-Amount, MidpointRounding.AwayFromZero), null);
         }
 
         [AddinMethod("OpenCheck", "ОткрытьЧек", ReturnsTrueOnSuccess = true)]
@@ -127,7 +129,10 @@ namespace Brivato.Internal
             var frf = devices[DeviceID];
             // отменяем открытый ранее чек
             if (CancelOpenedCheck)
+            {
                 frf.AbortCheck();
+                text_documents.Remove(DeviceID);
+            }
             if (IsFiscalCheck)
             {
                 if (!IsReturnCheck)
@@ -136,7 +141,10 @@ namespace Brivato.Internal
                     frf.OpenReturnCheck(null);
             }
             else
+            {
                 frf.OpenTextDocument();
+                text_documents.Add(DeviceID);
+            }
 
             // Fiscal receipts report the next check number, text documents the next document
             // number.
@@ -177,13 +185,21 @@ namespace Brivato.Internal
             double PayByCredit = 0)
         {
             var frf = devices[DeviceID];
-            frf.CloseCheck((decimal)Cash, (decimal)PayByCard, (decimal)PayByCredit, 0, null);
+            // A text document opened by OpenCheck is closed as one.
+            if (text_documents.Contains(DeviceID))
+            {
+                frf.CloseTextDocument(0);
+                text_documents.Remove(DeviceID);
+            }
+            else
+                frf.CloseCheck((decimal)Cash, (decimal)PayByCard, (decimal)PayByCredit, 0, null);
         }
 
         [AddinMethod("CancelCheck", "ОтменитьЧек", ReturnsTrueOnSuccess = true)]
         public void CancelCheck(string DeviceID)
         {
             devices[DeviceID].AbortCheck();
+            text_documents.Remove(DeviceID);
         }
 
         #region печать

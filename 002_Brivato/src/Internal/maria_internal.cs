@@ -425,7 +425,7 @@ namespace Brivato.Internal
 		/// </summary>
 		void silently_switch_to_ARMO2()
 		{
-			if (ekkr.Model >= Model.M301 && ekkr.Model <= Model.M304) //Only M30x
+			if (Hardware >= Hardware.M301 && Hardware <= Hardware.M304) //Only M30x
 				return;
 			var config = ekkr.GetCONf(false);
 
@@ -478,6 +478,7 @@ namespace Brivato.Internal
 		public void SetArticleMode([NonNegative] int ArticleMode)
 		{
 			ekkr.FailSafeCommand("ARMO{0}", ArticleMode);
+			atm = (Data.РежимАртикульнойТаблицы)ArticleMode;
 		}
 
 		public void SetCurrentCheckDirection([Values(0, 1)] int CheckDirection)
@@ -594,7 +595,7 @@ namespace Brivato.Internal
 			}
 		}
 
-		public void SetVirtualPrinterKeyPosition(int p)
+		public void SetVirtualPrinterKeyPosition([Range(0, 4)] int p)
 		{
 			switch (p)
 			{
@@ -700,7 +701,7 @@ namespace Brivato.Internal
 		/// A positive sum is applied as a negative adjustment, zero does nothing and a negative sum
 		/// throws.
 		/// </summary>
-		public void AddDiscount(int sum, string description, int vat1, int vat2)
+		public void AddDiscount([Range(1, 999999999)] int sum, string description, [Range(0, 8)] int vat1, [Range(0, 8)] int vat2)
 		{
 			if (sum > 0)
 				open_receipt.AdjustTotals(-sum, XPA.Discount, description, vat1, vat2);

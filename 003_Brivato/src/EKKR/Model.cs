@@ -31,9 +31,5 @@ namespace Brivato.EKKR {
         T10plus,
         T11,
         T12,
-        M301,
-        M302,
-        M303,
-        M304,
     }
 }

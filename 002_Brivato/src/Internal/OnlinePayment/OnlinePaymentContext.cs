@@ -221,6 +221,10 @@ namespace Brivato.Internal.OnlinePayment {
 
 		public DialogResult RetryAbort(string text) {
 
+			// With no form on screen nobody can answer: the print error stands, as after Cancel.
+			if(form==null)
+				return DialogResult.Cancel;
+
 			// Called from a non-GUI thread, it re-enters itself on the form thread so the message
 			// box has the form as owner.
 			if(form.InvokeRequired) {

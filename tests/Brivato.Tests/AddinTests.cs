@@ -29,10 +29,18 @@ namespace Brivato.Tests
 			Assert.Equal(true, call(fr, "PrintFiscalString", id, "Хліб", 2.0, 12.5, 25.0, 0, 20.0));
 			Assert.Equal(true, call(fr, "CloseCheck", id, 25.0, 0.0, 0.0));
 			Assert.Equal(true, call(fr, "PrintXReport", id));
+			Assert.Equal(true, call(fr, "CashInOutcome", id, 19.99));
+			Assert.Equal(true, call(fr, "CashInOutcome", id, -4.35));
+			var text = new object[] { id, false, false, false, null, null };
+			Assert.Equal(true, call(fr, "OpenCheck", text));
+			Assert.Equal(true, call(fr, "PrintNonFiscalString", id, "Дякуємо"));
+			Assert.Equal(true, call(fr, "CloseCheck", id, 0.0, 0.0, 0.0));
 			Assert.Equal(true, call(fr, "Close", id));
 
-			var app = register.Connect<M304ManagerApplication>();
+			var app = register.Connect<M301ManagerApplication>();
 			Assert.Equal(check[4], app.LastCheckNumber);
+			Assert.Equal(text[4], app.LastDocumentNumber);
+			Assert.Equal("00000001999" + "00000000435", app.GetCashInfo().Substring(11, 22));	// cash in, cash out
 			app.Done();
 		}
 

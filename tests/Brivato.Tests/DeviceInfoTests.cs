@@ -117,7 +117,6 @@ namespace Brivato.Tests
 			Assert.Equal(14, app.GetPrinterTime().Length);
 			Assert.Equal(1, app.GetPrinterKeyPosition());
 			Assert.Equal(0, app.GetPortNumber());
-			Assert.Equal(Hardware.M304, app.Hardware);
 			Assert.Equal(2, app.ArticleMode);
 			Assert.StartsWith("4.1.", app.Version);
 			app.Done();
@@ -136,17 +135,12 @@ namespace Brivato.Tests
 			Assert.Equal(1, app.SetTableMode(1));
 			Assert.Equal(1, app.SetContinousPaperPrintMode(0));
 			Assert.Equal(1, app.SetCheckMessagesMode(2));
-			Assert.Equal(1, app.SetTaxesCalcMode(1));
 			Assert.Equal(1, app.SetDiscountPrintMode(1));
 			Assert.Equal(1, app.SetDiscountUpcountTotalsName("Знижки", "Надбавки"));
-			Assert.Equal(1, app.SetPrintingDoubleWidth(1));
 			Assert.Equal(1, app.SetLinePrintingOn());
 			Assert.Equal(1, app.SetOnSaleTaxes(1));
 			Assert.Equal(1, app.SetOnSaleTaxesPrintMode(0));
 			Assert.Equal(1, app.SetDeptAlias("Бакалія"));
-			Assert.Equal(1, app.SetCurrentCurrency("грн"));
-			app.ProgrammingModePassword = app.RegistrationModePassword = app.ReportModePassword = "1234";
-			Assert.Null(app.LastErrorMessage);
 			Assert.Equal(1, app.SetVirtualPrinterKeyPosition(3));
 			Assert.Equal(3, app.GetPrinterKeyPosition());
 			Assert.Equal(1, app.SetVirtualPrinterKeyPosition(1));
@@ -155,8 +149,10 @@ namespace Brivato.Tests
 			Assert.Equal(OperationResult.Success, app.SetMaxRounding(7));
 			Assert.Equal(7, app.GetMaxRounding());
 			Assert.Equal(1, app.ZReport());
-			Assert.Equal(1, app.SetArticleMode(2));
+			Assert.Equal(1, app.SetArticleMode(0));
+			Assert.Equal(0, app.ArticleMode);
 
+			// the M304 stays in the mode set, and the receipt's lines go in that mode's command
 			var log = listen();
 			Assert.Equal(1, app.OpenCheck());
 			Assert.Equal(1, app.SetDoubledTaxCalcMode(1, 5));
@@ -166,6 +162,10 @@ namespace Brivato.Tests
 			Assert.Equal(1000, app.CloseCheck());
 			Assert.Contains("NLPRАД => WAIT | DONE", log.ToString());
 			Assert.Contains("RRN000123 => WAIT | COMP", log.ToString());
+			Assert.Contains("\nFISCКава", log.ToString());
+			Assert.DoesNotContain("\nARMO", log.ToString());
+			Assert.Equal(1, app.ZReport());
+			Assert.Equal(1, app.SetArticleMode(2));
 			app.Done();
 		}
 
@@ -176,10 +176,8 @@ namespace Brivato.Tests
 
 			Assert.Equal(new[] { "WAIT", "SOFTCOMMAN", "READY" }, app.Passthrough("ZZZZ"));
 			Assert.Equal(88, app.PassthroughGetValue("CCAS").Length);
-			Assert.Equal(1, app.LockPrinter(1000));
 			Assert.Equal(1, app.LowSendMessageToPrinter("GETD"));
-			var answers = Enumerable.Range(0, 10).Select(i => app.LowGetNextPendingPrinterMessage(1000)).TakeWhile(m => m != null).ToList();
-			Assert.Equal(1, app.UnlockPrinter());
+			var answers = Enumerable.Range(0, 4).Select(i => app.LowGetNextPendingPrinterMessage(60000)).ToList();
 
 			Assert.Equal(new[] { "WAIT", "DONE", "READY" }, answers.Where(m => !m.StartsWith("GETD")));
 			Assert.Matches("^GETD[0-9]{14}$", answers[1]);

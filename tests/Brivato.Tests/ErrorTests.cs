@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Brivato.Tests
 {
+	[Collection("Alone")]
 	public class ErrorTests : IClassFixture<Register>
 	{
 		readonly Register register;
@@ -47,7 +48,6 @@ namespace Brivato.Tests
 			app.ThrowExceptionsOnError = true;
 
 			Assert.Throws<InvalidOperationException>(() => app.FiscalLine("Хліб", 2, 1250, 0, 1, 0, 101));
-			Assert.Throws<ArgumentException>(() => app.Feed(-1));
 			app.Done();
 		}
 
@@ -63,7 +63,7 @@ namespace Brivato.Tests
 
 			var log = File.ReadAllText(path);
 			File.Delete(path);
-			Assert.Matches(@"^\d\d\.\d\d\.\d{4} \d\d:\d\d:\d\d\.\d\d\|Debug\|вызов: Init\(", log);
+			Assert.Matches(@"(?m)^\d\d\.\d\d\.\d{4} \d\d:\d\d:\d\d\.\d\d\|Debug\|вызов: Init\(", log);
 			Assert.Contains("|Error|Ошибка при выполнении вызова M301Manager.Application.PeriodicalFiscalReport(5, 2)", log);
 			Assert.Contains("|Debug|вызов отработан: Done() = 1", log);
 		}

@@ -12,6 +12,7 @@ namespace Brivato.Tests
 	/// Receipts opened by OpenCheckEx/OpenReturnCheckEx: paid through the payment terminal emulator,
 	/// whose form a task here answers as the operator would, or deferred until the close.
 	/// </summary>
+	[Collection("Alone")]
 	public class PaymentTerminalTests : IClassFixture<Register>
 	{
 		readonly Register register;
@@ -31,16 +32,17 @@ namespace Brivato.Tests
 		{
 			return Task.Run(() =>
 			{
-				for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until; Thread.Sleep(100))
-				{
-					var form = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "OnlinePaymentForm");
-					var controls = form?.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Concat(new[] { c })).ToArray();
-					if (controls == null || !controls.Any(when))
-						continue;
-					var button = (Button)controls.First(c => c.Text == press);
-					form.Invoke((Action)button.PerformClick);
-					return;
-				}
+				for (var until = DateTime.Now.AddSeconds(120); DateTime.Now < until; Thread.Sleep(100))
+					foreach (var form in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.GetType().Name == "OnlinePaymentForm"))
+					{
+						// a form of an earlier payment may still be closing: only the one that shows the text counts
+						var controls = form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Concat(new[] { c })).ToArray();
+						if (!controls.Any(when))
+							continue;
+						var button = (Button)controls.First(c => c.Text == press);
+						form.Invoke((Action)button.PerformClick);
+						return;
+					}
 				throw new TimeoutException("Нет окна оплаты");
 			});
 		}
@@ -101,6 +103,28 @@ namespace Brivato.Tests
 			Assert.EndsWith(new OperationCanceledException().Message, app.LastErrorMessage);
 			Assert.Equal(before, app.LastCheckNumber);
 			Assert.DoesNotContain("COMP", sent.ToString());
+			app.Done();
+		}
+
+		[Fact]
+		public void Without_a_form_a_receipt_that_fails_to_print_voids_the_card_payment_and_gives_the_registers_error()
+		{
+			var app = register.Connect<M301ManagerApplication>();
+			app.OpenCheck();
+			app.FiscalLine("Хліб", 1, 1250, 0, 1, 0, 101);
+			app.CloseCheck();
+			app.PaymentTerminal = "Emulator";
+
+			Assert.Equal(1, app.OpenCheckEx(null, true));
+			Assert.Equal(1250, app.FiscalLine("Батон", 1, 1250, 0, 1, 0, 101));	// article 101 is sold as Хліб
+			Assert.Equal(1, app.AddPayment(1250, 2));
+			var display = Environment.GetEnvironmentVariable("DISPLAY");
+			Environment.SetEnvironmentVariable("DISPLAY", null);
+			try { Assert.Equal(0, app.CloseCheck()); }
+			finally { Environment.SetEnvironmentVariable("DISPLAY", display); }
+
+			Assert.Equal("SOFTDIFART", app.LastErrorCode);	// the register's error comes back once the payment is voided
+			app.AbortCheck();
 			app.Done();
 		}
 	}

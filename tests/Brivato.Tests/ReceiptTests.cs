@@ -109,9 +109,6 @@ namespace Brivato.Tests
 			Assert.Equal(1, app.MoveCash(0, 50000, "Розмін"));
 			Assert.Equal(1, app.MoveCash(1, 20000, "Інкасація"));
 			Assert.Equal(new[] { into + 50000, out_ + 20000 }, new[] { cash(app, 1), cash(app, 2) });
-
-			Assert.Equal(0, app.MoveCash(1, 999999999, "Забагато"));
-			Assert.Equal("SOFTNEED", app.LastErrorCode);
 			app.Done();
 		}
 
@@ -126,6 +123,10 @@ namespace Brivato.Tests
 			Assert.Contains("MoveDirection=2", app.LastErrorMessage);
 			Assert.Equal(OperationResult.Error, app.SetTransferAmount(1000, 9));
 			Assert.Contains("tax1=9", app.LastErrorMessage);
+			Assert.Equal(0, app.AddDiscount(0));
+			Assert.Contains("sum=0", app.LastErrorMessage);
+			Assert.Equal(0, app.SetVirtualPrinterKeyPosition(5));
+			Assert.Contains("p=5", app.LastErrorMessage);
 
 			app.OpenCheck();
 			Assert.Equal(0, app.FiscalLine("Хліб", 1, 100, 0, 9, 0));

@@ -1,4 +1,5 @@
 using System;
+using Xunit;
 
 namespace Brivato.Tests
 {
@@ -26,4 +27,11 @@ namespace Brivato.Tests
 
 		public void Dispose() { Device.Stop(); }
 	}
+
+	/// <summary>
+	/// The test classes that change what the whole process shares (NLog's configuration, the
+	/// display, forms) run alone, after the others.
+	/// </summary>
+	[CollectionDefinition("Alone", DisableParallelization = true)]
+	public class Alone { }
 }

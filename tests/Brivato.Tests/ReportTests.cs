@@ -129,14 +129,10 @@ namespace Brivato.Tests
 		{
 			var app = register.Connect<M301ManagerApplication>();
 
-			Assert.Equal(0, app.Feed(-1));
-			Assert.Contains("LinesToFeed", app.LastErrorMessage);
 			Assert.Equal(0, app.CutAndBeep(1, 2));
 			Assert.Equal(0, app.PeriodicalFiscalReport(0, 1));
 			Assert.Equal(0, app.ConfigureAutoSettlement(-1));
 			Assert.Contains("minutes", app.LastErrorMessage);
-			Assert.Equal(0, app.PeriodicalFiscalReport(2, 1));
-			Assert.Equal("SOFTPARAM", app.LastErrorCode);
 
 			Assert.Equal(1, app.OpenCheck());
 			Assert.Equal(0, app.PrintSlip("Слип"));

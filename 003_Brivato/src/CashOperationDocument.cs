@@ -1,7 +1,6 @@
-using Brivato.Internal;
-
 namespace Brivato
 {
+	using Brivato.Internal;
 	using System;
 	using System.Linq;
 	using System.Runtime.InteropServices;

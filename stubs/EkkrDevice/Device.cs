@@ -1,8 +1,8 @@
 // EkkrDevice: a stand-in for the electronic cash register (EKKR) that the library drives over TCP.
-// It is not the device and holds nothing of its firmware: a small program written from the library's
-// own code (docs/device-protocol.md). It keeps the state that the library's commands change (counters,
-// the open receipt, totals, cash, articles, journal, rates) and answers from it, so the library can be
-// run and tested where there is no register. Start: EkkrDevice.exe PORT [M301|M304].
+// It is not the device and holds nothing of its firmware: a small program written from the library's own
+// code (the register's protocol as that code sends it). It keeps the state that the library's commands
+// change (counters, the open receipt, totals, cash, articles, journal, rates) and answers from it, so
+// the library can be run and tested where there is no register. Start: EkkrDevice.exe PORT [M301|M304].
 using System;
 using System.Collections.Generic;
 using System.IO;

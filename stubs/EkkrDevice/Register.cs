@@ -1,4 +1,4 @@
-// The register's state and its answers to the commands of docs/device-protocol.md: status and counters,
+// The register's state and its answers to the commands the library's code sends: status and counters,
 // receipts, cash, reports and settings. Foreign exchange and settlement are in Exchange.cs, the journal
 // in Journal.cs. Widths and offsets are those the driver reads (003 EKKR/Data, both maria_internal).
 using System;

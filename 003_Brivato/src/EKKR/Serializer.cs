@@ -3,14 +3,14 @@ using Brivato.EKKR.Data;
 namespace Brivato.EKKR
 {
 	/// <summary>
-	/// Number and Length locate a field in a device record. Exponent is the number of fractional
-	/// digits, e.g. Exponent 2 turns "12345" into 123.45.
-	/// </summary>
-	/// <summary>
 	/// Marks the attributes that place a property in a device record.
 	/// </summary>
 	internal interface IFieldAttribute { }
 
+	/// <summary>
+	/// Number and Length locate a field in a device record. Exponent is the number of fractional
+	/// digits, e.g. Exponent 2 turns "12345" into 123.45.
+	/// </summary>
 	[System.AttributeUsage(System.AttributeTargets.Property, AllowMultiple = false)]
 	internal class FieldAttribute : System.Attribute, IFieldAttribute
 	{

@@ -176,11 +176,11 @@ namespace Brivato.Tests
 
 			Assert.Equal(new[] { "WAIT", "SOFTCOMMAN", "READY" }, app.Passthrough("ZZZZ"));
 			Assert.Equal(88, app.PassthroughGetValue("CCAS").Length);
-			Assert.Equal(1, app.LowSendMessageToPrinter("GETD"));
+			Assert.Equal(1, app.LowSendMessageToPrinter("GLCN"));	// an answer without the time, so its frame is the same each run
 			var answers = Enumerable.Range(0, 4).Select(i => app.LowGetNextPendingPrinterMessage(60000)).ToList();
 
-			Assert.Equal(new[] { "WAIT", "DONE", "READY" }, answers.Where(m => !m.StartsWith("GETD")));
-			Assert.Matches("^GETD[0-9]{14}$", answers[1]);
+			Assert.Equal(new[] { "WAIT", "DONE", "READY" }, answers.Where(m => !m.StartsWith("GLCN")));
+			Assert.Matches("^GLCN[0-9]+$", answers[1]);
 			app.Done();
 		}
 	}

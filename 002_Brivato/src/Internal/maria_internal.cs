@@ -425,9 +425,10 @@ namespace Brivato.Internal
 		/// </summary>
 		void silently_switch_to_ARMO2()
 		{
-			var config = ekkr.GetCONf(false);
-			if (Hardware >= Hardware.M301 && Hardware <= Hardware.M304) //Only M30x
+			// Without a connection there is no CONf to tell the model: GetCONf below reports it.
+			if (ekkr.Conf != null && Hardware >= Hardware.M301 && Hardware <= Hardware.M304) //Only M30x
 				return;
+			var config = ekkr.GetCONf(false);
 
 			if (config.IsSmenaClosed && РежимАртикульнойТаблицы(true) != Data.РежимАртикульнойТаблицы.РегистрацияНовых9)
 			{

@@ -111,10 +111,11 @@ namespace Brivato.Internal
             // kopecks, halves away from zero: 19.99 gives 1999.
             if (Amount == 0)
                 throw new ArgumentException("Сумма не может быть нулевой");
+            var kopecks = (int)Decimal.Round(100 * (decimal)Math.Abs(Amount), MidpointRounding.AwayFromZero);
             if (Amount > 0)
-                devices[DeviceID].MoveCash(cashMove.Внесение, (int)Decimal.Round(100 * (decimal)Amount, MidpointRounding.AwayFromZero), null);
+                devices[DeviceID].MoveCash(cashMove.Внесение, kopecks, null);
             else
-                devices[DeviceID].MoveCash(cashMove.Выемка, (int)Decimal.Round(100 * (decimal)-Amount, MidpointRounding.AwayFromZero), null);
+                devices[DeviceID].MoveCash(cashMove.Выемка, kopecks, null);
         }
 
         [AddinMethod("OpenCheck", "ОткрытьЧек", ReturnsTrueOnSuccess = true)]

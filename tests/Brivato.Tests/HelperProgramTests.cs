@@ -14,9 +14,11 @@ namespace Brivato.Tests
 			});
 			p.StandardInput.Write(input);
 			p.StandardInput.Close();
-			var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-			p.WaitForExit();
-			return output;
+			var output = p.StandardOutput.ReadToEndAsync();
+			var error = p.StandardError.ReadToEndAsync();
+			if (!p.WaitForExit(120000))
+				p.Kill();
+			return output.Result + error.Result;
 		}
 
 		/// <summary>

@@ -25,26 +25,28 @@ namespace Brivato.Tests
 		}
 
 		/// <summary>
-		/// Waits for the payment form to show a control of the given text and clicks the button
-		/// named by press.
+		/// Makes the call while an operator answers the payment form: whenever a form shows a control
+		/// of the given text, the button named by press is clicked, until the call returns, for at
+		/// most two minutes.
 		/// </summary>
-		static Task Operator(Func<Control, bool> when, string press)
+		static int Operate(Func<int> call, Func<Control, bool> when, string press)
 		{
-			return Task.Run(() =>
-			{
-				for (var until = DateTime.Now.AddSeconds(120); DateTime.Now < until; Thread.Sleep(100))
+			var result = Task.Run(call);
+			for (var until = DateTime.Now.AddMinutes(2); !result.Wait(100) && DateTime.Now < until; )
+				try
+				{
 					foreach (var form in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.GetType().Name == "OnlinePaymentForm"))
 					{
-						// a form of an earlier payment may still be closing: only the one that shows the text counts
 						var controls = form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Concat(new[] { c })).ToArray();
 						if (!controls.Any(when))
 							continue;
-						var button = (Button)controls.First(c => c.Text == press);
-						form.Invoke((Action)button.PerformClick);
-						return;
+						form.Invoke((Action)((Button)controls.First(c => c.Text == press)).PerformClick);
+						Thread.Sleep(1000);
 					}
-				throw new TimeoutException("Нет окна оплаты");
-			});
+				}
+				catch (InvalidOperationException) { }	// a form opened or closed meanwhile
+			Assert.True(result.IsCompleted, "Нет ответа на окно оплаты");
+			return result.Result;
 		}
 
 		[Fact]
@@ -57,9 +59,7 @@ namespace Brivato.Tests
 			Assert.Equal(1, app.OpenCheckEx(null, true));
 			Assert.Equal(2500, app.FiscalLine("Хліб", 2, 1250, 0, 1, 0, 101));
 			Assert.Equal(1, app.AddPayment(2500, 2));
-			var confirm = Operator(c => c.Text == "Подтвердить" && c.Visible, "Подтвердить");
-			Assert.Equal(2500, app.CloseCheck());
-			confirm.Wait();
+			Assert.Equal(2500, Operate(app.CloseCheck, c => c.Text == "Подтвердить" && c.Visible, "Подтвердить"));
 
 			Assert.Equal(before + 1, int.Parse(app.GetCheckResult().Split(';')[0]));
 			var log = sent.ToString();
@@ -96,9 +96,7 @@ namespace Brivato.Tests
 			Assert.Equal(1, app.OpenCheckEx(null, true));
 			Assert.Equal(1250, app.FiscalLine("Хліб", 1, 1250, 0, 1, 0, 101));
 			Assert.Equal(1, app.AddPayment(1250, 1));
-			var cancel = Operator(c => c.Text.StartsWith("[Эмулятор]"), "Отмена");
-			Assert.Equal(0, app.CloseCheck());
-			cancel.Wait();
+			Assert.Equal(0, Operate(app.CloseCheck, c => c.Text.StartsWith("[Эмулятор]"), "Отмена"));
 
 			Assert.EndsWith(new OperationCanceledException().Message, app.LastErrorMessage);
 			Assert.Equal(before, app.LastCheckNumber);

@@ -94,6 +94,10 @@ namespace Brivato.Tests
 			Assert.Equal(OperationResult.Success, app.SetTransferAmount(100000, 0));
 			Assert.Equal(OperationResult.Success, app.SetTransferFee(1500, 1));
 			Assert.Equal(OperationResult.Success, app.SetTransferPayment(0, "Система", "TX-42"));
+			Assert.Equal(1, app.FreeTextLine(0, 0, 0, "Комісія 1,5%"));
+			app.FreeTextLine("Дякуємо!");
+			Assert.Null(app.LastErrorMessage);
+			Assert.Equal(1, app.ClearFreeTextLines());
 			Assert.Equal(OperationResult.Success, app.CloseTransferReceipt(true));
 
 			Assert.Equal(before + 1, app.LastCheckNumber);

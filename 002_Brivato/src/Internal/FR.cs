@@ -59,6 +59,7 @@ namespace Brivato.Internal
                     }
                     catch (EkkrOperationErrorException x)
                     {
+                        frf.Close();
                         if (x.ContainsMessage("SOFTNREP") && x.ContainsMessage("SOFTPROTOC"))
                             throw new InvalidOperationException("Конфигурация ЭККА не соответствует требованиям. Для работы требуется режим '2' артикульной таблицы");
                         throw;

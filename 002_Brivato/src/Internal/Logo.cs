@@ -136,6 +136,8 @@ namespace Brivato.Internal
                 else
                     src1 = src;
                 var rv = Brivato.Internal.convert.to_monochrome(src1, invert);
+                if (src1 != src) src1.Dispose();
+                if (src != image1) src.Dispose();
                 return rv;
             }
             catch (Exception ex)

@@ -19,7 +19,7 @@ namespace Brivato.Internal
 
             // Value types get their zero value from Activator, while void and reference types give
             // null. The value is computed once and returned by every call.
-            if (mi.ReturnType == typeof(void) || mi.ReturnType.IsClass)
+            if (mi.ReturnType == typeof(void) || !mi.ReturnType.IsValueType)
                 returnValue = null;
             else
                 returnValue = Activator.CreateInstance(mi.ReturnType);

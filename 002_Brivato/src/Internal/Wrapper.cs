@@ -107,7 +107,7 @@ namespace Brivato.Internal
             {
                 Console.WriteLine("{0}.{1}({2})", GetType().Name, m.Name, P_str);
                 var rv = m.Invoke(this, P);
-                Console.WriteLine("{0}.{1}(#{1}, {2}) = {3}", Target, id, P_str, rv);
+                Console.WriteLine("{0}.{1}({2}) = {3}", GetType().Name, m.Name, P_str, rv);
                 return m.ReturnsTrueOnSuccess ? true : rv;
             }
         }

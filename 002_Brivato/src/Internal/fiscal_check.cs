@@ -262,10 +262,10 @@ namespace Brivato.Internal
 					return 0;
 				}
 				
-				// Fixed ten-digit fields of the COMP reply: sum at 10, received at 20, change at
-				// 40, then the three payment fields at 50, 60 and 80. The result is the gap
-				// between both sides, so a balanced receipt gives 0. Example: sum 1000, received
-				// 1500, change 500 against p0 1000 gives 0.
+				// Fixed ten-digit fields of the COMP reply: sale total at 10, its added-on taxes at
+				// 20 and sale-included taxes at 40, then the same three of the return at 50, 60 and
+				// 80. The result is the net of both sides: a sale of 1000 with no taxes and no
+				// return gives 1000.
 				var sum = long.Parse(COMP.Substring(10, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
 				var recv = long.Parse(COMP.Substring(20, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
 				var change = long.Parse(COMP.Substring(40, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);

@@ -268,7 +268,7 @@ namespace Brivato.Internal
 			[Values(0, 1)] int PrintOnJornal, [Values(0, 1, 2, 3)] int UseBoldStyle,
 			string TextMessage)
 		{
-			if (has_open_receipt)
+			if (receipt?.IsOpen ?? false)
 				receipt.free_text_line(PlaceBeforeFiscalPart, PrintOnJornal, UseBoldStyle, TextMessage);
 			else
 				pos_printer.FreeTextLine(PlaceBeforeFiscalPart, PrintOnJornal, UseBoldStyle, TextMessage);
@@ -280,7 +280,7 @@ namespace Brivato.Internal
 		/// </summary>
 		public void FreeTextLine([NotNull] string text, bool doubleWidth = false, bool doubleHeight = false)
 		{
-			if (has_open_receipt)
+			if (receipt?.IsOpen ?? false)
 			{
 				int PlaceBeforeFiscalPart = receipt.FiscalLines > 0 ? 0 : 1;
 				receipt.free_text_line(PlaceBeforeFiscalPart, 1, textstyle(doubleWidth, doubleHeight), text);
@@ -749,6 +749,7 @@ namespace Brivato.Internal
 		/// </summary>
 		public void OpenAdvanceReturnCheck(string отдел)
 		{
+			throw_if_already_opened();
 			receipt = new fiscal_check_advance_refund(ekkr, this, отдел, ref ReturnCheckNumber);
 		}
 
@@ -1234,7 +1235,7 @@ namespace Brivato.Internal
 
 		public void ClearFreeTextLines()
 		{
-			if (has_open_receipt)
+			if (receipt?.IsOpen ?? false)
 				receipt.clear_free_text_lines();
 			else
 				ekkr.FailSafeCommand("CTXT");
@@ -1964,7 +1965,7 @@ namespace Brivato.Internal
 			try
 			{
 				answer = ekkr.GetValue("MDMD270100");
-				if (answer.StartsWith("47") && answer.Length >= 52)
+				if (answer.StartsWith("47") && answer.Length >= 96)
 				{
 					return BitConverter.ToInt32(new[]
 					{
@@ -2265,7 +2266,8 @@ namespace Brivato.Internal
 				ClearLogo();
 			else
 				using (var s = new MemoryStream(image_data))
-				foreach (var cmd in Logo.From(Image.FromStream(s), invert).Script)
+				using (var image = Image.FromStream(s))
+				foreach (var cmd in Logo.From(image, invert).Script)
 					ekkr.Command(cmd);
 		}
 
@@ -2273,7 +2275,8 @@ namespace Brivato.Internal
 		{
 			try
 			{
-				foreach (var cmd in Logo.From(Image.FromFile(filename), invert).Script)
+				using (var image = Image.FromFile(filename))
+				foreach (var cmd in Logo.From(image, invert).Script)
 					ekkr.Command(cmd);
 			}
 			catch (FileNotFoundException e)
@@ -2326,16 +2329,15 @@ namespace Brivato.Internal
 
 		public void UploadImage(byte[] buffer, int zoom_x, int zoom_y)
 		{
-			Bitmap image;
 			using (var ms = new MemoryStream(buffer))
-				image = new Bitmap(ms);
-			upload_image(image, zoom_x, zoom_y);
+			using (var image = new Bitmap(ms))
+				upload_image(image, zoom_x, zoom_y);
 		}
 
 		public void LoadImageFrom(string path, int zoom_x, int zoom_y)
 		{
-			var image = new Bitmap(path);
-			upload_image(image, zoom_x, zoom_y);
+			using (var image = new Bitmap(path))
+				upload_image(image, zoom_x, zoom_y);
 		}
 
 		void upload_image(Bitmap img, int zoom_x, int zoom_y)

@@ -209,31 +209,33 @@ namespace Brivato.Internal.OnlinePayment
 
             if (cfg_form_type != null)
             {
-                var f = (Form)cfg_form_type;
-                f.StartPosition = FormStartPosition.CenterParent;
-                f.ShowIcon = false;
-                f.ShowInTaskbar = false;
-
-                var cf = (ITerminalConfig)cfg_form_type;
-                cf.TerminalConfig = TerminalConfig.Load();
-
-                // Cancel throws OperationCanceledException, so callers must tell cancellation
-                // apart from success.
-                if (f.ShowDialog(window) == System.Windows.Forms.DialogResult.OK)
+                using (var f = (Form)cfg_form_type)
                 {
-                    var newcfg = cf.TerminalConfig;
-                    // The form may return null. Save then deletes the file, but the save callback
-                    // path would call SaveTo on null.
-                    if (newcfg != null)
-                        newcfg.Type = paymentTerminalType;
+                    f.StartPosition = FormStartPosition.CenterParent;
+                    f.ShowIcon = false;
+                    f.ShowInTaskbar = false;
 
-                    if (save != null)
-                        save(serialize(newcfg));
+                    var cf = (ITerminalConfig)cfg_form_type;
+                    cf.TerminalConfig = TerminalConfig.Load();
+
+                    // Cancel throws OperationCanceledException, so callers must tell cancellation
+                    // apart from success.
+                    if (f.ShowDialog(window) == System.Windows.Forms.DialogResult.OK)
+                    {
+                        var newcfg = cf.TerminalConfig;
+                        // The form may return null. Save then deletes the file, and the save callback
+                        // gets a config of no device, which Load also reads as none.
+                        if (newcfg != null)
+                            newcfg.Type = paymentTerminalType;
+
+                        if (save != null)
+                            save(newcfg != null ? serialize(newcfg) : serialize(PaymentTerminalType.NON));
+                        else
+                            Save(newcfg);
+                    }
                     else
-                        Save(newcfg);
+                        throw new OperationCanceledException();
                 }
-                else
-                    throw new OperationCanceledException();
             }
             else
             {

@@ -125,9 +125,9 @@ namespace Brivato.Internal.XML
             return new internal_serializer<T>();
         }
 
-        public static T ToXD<T>(T obj) where T : class
+        public static XDocument ToXD<T>(T obj) where T : class
         {
-            return ToXD(obj);
+            return get_serializer<T>().ToXD(obj);
         }
 
         internal static string ToString<T>(System.Collections.Generic.IEnumerable<T> items, params string[] tree_struct)

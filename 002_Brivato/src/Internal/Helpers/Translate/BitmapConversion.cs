@@ -93,19 +93,20 @@ namespace System {
 
 		}
 		/// <summary>
-		/// Keyed by the member alone, not by the attribute type, and null results are stored too,
+		/// Keyed by the member and the attribute type, and null results are stored too,
 		/// so a member without the attribute is looked up only once.
 		/// </summary>
-		static readonly Dictionary<System.Reflection.MemberInfo, object> cache = new Dictionary<System.Reflection.MemberInfo, object>();
+		static readonly Dictionary<Tuple<System.Reflection.MemberInfo, Type>, object> cache = new Dictionary<Tuple<System.Reflection.MemberInfo, Type>, object>();
 
 		public static T GetAttribute<T>(this System.Reflection.MemberInfo I, bool use_cache) where T : Attribute {
 			if (!use_cache) return getAttributeWithReflection<T>(I);
 			// The lock lets callers on several threads share the cache.
 			lock (cache) {
 				object o;
-				if (cache.TryGetValue(I, out o)) return (T)o;
+				var key = Tuple.Create(I, typeof(T));
+				if (cache.TryGetValue(key, out o)) return (T)o;
 				var result = getAttributeWithReflection<T>(I);
-				cache.Add(I, result);
+				cache.Add(key, result);
 				return result;
 			}
 		}

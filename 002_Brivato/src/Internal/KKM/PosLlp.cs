@@ -73,7 +73,7 @@ namespace Brivato.Internal.KKM
                 case LLP.LLP_STATE_RECEIVE_PACKET:
                 case LLP.LLP_STATE_RECEIVE_BCC:
                     break;
-                default: x_iState = LLP.LLP_STATE_RECEIVE_LENGTH; break;
+                default: x_iState = LLP.LLP_STATE_RECEIVE; break;
             }
 
             if (LLP.LLP_STATE_RECEIVE == x_iState)

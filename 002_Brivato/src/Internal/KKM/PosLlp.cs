@@ -144,10 +144,11 @@ namespace Brivato.Internal.KKM
             if (LLP.LLP_STATE_RECEIVE_PACKET == x_iState)
             {
                 // Five seconds are allowed from the moment STX arrived, not per byte. On timeout
-                // the state is left unchanged.
+                // the partial packet is dropped and the next call starts a new frame.
                 TimeSpan t = DateTime.Now.Subtract(x_iTimer1);
                 if (t.TotalMilliseconds > 5000)
                 {
+                    x_iState = LLP.LLP_STATE_RECEIVE;
                     return -3011;
                 }
 

@@ -213,7 +213,7 @@ namespace Brivato.Internal.KKM
                     x_iState = LLP.LLP_STATE_RECEIVE;
                     return nReturn;
                 }
-                Rxbuffer[buflen++] = pCmd[0];
+                if (RxLen == 1) Rxbuffer[buflen++] = pCmd[0];
 
                 // The device answers with a three-byte frame: length 0x0001, then ACK or EOT.
                 if (buflen == 3)
@@ -266,7 +266,7 @@ namespace Brivato.Internal.KKM
                     x_iState = LLP.LLP_STATE_RECEIVE;
                     return nReturn;
                 }
-                pCmd[buflen++] = pPacket[0];
+                if (iRxLen == 1) pCmd[buflen++] = pPacket[0];
 
                 if (buflen == 3)
                 {

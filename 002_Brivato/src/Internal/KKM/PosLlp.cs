@@ -225,6 +225,7 @@ namespace Brivato.Internal.KKM
                     }
                     if (Rxbuffer[2] == PosConst.ACK) return 0; // ACK
                     if (Rxbuffer[2] == PosConst.EOT) break; // EOT
+                    return -3016;
                 }
             }
 
@@ -278,6 +279,7 @@ namespace Brivato.Internal.KKM
                     if (pCmd[2] == PosConst.ACK) return 0; // ACK
 
                     if (pCmd[2] == PosConst.EOT) break; // EOT
+                    return -3016;
                 }
             }
 

@@ -173,7 +173,7 @@ namespace Brivato.Internal.KKM
         /// <summary>
         /// Drops any partially received packet along with the port reset.
         /// </summary>
-        public Int16 Reset() { x_PacketLength = 0; x_pBuf = new byte[4096]; return x_rs232.Reset(); }
+        public Int16 Reset() { x_PacketLength = 0; x_iState = LLP.LLP_STATE_RECEIVE; x_pBuf = new byte[4096]; return x_rs232.Reset(); }
 
         public Int16 Transmit(byte[] pPacket, Int32 iLen)
         {

@@ -25,6 +25,9 @@ namespace Brivato.Internal.KKM
             {
                 x_streamwriter.Flush();
                 x_streamwriter.Close();
+                // Closing the writer also closed the file stream under it.
+                x_streamwriter = null;
+                x_filestream = null;
             }
             if (x_filestream != null)
             {

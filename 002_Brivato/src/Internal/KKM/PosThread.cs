@@ -228,9 +228,11 @@ namespace Brivato.Internal.KKM
         public short GetResult(ref long piRes)
         {
             Add2Log("in posThread.GetResult()");
+            // The state is read first: the worker sets the final status before COMPLETE.
+            STATE state = __getState(true);
             STATUS res = x_iOperationStatus;
 
-            if (__getState(true) == STATE.STATE_COMPLETE)
+            if (state == STATE.STATE_COMPLETE)
             {
                 x_iOperationStatus = STATUS.STATUS_BUSY;
                 __setState(STATE.STATE_FR_IDLE);                

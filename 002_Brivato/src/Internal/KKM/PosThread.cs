@@ -143,6 +143,8 @@ namespace Brivato.Internal.KKM
         public short Auth()
         {
             Add2Log("in posThread.Auth()");
+            // Without a running worker nothing would take up the request, so it is refused.
+            if (GetPosThreadState() != (int)POSTHREAD_STATE.POSTHREAD_STATE_WORKING) return 1;
             x_iOperationStatus = STATUS.STATUS_BUSY;
             SetDateTimeStart();
             // Setting the state starts the work. Run takes up DC4_PREAUTH on its next 50 ms poll,

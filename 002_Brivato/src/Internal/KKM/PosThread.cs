@@ -527,7 +527,6 @@ namespace Brivato.Internal.KKM
                                                             else if (x_operData_FromPos.parameters["RCODE"].VALUE == "OK")
                                                             {
                                                                 x_iOperationStatus = STATUS.STATUS_HOSTAPPROVE;
-                                                                x_bForcedReversal = false;
                                                                 // The file is cleared only on approval. After a
                                                                 // decline or error it still holds the session, so
                                                                 // the next start retries the reversal.
@@ -539,6 +538,10 @@ namespace Brivato.Internal.KKM
                                                                 x_iOperationStatus = STATUS.STATUS_HOSTDECLINE;
                                                             }
 
+                                                            // Any answer ends the reversal in this run, so the next
+                                                            // Auth runs as a sale; the file keeps an unreversed
+                                                            // session until that sale saves its own.
+                                                            x_bForcedReversal = false;
                                                             x_llp.TransmitACK();
                                                             __setState(STATE.STATE_IDLE);
                                                         }

@@ -629,13 +629,14 @@ namespace Brivato.Internal.KKM
                                                 if (ParsePacket(x_llp.GetPacket()) == (short)POSCTRL_ERROR.ERROR_SUCCESS)
                                                 {
                                                     // OPER "?" marks the terminal's ready reply.
-                                                    // Anything else is flagged as a host error, but the
-                                                    // code below still goes on to FR_AUTH and overwrites
-                                                    // the status.
+                                                    // Anything else stops the reversal with a host error,
+                                                    // and no reversal request is sent.
                                                     if (x_operData_FromPos.parameters["OPER"].VALUE != "?")
                                                     {
                                                         x_iOperationStatus = STATUS.STATUS_HOSTERROR;
-                                                        __setState(STATE.STATE_FR_IDLE);
+                                                        __setState(STATE.STATE_STOP);
+                                                        x_llp.TransmitACK();
+                                                        break;
                                                     }
 
                                                     x_operData_IntoPos.reset();

@@ -746,13 +746,15 @@ namespace Brivato.Internal.KKM
                                             {
                                                 if (ParsePacket(x_llp.GetPacket()) == (short)POSCTRL_ERROR.ERROR_SUCCESS)
                                                 {
-                                                    // A non-"?" OPER sets an error here, but the lines
-                                                    // after this block always move on to AUTH with a
-                                                    // busy status, which replaces it.
+                                                    // A non-"?" OPER, an empty one included, ends the
+                                                    // operation with an error; the sale request is not
+                                                    // sent and no session is saved.
                                                     if (x_operData_FromPos.parameters["OPER"].VALUE != "?")
                                                     {
                                                         x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                         __setState(STATE.STATE_IDLE);
+                                                        x_llp.TransmitACK();
+                                                        break;
                                                     }
 
                                                     x_operData_IntoPos.parameters["SessionNo"].VALUE =
@@ -769,6 +771,7 @@ namespace Brivato.Internal.KKM
                                                 {
                                                     x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                     __setState(STATE.STATE_IDLE);
+                                                    break;
                                                 }
 
 

@@ -819,12 +819,14 @@ namespace Brivato.Internal.KKM
                                                             // A timeout after sending switches the thread to the
                                                             // reversal path right away, using the session number
                                                             // from the ready reply. The file still holds that
-                                                            // session in case the process stops too.
+                                                            // session in case the process stops too. The reversal
+                                                            // gets its own guard time, as it does at start.
                                                             x_bForcedReversal = true;
                                                             FileSession =
                                                                 x_operData_FromPos.parameters["SessionNo"].VALUE;
                                                             x_iOperationStatus = STATUS.STATUS_HOSTERROR;
-                                                            __setState(STATE.STATE_DC4_PREAUTH);
+                                                            SetDateTimeStart();
+                                                            __setState(STATE.STATE_FR_DC4_PREAUTH);
                                                             break;
                                                         }
 
@@ -894,8 +896,9 @@ namespace Brivato.Internal.KKM
                                                     Add2Log("posThread.Run(), end of state=AUTH");
 
                                                     // The link is closed after every sale attempt that
-                                                    // was sent, whatever the result.
-                                                    res = x_llp.Close();
+                                                    // was sent, whatever the result; before a reversal only
+                                                    // EOT is sent, and the link stays open for it.
+                                                    res = x_bForcedReversal ? x_llp.TransmitEOT() : x_llp.Close();
                                                 }
                                             }
 

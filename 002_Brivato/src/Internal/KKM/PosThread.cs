@@ -446,6 +446,8 @@ namespace Brivato.Internal.KKM
 
                     case STATE.STATE_FR_IDLE: break;
 
+                    case STATE.STATE_COMPLETE: break;
+
                     case STATE.STATE_STOP:
                         break;
                     default:

@@ -73,7 +73,7 @@ namespace Brivato.Internal.KKM
                 case LLP.LLP_STATE_RECEIVE_PACKET:
                 case LLP.LLP_STATE_RECEIVE_BCC:
                     break;
-                default: x_iState = LLP.LLP_STATE_RECEIVE_LENGTH; break;
+                default: x_iState = LLP.LLP_STATE_RECEIVE; break;
             }
 
             if (LLP.LLP_STATE_RECEIVE == x_iState)
@@ -144,10 +144,11 @@ namespace Brivato.Internal.KKM
             if (LLP.LLP_STATE_RECEIVE_PACKET == x_iState)
             {
                 // Five seconds are allowed from the moment STX arrived, not per byte. On timeout
-                // the state is left unchanged.
+                // the partial packet is dropped and the next call starts a new frame.
                 TimeSpan t = DateTime.Now.Subtract(x_iTimer1);
                 if (t.TotalMilliseconds > 5000)
                 {
+                    x_iState = LLP.LLP_STATE_RECEIVE;
                     return -3011;
                 }
 
@@ -172,7 +173,7 @@ namespace Brivato.Internal.KKM
         /// <summary>
         /// Drops any partially received packet along with the port reset.
         /// </summary>
-        public Int16 Reset() { x_PacketLength = 0; x_pBuf = new byte[4096]; return x_rs232.Reset(); }
+        public Int16 Reset() { x_PacketLength = 0; x_iState = LLP.LLP_STATE_RECEIVE; x_pBuf = new byte[4096]; return x_rs232.Reset(); }
 
         public Int16 Transmit(byte[] pPacket, Int32 iLen)
         {
@@ -212,7 +213,7 @@ namespace Brivato.Internal.KKM
                     x_iState = LLP.LLP_STATE_RECEIVE;
                     return nReturn;
                 }
-                Rxbuffer[buflen++] = pCmd[0];
+                if (RxLen == 1) Rxbuffer[buflen++] = pCmd[0];
 
                 // The device answers with a three-byte frame: length 0x0001, then ACK or EOT.
                 if (buflen == 3)
@@ -224,6 +225,7 @@ namespace Brivato.Internal.KKM
                     }
                     if (Rxbuffer[2] == PosConst.ACK) return 0; // ACK
                     if (Rxbuffer[2] == PosConst.EOT) break; // EOT
+                    return -3016;
                 }
             }
 
@@ -265,7 +267,7 @@ namespace Brivato.Internal.KKM
                     x_iState = LLP.LLP_STATE_RECEIVE;
                     return nReturn;
                 }
-                pCmd[buflen++] = pPacket[0];
+                if (iRxLen == 1) pCmd[buflen++] = pPacket[0];
 
                 if (buflen == 3)
                 {
@@ -277,6 +279,7 @@ namespace Brivato.Internal.KKM
                     if (pCmd[2] == PosConst.ACK) return 0; // ACK
 
                     if (pCmd[2] == PosConst.EOT) break; // EOT
+                    return -3016;
                 }
             }
 

@@ -143,6 +143,8 @@ namespace Brivato.Internal.KKM
         public short Auth()
         {
             Add2Log("in posThread.Auth()");
+            // Without a running worker nothing would take up the request, so it is refused.
+            if (GetPosThreadState() != (int)POSTHREAD_STATE.POSTHREAD_STATE_WORKING) return 1;
             x_iOperationStatus = STATUS.STATUS_BUSY;
             SetDateTimeStart();
             // Setting the state starts the work. Run takes up DC4_PREAUTH on its next 50 ms poll,
@@ -228,9 +230,11 @@ namespace Brivato.Internal.KKM
         public short GetResult(ref long piRes)
         {
             Add2Log("in posThread.GetResult()");
+            // The state is read first: the worker sets the final status before COMPLETE.
+            STATE state = __getState(true);
             STATUS res = x_iOperationStatus;
 
-            if (__getState(true) == STATE.STATE_COMPLETE)
+            if (state == STATE.STATE_COMPLETE)
             {
                 x_iOperationStatus = STATUS.STATUS_BUSY;
                 __setState(STATE.STATE_FR_IDLE);                
@@ -442,6 +446,8 @@ namespace Brivato.Internal.KKM
 
                     case STATE.STATE_FR_IDLE: break;
 
+                    case STATE.STATE_COMPLETE: break;
+
                     case STATE.STATE_STOP:
                         break;
                     default:
@@ -523,7 +529,6 @@ namespace Brivato.Internal.KKM
                                                             else if (x_operData_FromPos.parameters["RCODE"].VALUE == "OK")
                                                             {
                                                                 x_iOperationStatus = STATUS.STATUS_HOSTAPPROVE;
-                                                                x_bForcedReversal = false;
                                                                 // The file is cleared only on approval. After a
                                                                 // decline or error it still holds the session, so
                                                                 // the next start retries the reversal.
@@ -535,6 +540,10 @@ namespace Brivato.Internal.KKM
                                                                 x_iOperationStatus = STATUS.STATUS_HOSTDECLINE;
                                                             }
 
+                                                            // Any answer ends the reversal in this run, so the next
+                                                            // Auth runs as a sale; the file keeps an unreversed
+                                                            // session until that sale saves its own.
+                                                            x_bForcedReversal = false;
                                                             x_llp.TransmitACK();
                                                             __setState(STATE.STATE_IDLE);
                                                         }
@@ -622,13 +631,14 @@ namespace Brivato.Internal.KKM
                                                 if (ParsePacket(x_llp.GetPacket()) == (short)POSCTRL_ERROR.ERROR_SUCCESS)
                                                 {
                                                     // OPER "?" marks the terminal's ready reply.
-                                                    // Anything else is flagged as a host error, but the
-                                                    // code below still goes on to FR_AUTH and overwrites
-                                                    // the status.
+                                                    // Anything else stops the reversal with a host error,
+                                                    // and no reversal request is sent.
                                                     if (x_operData_FromPos.parameters["OPER"].VALUE != "?")
                                                     {
                                                         x_iOperationStatus = STATUS.STATUS_HOSTERROR;
-                                                        __setState(STATE.STATE_FR_IDLE);
+                                                        __setState(STATE.STATE_STOP);
+                                                        x_llp.TransmitACK();
+                                                        break;
                                                     }
 
                                                     x_operData_IntoPos.reset();
@@ -738,13 +748,15 @@ namespace Brivato.Internal.KKM
                                             {
                                                 if (ParsePacket(x_llp.GetPacket()) == (short)POSCTRL_ERROR.ERROR_SUCCESS)
                                                 {
-                                                    // A non-"?" OPER sets an error here, but the lines
-                                                    // after this block always move on to AUTH with a
-                                                    // busy status, which replaces it.
+                                                    // A non-"?" OPER, an empty one included, ends the
+                                                    // operation with an error; the sale request is not
+                                                    // sent and no session is saved.
                                                     if (x_operData_FromPos.parameters["OPER"].VALUE != "?")
                                                     {
                                                         x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                         __setState(STATE.STATE_IDLE);
+                                                        x_llp.TransmitACK();
+                                                        break;
                                                     }
 
                                                     x_operData_IntoPos.parameters["SessionNo"].VALUE =
@@ -761,6 +773,7 @@ namespace Brivato.Internal.KKM
                                                 {
                                                     x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                     __setState(STATE.STATE_IDLE);
+                                                    break;
                                                 }
 
 
@@ -808,12 +821,14 @@ namespace Brivato.Internal.KKM
                                                             // A timeout after sending switches the thread to the
                                                             // reversal path right away, using the session number
                                                             // from the ready reply. The file still holds that
-                                                            // session in case the process stops too.
+                                                            // session in case the process stops too. The reversal
+                                                            // gets its own guard time, as it does at start.
                                                             x_bForcedReversal = true;
                                                             FileSession =
                                                                 x_operData_FromPos.parameters["SessionNo"].VALUE;
                                                             x_iOperationStatus = STATUS.STATUS_HOSTERROR;
-                                                            __setState(STATE.STATE_DC4_PREAUTH);
+                                                            SetDateTimeStart();
+                                                            __setState(STATE.STATE_FR_DC4_PREAUTH);
                                                             break;
                                                         }
 
@@ -883,8 +898,9 @@ namespace Brivato.Internal.KKM
                                                     Add2Log("posThread.Run(), end of state=AUTH");
 
                                                     // The link is closed after every sale attempt that
-                                                    // was sent, whatever the result.
-                                                    res = x_llp.Close();
+                                                    // was sent, whatever the result; before a reversal only
+                                                    // EOT is sent, and the link stays open for it.
+                                                    res = x_bForcedReversal ? x_llp.TransmitEOT() : x_llp.Close();
                                                 }
                                             }
 

@@ -65,19 +65,19 @@ namespace Brivato.EKKR
             for (int i = 0; i < countRead; i++)
             {
                 // Payload bytes 0xFE and 0xFF would be read as framing or forbidden bytes, so they
-                // are replaced with spaces. This indexing assumes ofs was 0 on entry.
-                if (buf[1 + i] >= StopByte)
-                    buf[1 + i] = 0x20;
+                // are replaced with spaces.
+                if (buf[ofs + i] >= StopByte)
+                    buf[ofs + i] = 0x20;
             }
 
             ofs += countRead;
             // The length byte counts the payload plus itself, so a 4-byte payload gives 5.
             buf[ofs++] = (byte)(countRead + 1);
             buf[ofs++] = StopByte;
-            // The CRC covers the frame from buf[0] through the stop byte and is stored
+            // The CRC covers the frame from its start byte through the stop byte and is stored
             // little-endian on little-endian hosts.
             if (crc)
-                BitConverter.GetBytes(ComputeCRC(buf, 0, ofs)).CopyTo(buf, ofs);
+                BitConverter.GetBytes(ComputeCRC(buf, ofs - countRead - 3, countRead + 3)).CopyTo(buf, ofs);
             return dataLen;
         }
 

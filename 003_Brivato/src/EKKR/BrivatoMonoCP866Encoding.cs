@@ -7,9 +7,9 @@ namespace Brivato.EKKR
     class BrivatoMonoCP866Encoding : Encoding
     {
         /// <summary>
-        /// Counts every character in the array and ignores index and count.
+        /// One byte for each character of the range.
         /// </summary>
-        public override int GetByteCount(char[] chars, int index, int count) { return chars.Length; }
+        public override int GetByteCount(char[] chars, int index, int count) { return count; }
 
         public override int GetCharCount(byte[] bytes, int index, int count) { return count; }
 

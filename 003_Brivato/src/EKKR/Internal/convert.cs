@@ -57,13 +57,13 @@ namespace Brivato.EKKR.Internal
 
         /// <summary>
         /// The cast truncates toward zero, e.g. 12.99 becomes 12. Only the upper bound is checked,
-        /// so negative values pass. With max_digits = 3 the limit is _1eN[4] = 10000. max_digits
-        /// must be 18 or less to stay inside the table.
+        /// so negative values pass. With max_digits = 3 the limit is _1eN[3] = 1000. max_digits
+        /// must be 19 or less to stay inside the table.
         /// </summary>
         public static int toInt32(decimal value, int? max_digits = null)
         {
             var x = (int)value;
-            if (max_digits.HasValue && x >= _1eN[max_digits.Value + 1])
+            if (max_digits.HasValue && x >= _1eN[max_digits.Value])
                 throw new ArgumentOutOfRangeException("Значение {0} превышает максимально допустимое".FormatWith(value));
             return x;
         }
@@ -71,7 +71,7 @@ namespace Brivato.EKKR.Internal
         public static long toInt64(decimal value, int? max_digits = null)
         {
             var x = (long)value;
-            if (max_digits.HasValue && x >= _1eN[max_digits.Value + 1])
+            if (max_digits.HasValue && x >= _1eN[max_digits.Value])
                 throw new ArgumentOutOfRangeException("Значение {0} превышает максимально допустимое".FormatWith(value));
             return x;
         }

@@ -48,12 +48,12 @@ namespace Brivato
 		}
 
 		/// <summary>Код. Целое положительное число от 0 (1 для ФЗ-54) до 4294967295. Код по классификатору товаров ОКП.</summary>
-		/// <value>Returns a <see cref="System.Int32" /> value.</value>
-		public int Code
+		/// <value>Returns a <see cref="System.Int64" /> value.</value>
+		public long Code
 		{
 			get
 			{
-				return P.AttributeValue<int>("C");
+				return P.AttributeValue<long>("C");
 			}
 		}
 

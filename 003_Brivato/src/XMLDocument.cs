@@ -90,7 +90,7 @@ namespace Brivato
             if (C != null)
             {
                // T values 0 and 1 are checks, and 2 is a cash operation. Other values fall back to
-               // the base type, holding C.
+               // the base type, holding DAT.
                switch (DAT.Element("C").AttributeValue<string>("T"))
                {
                   case "0":
@@ -101,7 +101,7 @@ namespace Brivato
                      return new CashOperationDocument(xml, C);
 
                   default:
-                     return new XMLDocument(xml, C);
+                     return new XMLDocument(xml, DAT);
                }
             }
 

@@ -72,5 +72,17 @@ namespace Brivato.Tests
 			Assert.Empty(journal.Search(DateTime.Now.AddMinutes(1), DateTime.Today.AddDays(1)));
 			app.Done();
 		}
+
+		[Fact]
+		public void A_document_of_an_unknown_kind_keeps_its_number_and_time_and_a_line_code_may_reach_the_unsigned_maximum()
+		{
+			var doc = XMLDocument.Parse("<DAT DI=\"42\"><C T=\"5\"/><TS>20240102030405</TS></DAT>");
+			var check = (FiscalCheck)XMLDocument.Parse("<DAT DI=\"43\"><C T=\"0\"><P N=\"1\" C=\"4294967295\" NM=\"Хліб\" SM=\"100\"/></C></DAT>");
+
+			Assert.Equal(DocumentType.Unknown, doc.DocumentType);
+			Assert.Equal(42, doc.Id);
+			Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), doc.Timestamp);
+			Assert.Equal(4294967295L, check[1].Code);
+		}
 	}
 }

@@ -183,5 +183,16 @@ namespace Brivato.Tests
 			Assert.Matches("^GLCN[0-9]+$", answers[1]);
 			app.Done();
 		}
+
+		[Fact]
+		public void A_pending_answer_read_after_one_taken_at_once_is_waited_for()
+		{
+			var queue = new Internal.PrinterMessageQueue("GLCN");
+			queue.Enqueue(EKKR.ResponseMessage.WAIT);
+			Assert.Equal("WAIT", queue.DequeueOrNull(0));
+
+			System.Threading.Tasks.Task.Delay(200).ContinueWith(_ => queue.Enqueue(EKKR.ResponseMessage.DONE));
+			Assert.Equal("DONE", queue.DequeueOrNull(10000));
+		}
 	}
 }

@@ -127,9 +127,10 @@ namespace Brivato.Internal
 				return null;
 
 			// The event auto-resets and is set once per Enqueue, so after a wake-up the queue is
-			// re-checked; a missed or empty wake-up yields null.
-			if (wh.WaitOne(TimeoutMilliseconds) && responses.TryDequeue(out rs))
-				return rs.Text;
+			// re-checked; a wake-up left by a response already read waits again.
+			while (wh.WaitOne(TimeoutMilliseconds))
+				if (responses.TryDequeue(out rs))
+					return rs.Text;
 
 			return null;
 		}

@@ -185,6 +185,16 @@ namespace Brivato.Tests
 		}
 
 		[Fact]
+		public void The_raw_answer_is_read_from_an_answer_declared_as_a_class()
+		{
+			var conn = new EKKR.Connection { Port = register.Address };
+			conn.Open();
+
+			Assert.Equal(conn.GetValue("GLCN"), conn.GetValue<EKKR.Data.GLCN_T12>().EkkrAnswer);
+			conn.Close();
+		}
+
+		[Fact]
 		public void A_pending_answer_read_after_one_taken_at_once_is_waited_for()
 		{
 			var queue = new Internal.PrinterMessageQueue("GLCN");

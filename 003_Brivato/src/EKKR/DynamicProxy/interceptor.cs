@@ -51,7 +51,9 @@ namespace Brivato.EKKR.DynamicProxy
             // method.
             var getters = pgs.Where(k => !k.Unused).ToDictionary(k => k.method, v => (Iproperty_getter)v);
 
-            getters.Add(ekkrAnswer_property_getter.MethodInfo, ekkrAnswer_property_getter.Getter);
+            // A class proxy is called through the class's own getter, not the interface's.
+            var answer = type.GetProperty("EkkrAnswer");
+            getters.Add(answer != null ? answer.GetGetMethod() : ekkrAnswer_property_getter.MethodInfo, ekkrAnswer_property_getter.Getter);
 
             var prop_numpart = type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).FirstOrDefault(p => p.GetAttribute<TailAttribute>() != null);
 

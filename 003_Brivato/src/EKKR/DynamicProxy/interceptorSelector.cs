@@ -20,8 +20,8 @@ namespace Brivato.EKKR.DynamicProxy
         public static readonly IInterceptorSelector Instance = new interceptorSelector<T>();
 
         /// <summary>
-        /// Only abstract getters of properties carrying a field attribute are intercepted; concrete
-        /// ones such as computed properties run normally.
+        /// Only abstract getters of properties carrying a field attribute, and of the raw answer, are
+        /// intercepted; concrete ones such as computed properties run normally.
         /// </summary>
         private static readonly HashSet<MethodInfo> intercepted_methods = create_hashset();
 
@@ -32,7 +32,7 @@ namespace Brivato.EKKR.DynamicProxy
                     let getter = p.GetGetMethod(true)
                     where getter.IsAbstract
                     let attributes = p.GetAttributes<Attribute>()
-                    where attributes.OfType<IFieldAttribute>().Any()
+                    where attributes.OfType<IFieldAttribute>().Any() || p.Name == "EkkrAnswer"
                     select getter);
         }
 

@@ -40,7 +40,7 @@ namespace Brivato.Internal
 		{
 			// If two threads resolve the same call at once, the first cached mapping is kept and
 			// the value found later is ignored.
-			findMethod_cache.AddOrUpdate( invocation.Method, method, ( a, b ) => a );
+			findMethod_cache.AddOrUpdate( invocation.Method, method, ( a, b ) => b );
 			return method;
 		}
 

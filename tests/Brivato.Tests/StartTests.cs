@@ -1,3 +1,7 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Brivato.Tests
@@ -24,6 +28,28 @@ namespace Brivato.Tests
 			var opened = new M301ManagerApplication { ShowErrorMessages = 0 };
 			Assert.True(opened.Open(register.Address));
 			opened.Close();
+		}
+
+		[Fact]
+		public async Task Every_command_waiting_for_the_link_goes_on_once_it_is_up()
+		{
+			var device = new EkkrDevice.Device();
+			device.Start();
+			var port = device.Port;
+			device.Stop();
+			var conn = new EKKR.Connection { Port = "127.0.0.1:" + port, MaxConnectTime = TimeSpan.FromSeconds(30) };
+			var open = Task.Factory.StartNew(conn.Open, TaskCreationOptions.LongRunning);
+			Thread.Sleep(500);
+			var commands = Enumerable.Range(0, 3).Select(_ => Task.Factory.StartNew(() => conn.Command("GLCN"), TaskCreationOptions.LongRunning)).ToArray();
+			Thread.Sleep(500);
+
+			device = new EkkrDevice.Device(port);
+			device.Start();
+			var all = Task.WhenAll(commands.Append(open));
+			Assert.Same(all, await Task.WhenAny(all, Task.Delay(10000)));
+			await all;
+			conn.Close();
+			device.Stop();
 		}
 
 		[Fact]

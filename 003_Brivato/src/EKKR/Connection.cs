@@ -40,7 +40,7 @@ namespace Brivato.EKKR
 		static readonly TimeSpan _infinite_ = TimeSpan.FromMilliseconds(Timeout.Infinite);
 
 		/// <summary>
-		/// Loops because connected is an AutoResetEvent: one waiter consumes the signal, so each
+		/// Loops because the link may be lost again right after connected wakes every waiter, so each
 		/// pass rechecks _conn instead of trusting the wakeup. A null cts means Open was never
 		/// called or the link was closed.
 		/// </summary>
@@ -132,6 +132,7 @@ namespace Brivato.EKKR
 		{
 			// Exchange clears _conn first so IsConnected goes false and new callers wait, then
 			// cancel stops any pending reconnect before the transport is disposed.
+			connected.Reset();
 			var conn = Interlocked.Exchange(ref _conn, null);
 			if (cts != null)
 				cts.Cancel();
@@ -431,9 +432,9 @@ namespace Brivato.EKKR
 		public int? PortRate { get; set; }
 
 		/// <summary>
-		/// Auto-reset, so each Set releases only one waiter in get_working_connection.
+		/// Set while a link is up, so every waiter in get_working_connection is released; reset when it goes.
 		/// </summary>
-		AutoResetEvent connected = new AutoResetEvent(false);
+		ManualResetEvent connected = new ManualResetEvent(false);
 		public TimeSpan MaxConnectTime = TimeSpan.FromSeconds(10);	// Время ожидания подключения для Autodetected
 
 		public void Dispose()
@@ -740,6 +741,7 @@ namespace Brivato.EKKR
 		{
 			// Clears _conn so new commands wait, then waits a per-transport cooldown (3 s serial,
 			// 0.1 s TCP) before retrying with no timeout until cancelled.
+			connected.Reset();
 			_conn = null;
 			dispose(c);
 			logger.Warn("Переподключение ЭККА");

@@ -503,7 +503,7 @@ namespace Brivato.EKKR
 							var conn_cts = new CancellationTokenSource();
 							this.cts = conn_cts;
 							_conn = connect_rs232_without_handshake(com1, conn_cts.Token);
-							logger.Debug("InitAuto(): ЭККА подключен, порт {0} ({1})", com1.PortName, QueryDosDevice(com1.PortName));
+							logger.Debug("InitAuto(): ЭККА подключен, порт {0} ({1})", com1.PortName, Environment.OSVersion.Platform == PlatformID.Win32NT ? QueryDosDevice(com1.PortName) : null);
 							logger.Trace("Время подключения: {0}ms", total_elapsed.ElapsedMilliseconds);
 							return;
 						}

@@ -183,5 +183,26 @@ namespace Brivato.Tests
 			Assert.Matches("^GLCN[0-9]+$", answers[1]);
 			app.Done();
 		}
+
+		[Fact]
+		public void The_raw_answer_is_read_from_an_answer_declared_as_a_class()
+		{
+			var conn = new EKKR.Connection { Port = register.Address };
+			conn.Open();
+
+			Assert.Equal(conn.GetValue("GLCN"), conn.GetValue<EKKR.Data.GLCN_T12>().EkkrAnswer);
+			conn.Close();
+		}
+
+		[Fact]
+		public void A_pending_answer_read_after_one_taken_at_once_is_waited_for()
+		{
+			var queue = new Internal.PrinterMessageQueue("GLCN");
+			queue.Enqueue(EKKR.ResponseMessage.WAIT);
+			Assert.Equal("WAIT", queue.DequeueOrNull(0));
+
+			System.Threading.Tasks.Task.Delay(200).ContinueWith(_ => queue.Enqueue(EKKR.ResponseMessage.DONE));
+			Assert.Equal("DONE", queue.DequeueOrNull(10000));
+		}
 	}
 }

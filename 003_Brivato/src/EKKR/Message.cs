@@ -59,6 +59,7 @@ namespace Brivato.EKKR
             if (buf.Length < ofs + dataLen)
                 throw new IndexOutOfRangeException();
 
+            int start = ofs;
             buf[ofs++] = StartByte;
             int countRead = Encoding.GetBytes(cmd, 0, cmd.Length, buf, ofs);
 
@@ -77,7 +78,7 @@ namespace Brivato.EKKR
             // The CRC covers the frame from its start byte through the stop byte and is stored
             // little-endian on little-endian hosts.
             if (crc)
-                BitConverter.GetBytes(ComputeCRC(buf, ofs - countRead - 3, countRead + 3)).CopyTo(buf, ofs);
+                BitConverter.GetBytes(ComputeCRC(buf, start, ofs - start)).CopyTo(buf, ofs);
             return dataLen;
         }
 

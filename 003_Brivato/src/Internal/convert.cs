@@ -18,10 +18,10 @@ namespace Brivato.Internal {
 		/// Entry n holds 10 to the power n, for n from 0 to 19. The digit limits and decimal
 		/// scaling below look values up here by exponent.
 		/// </summary>
-		private static readonly long[] _1eN = generate10X(20).ToArray();
+		private static readonly decimal[] _1eN = generate10X(20).ToArray();
 		private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
-		private static IEnumerable<long> generate10X(int count) {
-			for (long value = 1, i = 0; i < count; i++, value *= 10)
+		private static IEnumerable<decimal> generate10X(int count) {
+			for (decimal value = 1, i = 0; i < count; i++, value *= 10)
 				yield return value;
 		}
 		/// <summary>

@@ -116,6 +116,7 @@ namespace Brivato.EKKR.DynamicProxy
 
                 case TypeCode.Boolean:
                 case TypeCode.SByte:
+                case TypeCode.Byte:
                 case TypeCode.Int16:
                 case TypeCode.UInt16:
                 case TypeCode.Int32:

@@ -150,7 +150,7 @@ namespace Brivato
                 return string.Format("Ошибка при обработке команды: {0}", code);
             }
             if (Request != null && Request != null && Request.Length >= 4)
-                return string.Format("Ошибка при обработке команды '{0}", Request.Substring(0, 4));
+                return string.Format("Ошибка при обработке команды '{0}'", Request.Substring(0, 4));
             return "Ошибка при обработке команды";
         }
 

@@ -123,8 +123,9 @@ namespace Brivato.Internal
 			if (responses.TryDequeue(out rs))
 				return rs.Text;
 
+			// READY may have been enqueued after the first look, so the queue is looked at once more.
 			if (got_READY)
-				return null;
+				return responses.TryDequeue(out rs) ? rs.Text : null;
 
 			// The event auto-resets and is set once per Enqueue, so after a wake-up the queue is
 			// re-checked; a wake-up left by a response already read waits again.

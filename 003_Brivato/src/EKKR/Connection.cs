@@ -498,8 +498,11 @@ namespace Brivato.EKKR
 						{
 							var com1 = task.Result;
 							// Cancels the losing probes, which then close their own ports, before
-							// the winning port is reused without a second handshake.
+							// the winning port is reused without a second handshake; a port that
+							// another probe has opened by then or opens later is closed here.
 							cts.Cancel();
+							foreach (var other in list.Where(t => t != task))
+								other.ContinueWith(t => { if (t.Result != null) t.Result.Close(); });
 							var conn_cts = new CancellationTokenSource();
 							this.cts = conn_cts;
 							_conn = connect_rs232_without_handshake(com1, conn_cts.Token);

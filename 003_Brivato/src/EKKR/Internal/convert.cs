@@ -45,13 +45,13 @@ namespace Brivato.EKKR.Internal
         }
 
         /// <summary>
-        /// Powers of ten, 10^0 through 10^19, the range that fits in a long. An index of 20 or more
-        /// throws IndexOutOfRangeException.
+        /// Powers of ten, 10^0 through 10^19, kept as decimals because 10^19 does not fit in a long.
+        /// An index of 20 or more throws IndexOutOfRangeException.
         /// </summary>
-        static readonly long[] _1eN = generate10X(20).ToArray();
-        static IEnumerable<long> generate10X(int count)
+        static readonly decimal[] _1eN = generate10X(20).ToArray();
+        static IEnumerable<decimal> generate10X(int count)
         {
-            for (long x = 1, i = 0; i < count; ++i, x *= 10)
+            for (decimal x = 1, i = 0; i < count; ++i, x *= 10)
                 yield return x;
         }
 

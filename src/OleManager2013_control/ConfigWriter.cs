@@ -30,7 +30,7 @@ namespace OleManager2013_control
 				Console.WriteLine ("SetLogFile(null)");
 			if (filename != null) {
 				File.AppendAllText (filename, "");
-				var fs = File.GetAccessControl (filename.ToString ());
+				var fs = File.GetAccessControl (filename);
 				var everyone = new SecurityIdentifier (WellKnownSidType.WorldSid, null);
 				var rule = new FileSystemAccessRule (everyone, FileSystemRights.FullControl, AccessControlType.Allow);
 				fs.AddAccessRule (rule);

@@ -24,7 +24,7 @@ namespace Brivato.Internal
 	internal sealed class comobject : IComMethod, IComProperty, IDisposable
 	{
 		public readonly object rcw;
-		readonly Type tt;
+		readonly Type type;
 		
 		public IComMethod Method {
 			get { return this; }
@@ -36,7 +36,7 @@ namespace Brivato.Internal
 		public comobject (object rcw)
 		{
 			this.rcw = rcw;
-			this.tt = rcw.GetType ();
+			this.type = rcw.GetType ();
 		}
 
 		public void Dispose()
@@ -48,7 +48,7 @@ namespace Brivato.Internal
 		{
 			get {
 				return delegate (object[] args) {
-					return tt.InvokeMember (
+					return type.InvokeMember (
 						methodName, 
 							BindingFlags.InvokeMethod |
 							BindingFlags.Public |
@@ -63,7 +63,7 @@ namespace Brivato.Internal
 		object IComProperty.this [string propertyName]
 		{
 			get {
-				return tt.InvokeMember (propertyName,
+				return type.InvokeMember (propertyName,
 						BindingFlags.Public |
 						BindingFlags.Instance |
 						BindingFlags.FlattenHierarchy |

@@ -13,7 +13,7 @@ namespace Brivato.EKKR
         /// <summary>Индекс последнего элемента</summary>
         public readonly int LastNumber;
         /// <summary>Длина элемента (в байтах)</summary>
-        public readonly int ItemLenght;
+        public readonly int ItemLength;
 
         public FieldsAttribute(int firstNumber, int lastNumber, int itemLength)
             : base(firstNumber, itemLength * (lastNumber - firstNumber + 1))
@@ -23,7 +23,7 @@ namespace Brivato.EKKR
             Fields = lastNumber - firstNumber + 1;
             FirstNumber = firstNumber;
             LastNumber = lastNumber;
-            ItemLenght = itemLength;
+            ItemLength = itemLength;
         }
 
         public FieldsAttribute(int firstNumber, int lastNumber, int itemLength, int fracDigits)
@@ -32,7 +32,7 @@ namespace Brivato.EKKR
             Fields = lastNumber - firstNumber + 1;
             FirstNumber = firstNumber;
             LastNumber = lastNumber;
-            ItemLenght = itemLength;
+            ItemLength = itemLength;
         }
     }
 

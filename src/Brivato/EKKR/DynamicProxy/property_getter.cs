@@ -65,7 +65,7 @@ namespace Brivato.EKKR.DynamicProxy
         }
 
         /// <summary>
-        /// Splits the field into Fields equal items of ItemLenght characters, each converted with
+        /// Splits the field into Fields equal items of ItemLength characters, each converted with
         /// the element type's default converter.
         /// </summary>
         static Func<string, object> array_converter(Type arraytype, FieldsAttribute attr, PropertyInfo property)
@@ -79,7 +79,7 @@ namespace Brivato.EKKR.DynamicProxy
                 var ret = Array.CreateInstance(etype, attr.Fields);
                 for (int i = 0; i < attr.Fields; i++)
                 {
-                    var value = s.Substring(i * attr.ItemLenght, attr.ItemLenght);
+                    var value = s.Substring(i * attr.ItemLength, attr.ItemLength);
                     var converted_value = converter(value);
                     ret.SetValue(converted_value, i);
                 }

@@ -496,7 +496,7 @@ namespace Brivato.EKKR
 						// as RanToCompletion, so the task is dropped instead of chosen.
 						if (task.Status == TaskStatus.RanToCompletion && task.Result != null)
 						{
-							var com1 = task.Result;
+							var serial_port = task.Result;
 							// Cancels the losing probes, which then close their own ports, before
 							// the winning port is reused without a second handshake; a port that
 							// another probe has opened by then or opens later is closed here.
@@ -505,8 +505,8 @@ namespace Brivato.EKKR
 								other.ContinueWith(t => { if (t.Result != null) t.Result.Close(); });
 							var conn_cts = new CancellationTokenSource();
 							this.cts = conn_cts;
-							_conn = connect_rs232_without_handshake(com1, conn_cts.Token);
-							logger.Debug("InitAuto(): ЭККА подключен, порт {0} ({1})", com1.PortName, Environment.OSVersion.Platform == PlatformID.Win32NT ? QueryDosDevice(com1.PortName) : null);
+							_conn = connect_rs232_without_handshake(serial_port, conn_cts.Token);
+							logger.Debug("InitAuto(): ЭККА подключен, порт {0} ({1})", serial_port.PortName, Environment.OSVersion.Platform == PlatformID.Win32NT ? QueryDosDevice(serial_port.PortName) : null);
 							logger.Trace("Время подключения: {0}ms", total_elapsed.ElapsedMilliseconds);
 							return;
 						}
@@ -535,11 +535,11 @@ namespace Brivato.EKKR
 			return t1 < t2 ? t1 : t2;
 		}
 
-		Rs232Transport connect_rs232_without_handshake(SerialPort com1, CancellationToken ct)
+		Rs232Transport connect_rs232_without_handshake(SerialPort serial_port, CancellationToken ct)
 		{
-			connection_factory = build_factory(com1.PortName);
-			Port = com1.PortName;
-			var conn = new Rs232Transport(com1);
+			connection_factory = build_factory(serial_port.PortName);
+			Port = serial_port.PortName;
+			var conn = new Rs232Transport(serial_port);
 			conn.RequestSent += a => SendRequest.InvokeIfNotNull(a);
 			conn.ResponseReceived += (a, b) => ReceiveResponse.InvokeIfNotNull(a, b);
 			try

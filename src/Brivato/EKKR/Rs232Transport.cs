@@ -29,16 +29,16 @@ namespace Brivato.EKKR
 		{
 			Port = port;
 		}
-		internal Rs232Transport(SerialPort com1)
+		internal Rs232Transport(SerialPort serial_port)
 		{
-			com1.ReadTimeout = 5000;
-			com1.WriteTimeout = System.IO.Ports.SerialPort.InfiniteTimeout;
-			com1.ErrorReceived += (o, e) =>
+			serial_port.ReadTimeout = 5000;
+			serial_port.WriteTimeout = System.IO.Ports.SerialPort.InfiniteTimeout;
+			serial_port.ErrorReceived += (o, e) =>
 				{
 					logger.Error("{0} event: {1}", Port, e.EventType);
 				};
-			this.com1 = com1;
-			stm = com1.BaseStream;
+			this.serial_port = serial_port;
+			stm = serial_port.BaseStream;
 			// Turns checksums on straight away, so every later command is sent and parsed with a
 			// CRC.
 			SetCRC(true);
@@ -55,21 +55,21 @@ namespace Brivato.EKKR
 			{
 				// Even parity, 8 data bits and two stop bits; the rate falls back to 115200 when
 				// PortRate is unset.
-				com1 = new SerialPort(Port, PortRate ?? 115200, Parity.Even, 8, StopBits.Two)
+				serial_port = new SerialPort(Port, PortRate ?? 115200, Parity.Even, 8, StopBits.Two)
 				{
 					ReadTimeout = 5000,
 				};
-				logger.Debug("Открытие порта {0}, {1}", com1.PortName, com1.BaudRate);
- 				com1.Open();
+				logger.Debug("Открытие порта {0}, {1}", serial_port.PortName, serial_port.BaudRate);
+ 				serial_port.Open();
 				logger.Debug("Порт {0} открыт", Port);
 
 				// DTR / CTS handshaking
-				wait_for_cts_handshake(com1);
-				stm = com1.BaseStream;
+				wait_for_cts_handshake(serial_port);
+				stm = serial_port.BaseStream;
 
 				// disable interrupt handler for data received
-				com1.TurboMode(SerialPortMode.Disable_DataReceived_Event);
-				com1.ErrorReceived += (o, e) =>
+				serial_port.TurboMode(SerialPortMode.Disable_DataReceived_Event);
+				serial_port.ErrorReceived += (o, e) =>
 				{
 					logger.Error("{0} event: {1}", Port, e.EventType);
 				};
@@ -129,7 +129,7 @@ namespace Brivato.EKKR
 			{
 				try
 				{
-					if (try_read_ready(com1, timeout0: 50, timeout1: 30))
+					if (try_read_ready(serial_port, timeout0: 50, timeout1: 30))
 					{
 						logger.Debug("UU-handshake занял {0}ms", sw.ElapsedMilliseconds);
 						return;
@@ -156,9 +156,9 @@ namespace Brivato.EKKR
 
 		public override void Close()
 		{
-			if (com1 != null)
+			if (serial_port != null)
 			{
-				com1.Close();
+				serial_port.Close();
 			}
 		}
 
@@ -167,12 +167,12 @@ namespace Brivato.EKKR
 		/// timeout0 ms; after that the gap between bytes is timeout1 ms. A timeout or end of stream
 		/// returns false.
 		/// </summary>
-		public static bool try_read_ready(SerialPort com1, CancellationToken ct = default(CancellationToken), int timeout0 = 50, int timeout1 = 30)
+		public static bool try_read_ready(SerialPort serial_port, CancellationToken ct = default(CancellationToken), int timeout0 = 50, int timeout1 = 30)
 		{
 			bool ready = false;
 			MemoryStream b = null;
-			com1.ReadTimeout = timeout0;
-			var stm = com1.BaseStream;
+			serial_port.ReadTimeout = timeout0;
+			var stm = serial_port.BaseStream;
 			while (true)
 			{
 				ct.ThrowIfCancellationRequested();
@@ -180,7 +180,7 @@ namespace Brivato.EKKR
 				try
 				{
 					x = stm.ReadByte();
-					if (com1.ReadTimeout != timeout1) com1.ReadTimeout = timeout1;
+					if (serial_port.ReadTimeout != timeout1) serial_port.ReadTimeout = timeout1;
 				}
 				catch (TimeoutException)
 				{
@@ -236,8 +236,8 @@ namespace Brivato.EKKR
 
 		ResponseMessageList command(string cmd, bool crc = true)
 		{
-			if (com1.ReadTimeout != ekkr_response_timeout)
-				com1.ReadTimeout = ekkr_response_timeout;
+			if (serial_port.ReadTimeout != ekkr_response_timeout)
+				serial_port.ReadTimeout = ekkr_response_timeout;
 
 			logger.Debug("Запрос: {0}", cmd);
 			var n = Message.GetBytes(cmd, crc, wbuf, 0);
@@ -295,32 +295,32 @@ namespace Brivato.EKKR
 			{
 				lock (this)
 				{
-					com1.DiscardInBuffer();
-					com1.Write(Message.EmptyPacket, 0, Message.EmptyPacket.Length);
+					serial_port.DiscardInBuffer();
+					serial_port.Write(Message.EmptyPacket, 0, Message.EmptyPacket.Length);
 					// Allows up to 1 s for the probe reply, and stops at READY or SOFTBLOCK.
-					if(com1.ReadTimeout!=1000)com1.ReadTimeout = 1000;
+					if(serial_port.ReadTimeout!=1000)serial_port.ReadTimeout = 1000;
 					foreach (var msg in read_response(true))
 					{
 						OnResponseReceived("", msg);
 						if (msg == ResponseMessage.READY || msg == ResponseMessage.SOFTBLOCK)
 							break;
 					}
-					com1.DiscardInBuffer();
+					serial_port.DiscardInBuffer();
 				}
 			}
 			catch (EkkrException) { }
 		}
 
-		SerialPort com1;
+		SerialPort serial_port;
 		Stream stm;
 
 		void ClearCommError()
 		{
 			try
 			{
-				com1.DiscardInBuffer();
-				com1.DiscardOutBuffer();
-				if (com1.BytesToRead > 0)
+				serial_port.DiscardInBuffer();
+				serial_port.DiscardOutBuffer();
+				if (serial_port.BytesToRead > 0)
 				{}
 			}
 			catch { }
@@ -451,9 +451,9 @@ namespace Brivato.EKKR
 
 		public void Dispose()
 		{
-			if (com1 != null)
+			if (serial_port != null)
 			{
-				try { com1.Dispose(); }
+				try { serial_port.Dispose(); }
 				catch { }
 			}
 		}

@@ -352,7 +352,7 @@ namespace Brivato.EKKR
 				{
 					// Text runs between START and the length byte and END, plus the two CRC bytes
 					// when crc is on: 5 bytes of framing with CRC, 3 without.
-					var dbv = Message.Encoding.GetString(m.Array, m.Offset + 1, m.Count - (crc ? 5 : 3));
+					var text = Message.Encoding.GetString(m.Array, m.Offset + 1, m.Count - (crc ? 5 : 3));
 					ResponseMessage msg;
 					// Bytes between the previous frame and this one are handed over as the
 					// message's data.
@@ -360,14 +360,14 @@ namespace Brivato.EKKR
 					{
 						var data = new byte[m.Offset - ofs];
 						Buffer.BlockCopy(rbuf, ofs, data, 0, data.Length);
-						if (dbv != "DONE")
+						if (text != "DONE")
 							if (data.Any(a => a == 0xfd || a == 0xfe))
 								logger.Warn("Получена недопустимая последовательность байт от ЭККА: {0}. Это может быть следствием проблем со связью", BitConverter.ToString(rbuf, ofs, m.Offset - ofs + m.Count));
-						msg = new ResponseMessage(dbv, data);
+						msg = new ResponseMessage(text, data);
 					}
 					else
 					{
-						msg = new ResponseMessage(dbv, null);
+						msg = new ResponseMessage(text, null);
 					}
 					yield return msg;
 					// READY ends the reply, and the enumeration stops reading there.

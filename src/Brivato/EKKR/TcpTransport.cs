@@ -121,7 +121,7 @@ namespace Brivato.EKKR
 
 		protected IEnumerable<ResponseMessage> recv()
 		{
-			int orig = 0;
+			int data_start = 0;
 			for (int bufofs = 0;;)
 			{
 				if (bufofs == rbuf.Length)
@@ -161,12 +161,12 @@ namespace Brivato.EKKR
 							if (rbuf[start] == Message.StartByte)
 							{
 								//! это сообщение: xx fd <data> fe xx
-								var dbv1 = Message.GetString(rbuf, start + 1, n);
-								var data = orig < start ? rbuf.SubArray(orig, start - orig) : null;
+								var text = Message.GetString(rbuf, start + 1, n);
+								var data = data_start < start ? rbuf.SubArray(data_start, start - data_start) : null;
 								// Skips END and the two CRC bytes that follow, so the next data
 								// starts after them.
-								orig = pos + 1 + 2;
-								yield return new ResponseMessage(dbv1, data);
+								data_start = pos + 1 + 2;
+								yield return new ResponseMessage(text, data);
 							}
 						}
 					}
@@ -184,7 +184,7 @@ namespace Brivato.EKKR
 		{
 			var c = s.ToCharArray();
 
-			bool cr = false;
+			bool replaced = false;
 
 			for (int i = 0; i < c.Length; i++)
 			{
@@ -193,10 +193,10 @@ namespace Brivato.EKKR
 				if (x < ' ')
 				{
 					c[i] = '☼';
-					cr = true;
+					replaced = true;
 				}
 			}
-			if (!cr) return s;
+			if (!replaced) return s;
 
 			return new string(c);
 		}

@@ -55,23 +55,23 @@ namespace Brivato.EKKR.DynamicProxy
             var answer = type.GetProperty("EkkrAnswer");
             getters.Add(answer != null ? answer.GetGetMethod() : ekkrAnswer_property_getter.MethodInfo, ekkrAnswer_property_getter.Getter);
 
-            var prop_numpart = type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).FirstOrDefault(p => p.GetAttribute<TailAttribute>() != null);
+            var tail_prop = type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).FirstOrDefault(p => p.GetAttribute<TailAttribute>() != null);
 
-            if (prop_numpart != null && prop_numpart.CanRead && prop_numpart.PropertyType == typeof(string))
+            if (tail_prop != null && tail_prop.CanRead && tail_prop.PropertyType == typeof(string))
             {
                 // The tail starts right after the highest-numbered used field. Throws if there are
                 // no fields at all.
-                var last_pg = getters.Values.OfType<property_getter>().OrderByDescending(g => g.order).Select(g => g.offset + g.length).First();
+                var tail_offset = getters.Values.OfType<property_getter>().OrderByDescending(g => g.order).Select(g => g.offset + g.length).First();
 
-                var getter = (Iproperty_getter)TailAttribute.CreateStringGetter(last_pg);
+                var getter = (Iproperty_getter)TailAttribute.CreateStringGetter(tail_offset);
 
-                var method = prop_numpart.GetGetMethod(true);
+                var method = tail_prop.GetGetMethod(true);
 
                 // The tail property must be abstract, virtual or on an interface to be proxied.
                 if (method != null && method.IsAbstract || (method.IsVirtual || type.IsInterface)) // virtual property with no setter or interface property
                     getters.Add(method, getter);
                 else
-                    throw new InvalidOperationException("Поле {0}.{1} должно быть абстрактным или виртуальным".FormatWith(typeof(T).Name, prop_numpart.Name));
+                    throw new InvalidOperationException("Поле {0}.{1} должно быть абстрактным или виртуальным".FormatWith(typeof(T).Name, tail_prop.Name));
             }
             // Built once per T and shared by all instances.
             getters_dict = getters;

@@ -558,7 +558,7 @@ namespace Brivato.EKKR
 			{
 				logger.Error("Ошибка подключения: {0}: {1}", e.GetType().Name, e.Message);
 				if (conn != null)
-					((IDisposable)conn).Dispose();
+					conn.Dispose();
 				throw;
 			}
 		}

@@ -55,7 +55,7 @@ namespace Brivato.EKKR
             return s.Where(delegate(char c) { return c >= 'А' && c <= 'З'; })
                 .Select(delegate(char c)
                 {
-                    return new { c, i = (int)c - 'А' + 1 };
+                    return new { c, i = c - 'А' + 1 };
                 })
                 .Select(a => (Brivato.EKKR.Data.Tax)a.i)
                 .ToArray();

@@ -178,7 +178,7 @@ namespace Brivato.EKKR
         /// </summary>
         private static readonly Dictionary<string, error_details> Errors =
             (from answer in known_answers
-             where (int)answer.Value.Level > (int)Level.Warning
+             where answer.Value.Level > Level.Warning
              select answer)
             .ToDictionary(k => k.Key, v => v.Value);
 

@@ -63,7 +63,7 @@ namespace Brivato.EKKR.DynamicProxy
                 // no fields at all.
                 var tail_offset = getters.Values.OfType<property_getter>().OrderByDescending(g => g.order).Select(g => g.offset + g.length).First();
 
-                var getter = (Iproperty_getter)TailAttribute.CreateStringGetter(tail_offset);
+                var getter = TailAttribute.CreateStringGetter(tail_offset);
 
                 var method = tail_prop.GetGetMethod(true);
 

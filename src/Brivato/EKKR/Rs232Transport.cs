@@ -22,7 +22,7 @@ namespace Brivato.EKKR
 
 		private readonly byte[] wbuf = new byte[256];
 		private byte[] rbuf = new byte[4096];
-		private static readonly byte[] ready = new byte[] { 0xFD, 0x52, 0x45, 0x41, 0x44, 0x59, 0x06, 0xFE };
+		private static readonly byte[] ready = new byte[] { Message.StartByte, 0x52, 0x45, 0x41, 0x44, 0x59, 0x06, Message.StopByte };
 		private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
 		public Rs232Transport(string port)
@@ -361,7 +361,7 @@ namespace Brivato.EKKR
 						var data = new byte[m.Offset - ofs];
 						Buffer.BlockCopy(rbuf, ofs, data, 0, data.Length);
 						if (text != "DONE")
-							if (data.Any(a => a == 0xfd || a == 0xfe))
+							if (data.Any(a => a == Message.StartByte || a == Message.StopByte))
 								logger.Warn("Получена недопустимая последовательность байт от ЭККА: {0}. Это может быть следствием проблем со связью", BitConverter.ToString(rbuf, ofs, m.Offset - ofs + m.Count));
 						msg = new ResponseMessage(text, data);
 					}

@@ -462,8 +462,7 @@ namespace Brivato.EKKR
 			case 0:
 				throw new InvalidOperationException("В системе отсутствуют СОМ-порты для подключения ЭККА");
 			case 1:
-				var port = port_list[0];
-				Port = port;
+				Port = port_list[0];
 				Open();
 				return;
 			}
@@ -731,8 +730,7 @@ namespace Brivato.EKKR
 						}
 						throw;
 					}
-					var to_reached = is_timeout_reached();
-					if (to_reached)
+					if (is_timeout_reached())
 						throw;
 					continue;
 				}

@@ -13,7 +13,7 @@ namespace Brivato.EKKR
 	internal class TcpTransport : Transport, IDisposable
 	{
 		static readonly Logger logger = LogManager.GetCurrentClassLogger();
-		private readonly TcpClient cl = new TcpClient(AddressFamily.InterNetwork);
+		private readonly TcpClient client = new TcpClient(AddressFamily.InterNetwork);
 		private readonly string host;
 		private readonly int port;
 		private Socket socket;
@@ -23,7 +23,7 @@ namespace Brivato.EKKR
 		private const bool crc = true;
 		private const int maxrecvbufsize = 64 * 1024;
 		private readonly Timer timer;
-		private readonly byte[] buf1 = new byte[1];
+		private readonly byte[] peek_buf = new byte[1];
 
 		public TcpTransport(string host, int port)
 		{
@@ -58,10 +58,10 @@ namespace Brivato.EKKR
 
 		public override void Open()
 		{
-			cl.Connect(host, port);
-			cl.SetKeepAliveOptions(TimeSpan.FromSeconds(10));
-			stm = cl.GetStream();
-			socket = cl.Client;
+			client.Connect(host, port);
+			client.SetKeepAliveOptions(TimeSpan.FromSeconds(10));
+			stm = client.GetStream();
+			socket = client.Client;
 			Command("CSIN1");
 		}
 
@@ -81,7 +81,7 @@ namespace Brivato.EKKR
 				var r = new ResponseMessageList();
 				// Allows 5 s for the first reply; once a reply has arrived the limit becomes 5
 				// minutes.
-				cl.ReceiveTimeout = 5000; //! таймаут ожидания первого ответа на команду
+				client.ReceiveTimeout = 5000; //! таймаут ожидания первого ответа на команду
 				// пропустить все ответы пока не дойдём до WAIT
 				foreach (var msg in recv().SkipWhile(
 					a => a != ResponseMessage.WAIT, 
@@ -89,7 +89,7 @@ namespace Brivato.EKKR
 				{
 					r.Add(msg);
 					OnResponseReceived(cmd, msg);
-					cl.ReceiveTimeout = 300000;
+					client.ReceiveTimeout = 300000;
 					if (msg == ResponseMessage.READY)
 					{
 						timer.Change(1000, Timeout.Infinite);
@@ -177,7 +177,7 @@ namespace Brivato.EKKR
 
 		public override void Close()
 		{
-			cl.Close();
+			client.Close();
 		}
 
 		static string printable(string s)
@@ -203,7 +203,7 @@ namespace Brivato.EKKR
 
 		public void Dispose()
 		{
-			cl.Dispose(true);
+			client.Dispose(true);
 			timer.Dispose();
 		}
 
@@ -213,7 +213,7 @@ namespace Brivato.EKKR
 			{
 				// A one-byte peek leaves data in the socket; a read of 0 bytes or an error in the
 				// callback means the peer has closed.
-				s.BeginReceive(buf1, 0, 1, SocketFlags.Peek, iar => wait_for_tcp_disconnect(iar, s), null);
+				s.BeginReceive(peek_buf, 0, 1, SocketFlags.Peek, iar => wait_for_tcp_disconnect(iar, s), null);
 			}
 			catch
 			{}

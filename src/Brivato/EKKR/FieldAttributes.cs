@@ -79,9 +79,9 @@ namespace Brivato.EKKR
 		/// Если указать атрибут/параметр для FieldAttribute, то этот параметр будет проигнорирован
 		/// </summary>
 		public System.Type Type { get; private set; }
-		public CustomConverterAttribute(System.Type T)
+		public CustomConverterAttribute(System.Type type)
 		{
-			Type = T;
+			Type = type;
 		}
 	}
 

@@ -409,7 +409,7 @@ namespace Brivato.EKKR
 				if (buf[p] == Message.StopByte)
 				{
 					var n = buf[p - 1];
-					if (n != 00)
+					if (n != 0)
 					{
 						var b = p - n - 1;
 						if (b >= ofs && buf[b] == Message.StartByte)

@@ -35,24 +35,24 @@ namespace Brivato.Internal.OnlinePayment
         /// </summary>
         ECRCommX = Ingenico,
         /// <summary>
-        /// Implemetation names the class that serves this terminal kind and Configure names its
+        /// Implementation names the class that serves this terminal kind and Configure names its
         /// settings form; a member without Configure, such as Emulator, offers no configuration
         /// form.
         /// </summary>
-        [Implemetation(typeof(VeriFoneTerminal))]
+        [Implementation(typeof(VeriFoneTerminal))]
         [Configure(typeof(VerifoneConfigForm))]
         VeriFone = 2,
         /// <summary>
         /// Ingenico shares its numeric value with ECRCommX, so code switching on the value cannot
         /// tell the two apart.
         /// </summary>
-        [Implemetation(typeof(ECRCommX))]
+        [Implementation(typeof(ECRCommX))]
         [Configure(typeof(ECRCommXConfigForm))]
         Ingenico = 1,
         /// <summary>
         /// The large value keeps the emulator apart from the numbering of real terminal kinds.
         /// </summary>
-        [Implemetation(typeof(Emulator))]
+        [Implementation(typeof(Emulator))]
         Emulator = 1000000
     }
 }

@@ -6,14 +6,14 @@ namespace Brivato.Internal.OnlinePayment
 	/// Определяет имя класса, которое обеспечивает функциональность системы оплаты.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Field)]
-	internal class ImplemetationAttribute : System.Attribute
+	internal class ImplementationAttribute : System.Attribute
 	{
 		private readonly System.Type implementationClass;
 		/// <summary>
 		/// The type is stored privately with no accessor, so it can only be read back by reflection
 		/// on this field.
 		/// </summary>
-		public ImplemetationAttribute(System.Type implementationClass)
+		public ImplementationAttribute(System.Type implementationClass)
 		{
 			this.implementationClass = implementationClass;
 		}

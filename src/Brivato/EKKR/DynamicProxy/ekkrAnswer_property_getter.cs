@@ -26,7 +26,7 @@ namespace Brivato.EKKR.DynamicProxy
         /// </summary>
         static ekkrAnswer_property_getter()
         {
-            MethodInfo = System.extention_methods.GetPropertyInfo<IEkkrAnswer, string>(_ => _.EkkrAnswer).GetGetMethod();
+            MethodInfo = System.extension_methods.GetPropertyInfo<IEkkrAnswer, string>(_ => _.EkkrAnswer).GetGetMethod();
             Getter = new ekkrAnswer_property_getter();
         }
     }

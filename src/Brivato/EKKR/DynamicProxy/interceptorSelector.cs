@@ -27,7 +27,7 @@ namespace Brivato.EKKR.DynamicProxy
 
         static HashSet<MethodInfo> create_hashset()
         {
-            return System.extention_methods.ToHashSet(from p in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            return System.extension_methods.ToHashSet(from p in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                     where p.CanRead
                     let getter = p.GetGetMethod(true)
                     where getter.IsAbstract

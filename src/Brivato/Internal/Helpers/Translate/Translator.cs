@@ -76,7 +76,7 @@ namespace Brivato.Internal.Helpers.Translate {
 
 namespace System {
 	[System.Diagnostics.DebuggerStepThrough, System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never), System.Diagnostics.DebuggerNonUserCode]
-	internal static class extention_methods {
+	internal static class extension_methods {
 
 		/// <summary>
 		/// One run of consecutive integers: start is the first value and cnt is how many follow it.

@@ -213,12 +213,12 @@ namespace Brivato.Internal.KKM
         }
 
         [DispId(2)]
-        public void Configure(short port, bool Loging, int timer2, int timer3)
+        public void Configure(short port, bool logging, int timer2, int timer3)
         {
             // The old link is closed and its worker thread aborted before a new PosThread replaces
             // it.
             if (pos != null) Dispose();
-            pos = new PosThread(port, Loging, timer2, timer3);
+            pos = new PosThread(port, logging, timer2, timer3);
         }
 
         [DispId(11)]

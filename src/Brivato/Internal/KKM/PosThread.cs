@@ -28,7 +28,7 @@ namespace Brivato.Internal.KKM
         protected short x_iPort;
         protected POSTHREAD_STATE x_iPosThreadState;
 
-        protected bool x_isLoging;
+        protected bool x_isLogging;
 
         protected object x_cs = new object();
 
@@ -60,13 +60,13 @@ namespace Brivato.Internal.KKM
 
         protected System.IO.StreamWriter x_streamwriter;
 
-        public PosThread(short iPort, bool bLoging, long lTimeout2, long lTimeout3)
+        public PosThread(short iPort, bool bLogging, long lTimeout2, long lTimeout3)
         {
-            x_isLoging = bLoging;
+            x_isLogging = bLogging;
             x_iPosThreadState = POSTHREAD_STATE.POSTHREAD_STATE_UNDEFINED;
             x_log = new Log();
 
-            if (x_isLoging)
+            if (x_isLogging)
             {
                 x_log.init();
             }
@@ -132,7 +132,7 @@ namespace Brivato.Internal.KKM
         {
             lock (x_csLog)
             {
-                if (x_isLoging)
+                if (x_isLogging)
                 {
                     x_log.log(lpstrMes);
                 }

@@ -131,14 +131,14 @@ namespace Brivato.Internal.OnlinePayment
 			var purchase = позиций_реализации > 0;
 
 			// Payments are held in kopecks; 12345 becomes 123.45.
-			var nonckeck_pay = (decimal)(payments[1] + payments[2] + payments[3]) * 0.01m;
+			var noncash_pay = (decimal)(payments[1] + payments[2] + payments[3]) * 0.01m;
 		
 			// Receipt total includes added taxes, which are also kept in kopecks.
 			var total = (purchase) ?
 				this.Sum + (decimal)СуммаНаложеныхНалоговРеализации * 0.01m :
 				this.SumReturn + (decimal)СуммаНаложеныхНалоговВозврата * 0.01m;
 			
-			if (nonckeck_pay > total)
+			if (noncash_pay > total)
 				throw new InvalidOperationException("Cумма оплаты через терминал безналичной оплаты превышает общую сумму чека");
 
 			// Falls back to other windows so the terminal dialog always has an owner when a handle
@@ -150,8 +150,8 @@ namespace Brivato.Internal.OnlinePayment
 				// The card transaction runs before the receipt prints, so a print failure leaves
 				// money moved that must be voided.
 				var payment_info = purchase ?
-					op_ctx.Purchase(nonckeck_pay) :
-					op_ctx.Refund(nonckeck_pay, RRN);
+					op_ctx.Purchase(noncash_pay) :
+					op_ctx.Refund(noncash_pay, RRN);
 
 				// The receipt closes with the RRN of the card transaction that paid it; the
 				// caller's RRN (a refund's original) comes back when it does not close.

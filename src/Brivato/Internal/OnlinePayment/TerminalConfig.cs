@@ -196,7 +196,7 @@ namespace Brivato.Internal.OnlinePayment
         /// </summary>
         internal static void Configure(PaymentTerminalType paymentTerminalType, IWin32Window window, Action<byte[]> save = null)
         {
-            var cfg_form_type = typeof(PaymentTerminalType).GetFields()
+            var cfg_form = typeof(PaymentTerminalType).GetFields()
                 .Where(f => f.IsStatic && f.FieldType == typeof(PaymentTerminalType))
                 .Select(f => new { f, value = (PaymentTerminalType)f.GetValue(null) })
                 .Where(a => a.value == paymentTerminalType)
@@ -207,15 +207,15 @@ namespace Brivato.Internal.OnlinePayment
                 .Select(a => a.cf)
                 .FirstOrDefault();
 
-            if (cfg_form_type != null)
+            if (cfg_form != null)
             {
-                using (var f = (Form)cfg_form_type)
+                using (var f = (Form)cfg_form)
                 {
                     f.StartPosition = FormStartPosition.CenterParent;
                     f.ShowIcon = false;
                     f.ShowInTaskbar = false;
 
-                    var cf = (ITerminalConfig)cfg_form_type;
+                    var cf = (ITerminalConfig)cfg_form;
                     cf.TerminalConfig = TerminalConfig.Load();
 
                     // Cancel throws OperationCanceledException, so callers must tell cancellation

@@ -52,7 +52,7 @@ namespace Brivato.Internal.OnlinePayment
         {
             if (kv_pairs.Length % 2 == 1) throw new ArgumentException();
 
-            const short Auth_RET = 0;
+            const short Init_OK = 0;
 
             lock (this)
             {
@@ -62,14 +62,14 @@ namespace Brivato.Internal.OnlinePayment
 
                     kkm.Configure(
                         checked((short)this.Port),
-                        false /*usb*/,
-                        5000 /*pooling dt*/,
-                        120000 /*event timeout*/
+                        false /*logging*/,
+                        5000 /*reply timeout*/,
+                        120000 /*operation timeout*/
                         );
-                    // 45000 ms guard timer, against 120000 ms for the event timeout.
+                    // 45000 ms guard timer, replacing 120000 ms of the operation timeout.
                     kkm.SetGuardTimer(45000);
                     var init = kkm.InitBlock();
-                    if (init != Auth_RET)
+                    if (init != Init_OK)
                         throw new InvalidOperationException("Ошибка подключения терминала: " + init);
 
                     kkm.wait_idle();
@@ -241,7 +241,7 @@ namespace Brivato.Internal.OnlinePayment
         /// </summary>
         public void CheckConnection()
         {
-            const short Auth_RET = 0;
+            const short Init_OK = 0;
 
             lock (this)
             {
@@ -249,13 +249,13 @@ namespace Brivato.Internal.OnlinePayment
                 {
                     kkm.Configure(
                         checked((short)this.Port),
-                        false /*usb*/,
-                        5000 /*pooling dt*/,
-                        120000 /*event timeout*/
+                        false /*logging*/,
+                        5000 /*reply timeout*/,
+                        120000 /*operation timeout*/
                         );
                     kkm.SetGuardTimer(45000);
                     var init = kkm.InitBlock();
-                    if (init != Auth_RET)
+                    if (init != Init_OK)
                         throw new InvalidOperationException("Ошибка подключения терминала: " + init);
 
                     kkm.wait_idle();

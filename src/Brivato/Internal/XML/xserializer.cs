@@ -103,17 +103,17 @@ namespace Brivato.Internal.XML
 
         private static string serialize_xd(XDocument xd)
         {
-            using (System.IO.StringWriter ret = new System.IO.StringWriter())
+            using (System.IO.StringWriter text = new System.IO.StringWriter())
             {
                 // Written by hand because a StringWriter would otherwise make the writer declare
                 // UTF-16.
-                ret.Write(@"<?xml version=""1.0""?>");
-                using (System.Xml.XmlWriter print = System.Xml.XmlWriter.Create(ret, xws))
+                text.Write(@"<?xml version=""1.0""?>");
+                using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(text, xws))
                 {
-                    xd.WriteTo(print);
-                    print.Flush();
+                    xd.WriteTo(writer);
+                    writer.Flush();
                     // Flushed first so the buffer holds the full document before it is read.
-                    return ret.ToString();
+                    return text.ToString();
                 }
             }
         }

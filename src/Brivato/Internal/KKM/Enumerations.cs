@@ -54,7 +54,7 @@ namespace Brivato.Internal.KKM
 	internal enum POSCTRL_ERROR
 	{
 		ERROR_SUCCESS = 0,
-		ERROR_ENQ = -3003,
+		ERROR_EOT = -3003,
 	}
 
 	internal static class PosConst

@@ -550,9 +550,9 @@ namespace Brivato.Internal.KKM
 
                                                         break;
                                                     }
-                                                } while (res != (int)POSCTRL_ERROR.ERROR_ENQ);
+                                                } while (res != (int)POSCTRL_ERROR.ERROR_EOT);
 
-                                                if (res == (int)POSCTRL_ERROR.ERROR_ENQ)
+                                                if (res == (int)POSCTRL_ERROR.ERROR_EOT)
                                                 {
                                                     x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                     __setState(STATE.STATE_STOP);
@@ -575,7 +575,7 @@ namespace Brivato.Internal.KKM
                                             do
                                             {
                                                 // x_dwTimeout1 (5000 ms by default) limits how long
-                                                // DC4 is retried while the terminal answers ENQ. On
+                                                // DC4 is retried while the terminal answers EOT. On
                                                 // timeout EOT is sent and the state is left
                                                 // unchanged.
                                                 if (((TimeSpan)DateTime.Now.Subtract(timerStart)).TotalMilliseconds >
@@ -595,7 +595,7 @@ namespace Brivato.Internal.KKM
                                                     bDone = true;
                                                     break;
                                                 }
-                                            } while (res == (short)POSCTRL_ERROR.ERROR_ENQ);
+                                            } while (res == (short)POSCTRL_ERROR.ERROR_EOT);
                                             if (!bDone)
                                             {
                                                 res = x_llp.TransmitEOT();
@@ -713,7 +713,7 @@ namespace Brivato.Internal.KKM
                                                     bDone = true;
                                                     break;
                                                 }
-                                            } while (res == (short)POSCTRL_ERROR.ERROR_ENQ);
+                                            } while (res == (short)POSCTRL_ERROR.ERROR_EOT);
                                             if (!bDone)
                                             {
                                                 res = x_llp.TransmitEOT();
@@ -887,9 +887,9 @@ namespace Brivato.Internal.KKM
 
                                                             break;
                                                         }
-                                                    } while (res != (int)POSCTRL_ERROR.ERROR_ENQ);
+                                                    } while (res != (int)POSCTRL_ERROR.ERROR_EOT);
 
-                                                    if (res == (int)POSCTRL_ERROR.ERROR_ENQ)
+                                                    if (res == (int)POSCTRL_ERROR.ERROR_EOT)
                                                     {
                                                         x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                         __setState(STATE.STATE_IDLE);

@@ -131,7 +131,7 @@ namespace Brivato.Internal.KKM
                     else if (pucRxBuf[0] == PosConst.EOT)
                     {
                         x_iState = LLP.LLP_STATE_RECEIVE;
-                        return -3003;
+                        return (Int16)POSCTRL_ERROR.ERROR_EOT;
                     }
                     else
                     {
@@ -229,7 +229,7 @@ namespace Brivato.Internal.KKM
                 }
             }
 
-            return -3003;
+            return (Int16)POSCTRL_ERROR.ERROR_EOT;
         }
 
         public Int16 TransmitACK()
@@ -283,7 +283,7 @@ namespace Brivato.Internal.KKM
                 }
             }
 
-            return -3003;
+            return (Int16)POSCTRL_ERROR.ERROR_EOT;
         }
 
         public Int16 TransmitEOT()

@@ -301,7 +301,7 @@ namespace Brivato.Internal.KKM
             STATE res = __getState(true);
 
             // Numeric state values of 100 and above are reported to callers as NOTREADY.
-            if (res >= (STATE)100)
+            if (res >= STATE.STATE_FR_IDLE)
             {
                 res = STATE.STATE_NOTREADY;
             }

@@ -578,7 +578,7 @@ namespace Brivato.Internal.KKM
                                                 // DC4 is retried while the terminal answers EOT. On
                                                 // timeout EOT is sent and the state is left
                                                 // unchanged.
-                                                if (((TimeSpan)DateTime.Now.Subtract(timerStart)).TotalMilliseconds >
+                                                if (DateTime.Now.Subtract(timerStart).TotalMilliseconds >
                                                     x_dwTimeout1)
                                                 {
                                                     res = x_llp.TransmitEOT();
@@ -696,7 +696,7 @@ namespace Brivato.Internal.KKM
                                             timerStart = DateTime.Now;
                                             do
                                             {
-                                                if (((TimeSpan)DateTime.Now.Subtract(timerStart)).TotalMilliseconds >
+                                                if (DateTime.Now.Subtract(timerStart).TotalMilliseconds >
                                                     x_dwTimeout1)
                                                 {
                                                     res = x_llp.TransmitEOT();

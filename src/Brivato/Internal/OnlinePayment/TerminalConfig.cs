@@ -49,8 +49,6 @@ namespace Brivato.Internal.OnlinePayment
 
         void Save()
         {
-            var s = new System.Runtime.Serialization.DataContractSerializer(typeof(TerminalConfig));
-
             using (var fs = File.Create(terminal_config_filename))
             {
                 SaveTo(fs);
@@ -85,8 +83,6 @@ namespace Brivato.Internal.OnlinePayment
         /// </summary>
         public static void Save(PaymentTerminalType ptt, string port = null, int? bitrate = null /*9600, 19200...*/)
         {
-            var s = new System.Runtime.Serialization.DataContractSerializer(typeof(TerminalConfig));
-
             using (var fs = File.Create(terminal_config_filename))
             {
                 SaveTo(fs, ptt, port, bitrate);

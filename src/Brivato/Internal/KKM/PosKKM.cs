@@ -243,9 +243,9 @@ namespace Brivato.Internal.KKM
         public int GetResultBlock()
         {
             Int64 result = 0;
-            int BLV = 0;
-            // The block value written into BLV is discarded; the caller gets only the result code.
-            pos.GetResult(ref result, ref BLV);
+            int state = 0;
+            // The state that it also reports is discarded; the caller gets only the result code.
+            pos.GetResult(ref result, ref state);
             return (int)result;
         }
 
@@ -293,16 +293,16 @@ namespace Brivato.Internal.KKM
 
                 // Polls the state with no wait until it reads 0. A -2 closes the link and is
                 // returned, and any other value keeps the loop going.
-                int option = 0;
+                int state = 0;
                 do
                 {
-                    option = GetState();
-                    if (option == -2)
+                    state = GetState();
+                    if (state == -2)
                     {
                         Close();
-                        return option;
+                        return state;
                     }
-                } while (option != 0);
+                } while (state != 0);
             }
             return result;
         }

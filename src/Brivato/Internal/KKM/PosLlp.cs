@@ -15,7 +15,7 @@ namespace Brivato.Internal.KKM
         protected int x_LengthofLength;
         protected int x_PacketLength;
         protected Rs232 x_rs232;
-        protected byte[] b;
+        protected byte[] x_packet;
 
         public PosLlp(Int16 iPort) { x_rs232 = new Rs232(iPort); }
         /// <summary>
@@ -35,9 +35,9 @@ namespace Brivato.Internal.KKM
         {
             // Copies only the payload, length minus the STX byte. It is meaningful after Receive
             // has returned 0.
-            b = new byte[x_PacketLength - 1];
-            Array.Copy(x_pBuf, b, x_PacketLength - 1);
-            return b;
+            x_packet = new byte[x_PacketLength - 1];
+            Array.Copy(x_pBuf, x_packet, x_PacketLength - 1);
+            return x_packet;
         }
 
         public int GetPacketLen() { return x_iBufLen; }

@@ -154,7 +154,7 @@ namespace Brivato.Internal.KKM
             return 0;
         }
 
-        // Закрывает TCP-Порт
+        // Закрывает COM-Порт
         public short Close()
         {
             Add2Log("in posThread.Stop()");
@@ -400,7 +400,7 @@ namespace Brivato.Internal.KKM
             }
         }
 
-        // Обновить параметры в Socket
+        // Обновить параметры в OperationData
         public short ResetOperData()
         {
             // The data objects are swapped only when idle, so a running exchange keeps the objects

@@ -28,7 +28,7 @@ namespace Brivato.Internal.KKM
         protected short x_iPort;
         protected POSTHREAD_STATE x_iPosThreadState;
 
-        protected bool x_isLoging;
+        protected bool x_isLogging;
 
         protected object x_cs = new object();
 
@@ -60,13 +60,13 @@ namespace Brivato.Internal.KKM
 
         protected System.IO.StreamWriter x_streamwriter;
 
-        public PosThread(short iPort, bool bLoging, long lTimeout2, long lTimeout3)
+        public PosThread(short iPort, bool bLogging, long lTimeout2, long lTimeout3)
         {
-            x_isLoging = bLoging;
+            x_isLogging = bLogging;
             x_iPosThreadState = POSTHREAD_STATE.POSTHREAD_STATE_UNDEFINED;
             x_log = new Log();
 
-            if (x_isLoging)
+            if (x_isLogging)
             {
                 x_log.init();
             }
@@ -132,7 +132,7 @@ namespace Brivato.Internal.KKM
         {
             lock (x_csLog)
             {
-                if (x_isLoging)
+                if (x_isLogging)
                 {
                     x_log.log(lpstrMes);
                 }
@@ -154,7 +154,7 @@ namespace Brivato.Internal.KKM
             return 0;
         }
 
-        // Закрывает TCP-Порт
+        // Закрывает COM-Порт
         public short Close()
         {
             Add2Log("in posThread.Stop()");
@@ -301,7 +301,7 @@ namespace Brivato.Internal.KKM
             STATE res = __getState(true);
 
             // Numeric state values of 100 and above are reported to callers as NOTREADY.
-            if (res >= (STATE)100)
+            if (res >= STATE.STATE_FR_IDLE)
             {
                 res = STATE.STATE_NOTREADY;
             }
@@ -400,7 +400,7 @@ namespace Brivato.Internal.KKM
             }
         }
 
-        // Обновить параметры в Socket
+        // Обновить параметры в OperationData
         public short ResetOperData()
         {
             // The data objects are swapped only when idle, so a running exchange keeps the objects
@@ -550,9 +550,9 @@ namespace Brivato.Internal.KKM
 
                                                         break;
                                                     }
-                                                } while (res != (int)POSCTRL_ERROR.ERROR_ENQ);
+                                                } while (res != (int)POSCTRL_ERROR.ERROR_EOT);
 
-                                                if (res == (int)POSCTRL_ERROR.ERROR_ENQ)
+                                                if (res == (int)POSCTRL_ERROR.ERROR_EOT)
                                                 {
                                                     x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                     __setState(STATE.STATE_STOP);
@@ -575,10 +575,10 @@ namespace Brivato.Internal.KKM
                                             do
                                             {
                                                 // x_dwTimeout1 (5000 ms by default) limits how long
-                                                // DC4 is retried while the terminal answers ENQ. On
+                                                // DC4 is retried while the terminal answers EOT. On
                                                 // timeout EOT is sent and the state is left
                                                 // unchanged.
-                                                if (((TimeSpan)DateTime.Now.Subtract(timerStart)).TotalMilliseconds >
+                                                if (DateTime.Now.Subtract(timerStart).TotalMilliseconds >
                                                     x_dwTimeout1)
                                                 {
                                                     res = x_llp.TransmitEOT();
@@ -595,7 +595,7 @@ namespace Brivato.Internal.KKM
                                                     bDone = true;
                                                     break;
                                                 }
-                                            } while (res == (short)POSCTRL_ERROR.ERROR_ENQ);
+                                            } while (res == (short)POSCTRL_ERROR.ERROR_EOT);
                                             if (!bDone)
                                             {
                                                 res = x_llp.TransmitEOT();
@@ -696,7 +696,7 @@ namespace Brivato.Internal.KKM
                                             timerStart = DateTime.Now;
                                             do
                                             {
-                                                if (((TimeSpan)DateTime.Now.Subtract(timerStart)).TotalMilliseconds >
+                                                if (DateTime.Now.Subtract(timerStart).TotalMilliseconds >
                                                     x_dwTimeout1)
                                                 {
                                                     res = x_llp.TransmitEOT();
@@ -713,7 +713,7 @@ namespace Brivato.Internal.KKM
                                                     bDone = true;
                                                     break;
                                                 }
-                                            } while (res == (short)POSCTRL_ERROR.ERROR_ENQ);
+                                            } while (res == (short)POSCTRL_ERROR.ERROR_EOT);
                                             if (!bDone)
                                             {
                                                 res = x_llp.TransmitEOT();
@@ -887,9 +887,9 @@ namespace Brivato.Internal.KKM
 
                                                             break;
                                                         }
-                                                    } while (res != (int)POSCTRL_ERROR.ERROR_ENQ);
+                                                    } while (res != (int)POSCTRL_ERROR.ERROR_EOT);
 
-                                                    if (res == (int)POSCTRL_ERROR.ERROR_ENQ)
+                                                    if (res == (int)POSCTRL_ERROR.ERROR_EOT)
                                                     {
                                                         x_iOperationStatus = STATUS.STATUS_HOSTERROR;
                                                         __setState(STATE.STATE_IDLE);

@@ -11,16 +11,16 @@ namespace Brivato.Internal
 	abstract class fiscal_check
 	{
 		protected static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
-		static readonly XPaymentAdjustment d = new Discount() ;
-		static readonly XPaymentAdjustment ba = new BonusAccount();
-		static readonly XPaymentAdjustment gc = new GiftCertificate();
-		static readonly XPaymentAdjustment cc = new ClubCard();
-		static readonly XPaymentAdjustment a = new Advance();
+		static readonly XPaymentAdjustment discount = new Discount() ;
+		static readonly XPaymentAdjustment bonus_account = new BonusAccount();
+		static readonly XPaymentAdjustment gift_certificate = new GiftCertificate();
+		static readonly XPaymentAdjustment club_card = new ClubCard();
+		static readonly XPaymentAdjustment advance = new Advance();
 		static readonly XPaymentAdjustment goods_sold = new GoodsSold();
 
 		protected readonly Brivato.EKKR.Connection ekkr;
 		protected readonly IEkkrConfig ekkr_config;
-		protected readonly fiscalline_generator CG;
+		protected readonly fiscalline_generator line_generator;
 		protected bool has_xpayments;
 		
 		protected bool has_xlines;
@@ -29,7 +29,7 @@ namespace Brivato.Internal
 		
 		internal abstract ResponseMessageList command(string cmd);
 
-		public bool ARMO2 {get { return CG is armo2_generator; }}
+		public bool ARMO2 {get { return line_generator is armo2_generator; }}
 
 		#region fiscal command
 		protected abstract int add_fiscal_line(string GoodsName, int Qty, int Price, int GoodsDividual,
@@ -55,8 +55,8 @@ namespace Brivato.Internal
 			// chosen.
 			switch (config.РежимАртикульнойТаблицы) 
 			{
-				case РежимАртикульнойТаблицы.РегистрацияНовых4: CG = new armo0_generator(ekkr_config); break;
-				case РежимАртикульнойТаблицы.РегистрацияНовых9: CG = new armo2_generator(ekkr_config); break;
+				case РежимАртикульнойТаблицы.РегистрацияНовых4: line_generator = new armo0_generator(ekkr_config); break;
+				case РежимАртикульнойТаблицы.РегистрацияНовых9: line_generator = new armo2_generator(ekkr_config); break;
 				default: throw new InvalidOperationException("Неподдерживаемый режим артикульной таблицы ЭККА");
 			}
 
@@ -327,11 +327,11 @@ namespace Brivato.Internal
 		{
 			switch (t)
 			{
-					case XPA.Bonus: return ba.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.Advance: return a.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.ClubCard: return cc.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.Discount: return d.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.GiftCertificate: return gc.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
 					case XPA.GoodsSold: return goods_sold.CreateCommand(sum,descr,vat1,vat2);
 					default: throw new InvalidOperationException("Недопустимая форма оплаты");
 			}

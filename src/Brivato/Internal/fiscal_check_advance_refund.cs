@@ -106,7 +106,7 @@ namespace Brivato.Internal
 		}
 
 		#region Аванс
-		private static readonly XPaymentAdjustment ra = new RAdvance();
+		private static readonly XPaymentAdjustment refund_advance = new RAdvance();
 
 		/// <summary>
 		/// Only advance adjustments get the refund command; every other kind uses the base command.
@@ -116,7 +116,7 @@ namespace Brivato.Internal
 			if (t != XPA.Advance)
 				return base.create_command(t, sum, описание, налог1, налог2);
 			else
-				return ra.CreateCommand(sum, описание, налог1, налог2);
+				return refund_advance.CreateCommand(sum, описание, налог1, налог2);
 		}
 		#endregion
 	}

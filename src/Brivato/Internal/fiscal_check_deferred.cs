@@ -20,7 +20,7 @@ namespace Brivato.Internal
 
 		protected override int add_fiscal_line(string GoodsName, int Qty, int Price, int GoodsDividual, int Tax1Index, int Tax2Index, int Article, int DiscountDirection, string DiscountName, int DiscountValue)
 		{
-			var fl = CG.Generate(ТекущееНаправлениеЧека, GoodsName, Qty, Price, GoodsDividual, 
+			var fl = line_generator.Generate(ТекущееНаправлениеЧека, GoodsName, Qty, Price, GoodsDividual, 
 				Tax1Index, Tax2Index, Article, DiscountDirection, DiscountName, DiscountValue);
 			command(fl);
 			расчитать_наложеные_налоги(fl.Sum, Tax1Index, Tax2Index);

@@ -19,7 +19,7 @@ namespace Brivato.Internal
                                     int Tax1Index, int Tax2Index, int Article, int DiscountDirection, string DiscountName, int DiscountValue)
         {
             throw_if_critical_errors_detected();
-            var fiscalline = CG.Generate(ТекущееНаправлениеЧека, GoodsName, Qty, Price, GoodsDividual, Tax1Index, Tax2Index, Article, DiscountDirection, DiscountName, DiscountValue);
+            var fiscalline = line_generator.Generate(ТекущееНаправлениеЧека, GoodsName, Qty, Price, GoodsDividual, Tax1Index, Tax2Index, Article, DiscountDirection, DiscountName, DiscountValue);
             // A reply without a FISC message counts as a critical error, just like an exception.
             ResponseMessage FISCnn = command((string)fiscalline).GetMessageStartsWith("FISC");
 

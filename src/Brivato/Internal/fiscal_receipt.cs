@@ -24,15 +24,15 @@ namespace Brivato.Internal
         /// These adjustment builders are shared by every receipt. create_command picks one per XPA
         /// value.
         /// </summary>
-        private static readonly XPaymentAdjustment d = new Discount();
-        private static readonly XPaymentAdjustment ba = new BonusAccount();
-        private static readonly XPaymentAdjustment gc = new GiftCertificate();
-        private static readonly XPaymentAdjustment cc = new ClubCard();
-        private static readonly XPaymentAdjustment a = new Advance();
+        private static readonly XPaymentAdjustment discount = new Discount();
+        private static readonly XPaymentAdjustment bonus_account = new BonusAccount();
+        private static readonly XPaymentAdjustment gift_certificate = new GiftCertificate();
+        private static readonly XPaymentAdjustment club_card = new ClubCard();
+        private static readonly XPaymentAdjustment advance = new Advance();
         private static readonly XPaymentAdjustment goods_sold = new GoodsSold();
         protected readonly Connection ekkr;
         protected readonly IEkkrConfig ekkr_config;
-        protected readonly fiscalline_generator CG;
+        protected readonly fiscalline_generator line_generator;
         protected bool has_adjustments;
         protected bool has_xlines;
         internal abstract ResponseMessageList command(string cmd);
@@ -56,7 +56,7 @@ namespace Brivato.Internal
         /// <summary>
         /// Драйвер ЭККА работает в режиме выдачи артикулов?
         /// </summary>
-        public bool ARMO2 { get { return CG is armo2_generator; } }
+        public bool ARMO2 { get { return line_generator is armo2_generator; } }
         //
         protected taxes_config taxes_config { get { return ekkr_config.Taxes; } }
         //
@@ -75,8 +75,8 @@ namespace Brivato.Internal
             // receipt command is sent.
             switch (config.РежимАртикульнойТаблицы)
             {
-                case РежимАртикульнойТаблицы.РегистрацияНовых4: CG = new armo0_generator(ekkr_config); break;
-                case РежимАртикульнойТаблицы.РегистрацияНовых9: CG = new armo2_generator(ekkr_config); break;
+                case РежимАртикульнойТаблицы.РегистрацияНовых4: line_generator = new armo0_generator(ekkr_config); break;
+                case РежимАртикульнойТаблицы.РегистрацияНовых9: line_generator = new armo2_generator(ekkr_config); break;
                 default:
                     throw new InvalidOperationException("Неподдерживаемый режим артикульной таблицы ЭККА");
             }
@@ -281,11 +281,11 @@ namespace Brivato.Internal
         {
             switch (t)
             {
-                case XPA.Bonus: return ba.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.Advance: return a.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.ClubCard: return cc.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.Discount: return d.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.GiftCertificate: return gc.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
                 case XPA.GoodsSold: return goods_sold.CreateCommand(sum, descr, vat1, vat2);
                 default:
                     throw new InvalidOperationException("Недопустимая форма оплаты");

@@ -263,18 +263,18 @@ namespace Brivato.Internal
 				}
 				
 				// Fixed ten-digit fields of the COMP reply: sale total at 10, its added-on taxes at
-				// 20 and sale-included taxes at 40, then the same three of the return at 50, 60 and
+				// 20 and its subtracted taxes at 40, then the same three of the return at 50, 60 and
 				// 80. The result is the net of both sides: a sale of 1000 with no taxes and no
 				// return gives 1000.
-				var sum = long.Parse(COMP.Substring(10, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var recv = long.Parse(COMP.Substring(20, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var change = long.Parse(COMP.Substring(40, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var p0 = long.Parse(COMP.Substring(50, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var p1 = long.Parse(COMP.Substring(60, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var p2 = long.Parse(COMP.Substring(80, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var r1 = sum + recv - change;
-				var r2 = p0 + p1 - p2;
-				return Math.Abs(r1 - r2);
+				var sale = long.Parse(COMP.Substring(10, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var sale_added_taxes = long.Parse(COMP.Substring(20, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var sale_subtracted_taxes = long.Parse(COMP.Substring(40, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var refund = long.Parse(COMP.Substring(50, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var refund_added_taxes = long.Parse(COMP.Substring(60, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var refund_subtracted_taxes = long.Parse(COMP.Substring(80, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var sale_total = sale + sale_added_taxes - sale_subtracted_taxes;
+				var refund_total = refund + refund_added_taxes - refund_subtracted_taxes;
+				return Math.Abs(sale_total - refund_total);
 			}
 		}
 		

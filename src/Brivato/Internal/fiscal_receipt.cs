@@ -105,18 +105,18 @@ namespace Brivato.Internal
                 // The close reply holds fixed 10-digit fields at offsets 10, 20, 40, 50, 60 and
                 // 80. NumberStyles.None rejects signs and spaces. A reply shorter than 90
                 // characters throws.
-                Int64 cash = Int64.Parse(COMP.Substring(10, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 noncash = Int64.Parse(COMP.Substring(20, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 back_c = Int64.Parse(COMP.Substring(40, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 back_n = Int64.Parse(COMP.Substring(50, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 dontknow_c = Int64.Parse(COMP.Substring(60, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 dontknow_n = Int64.Parse(COMP.Substring(80, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                // Result is |(cash + noncash - back_c) - (back_n + dontknow_c - dontknow_n)|. For
+                Int64 sale = Int64.Parse(COMP.Substring(10, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 sale_added_taxes = Int64.Parse(COMP.Substring(20, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 sale_subtracted_taxes = Int64.Parse(COMP.Substring(40, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 refund = Int64.Parse(COMP.Substring(50, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 refund_added_taxes = Int64.Parse(COMP.Substring(60, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 refund_subtracted_taxes = Int64.Parse(COMP.Substring(80, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                // Result is |(sale + sale_added_taxes - sale_subtracted_taxes) - (refund + refund_added_taxes - refund_subtracted_taxes)|. For
                 // example, 1500, 500 and 200 with the rest 0 gives 1800. The sign is dropped, so a
                 // net refund reads the same as a sale of that size.
-                Int64 sell = cash + noncash - back_c;
-                Int64 back = back_n + dontknow_c - dontknow_n;
-                return Math.Abs(sell - back);
+                Int64 sale_total = sale + sale_added_taxes - sale_subtracted_taxes;
+                Int64 refund_total = refund + refund_added_taxes - refund_subtracted_taxes;
+                return Math.Abs(sale_total - refund_total);
             }
         }
         /// <summary>

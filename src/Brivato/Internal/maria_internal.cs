@@ -26,13 +26,13 @@ namespace Brivato.Internal
 	sealed partial class maria_internal : IEkkrConfig, IDisposable
 	{
 		//transfer receipt
-		transfer_receipt _tr;
-		transfer_receipt trfr
+		transfer_receipt transfer;
+		transfer_receipt open_transfer
 		{
-			get { return _tr ?? throw new InvalidOperationException("Чек перевода не открыт"); }
+			get { return transfer ?? throw new InvalidOperationException("Чек перевода не открыт"); }
 		}
 
-		bool has_transfer_receipt { get { return _tr != null; } }
+		bool has_transfer_receipt { get { return transfer != null; } }
 
 		public void OpenTransferReceipt([KnownEnumValue] TransferReceiptDirection dir, [String(1, 160)] string description)
 		{
@@ -48,7 +48,7 @@ namespace Brivato.Internal
 				default:
 					throw new ArgumentException();
 			}
-			_tr = new transfer_receipt(dir) { Description = description };
+			transfer = new transfer_receipt(dir) { Description = description };
 		}
 
 		public void SetTransferSender(
@@ -72,18 +72,18 @@ namespace Brivato.Internal
 			[Range(0, 8)] int tax1, 
 			[Range(0, 8)] int tax2, 
 			TaxCombiningMode mode
-			) { trfr.Amount = new AmountWithTaxes(amount, tax1, tax2, mode); }
+			) { open_transfer.Amount = new AmountWithTaxes(amount, tax1, tax2, mode); }
 
 		public void SetTransferFee(
 			[NonNegative] int amount, 
 			[Range(0, 8)] int tax1, 
 			[Range(0, 8)] int tax2, 
 			TaxCombiningMode mode
-			) { trfr.Fee = new AmountWithTaxes(amount, tax1, tax2, mode); }
+			) { open_transfer.Fee = new AmountWithTaxes(amount, tax1, tax2, mode); }
 
 		public void SetTransferPayment([Range(0, 9)] int payment_form_id, string payment_system_name, string payment_system_transaction_id)
 		{
-			var a = trfr;
+			var a = open_transfer;
 			a.PaymentFormNumber = payment_form_id;
 			a.PaymentSystemName = payment_system_name;
 			a.TransactionId = payment_system_transaction_id;
@@ -91,7 +91,7 @@ namespace Brivato.Internal
 
 		public void CloseTransferReceipt(bool print_form)
 		{
-			var a = trfr;
+			var a = open_transfer;
 			try
 			{
 				var args = new object[7];
@@ -110,7 +110,7 @@ namespace Brivato.Internal
 			{
 				// Cleared even when PSUM fails, so a failed close never leaves the transfer
 				// receipt open on this side.
-				_tr = null;
+				transfer = null;
 			}
 		}
 
@@ -163,7 +163,7 @@ namespace Brivato.Internal
 		/// A transfer receipt counts as an open receipt even though it does not live in the receipt
 		/// field.
 		/// </summary>
-		bool has_open_receipt { get { return (receipt?.IsOpen ?? false) || _tr != null; } }
+		bool has_open_receipt { get { return (receipt?.IsOpen ?? false) || transfer != null; } }
 
 		/// <summary>
 		/// True when the device's expected commands include PREP or DBEG.
@@ -186,7 +186,7 @@ namespace Brivato.Internal
 			ekkr.FailSafeCommand("CANC");
 			ekkr.FailSafeCommand("CTXT");
 			receipt = null;
-			_tr = null;
+			transfer = null;
 		}
 
 		public void ArticleReport()
@@ -225,17 +225,17 @@ namespace Brivato.Internal
 		/// Read from the device once and then cached. Two threads may both query, and the later
 		/// result is stored.
 		/// </summary>
-		volatile taxes_config _tcc;
+		volatile taxes_config _taxes;
 		public taxes_config Taxes
 		{
 			get
 			{
-				if (_tcc != null) return _tcc;
-				var cnaml = ekkr.GetValueFailsafe("CNAL");
-				var cnam4 = ekkr.FailSafeCommand("CNAL+").GetMessageStartsWith("CNAM").Text.Substring(4);
-				var tcc = new taxes_config(cnaml, cnam4);
-				_tcc = tcc;
-				return tcc;
+				if (_taxes != null) return _taxes;
+				var cnal = ekkr.GetValueFailsafe("CNAL");
+				var cnam = ekkr.FailSafeCommand("CNAL+").GetMessageStartsWith("CNAM").Text.Substring(4);
+				var taxes = new taxes_config(cnal, cnam);
+				_taxes = taxes;
+				return taxes;
 			}
 		}
 
@@ -436,13 +436,13 @@ namespace Brivato.Internal
 				try
 				{
 					ekkr.FailSafeCommand("ARMO2");
-					atm = Data.РежимАртикульнойТаблицы.РегистрацияНовых9;
+					article_mode = Data.РежимАртикульнойТаблицы.РегистрацияНовых9;
 				}
 				catch (Exception e)
 				{
 					// Clearing the cache makes the next РежимАртикульнойТаблицы(false) read the
 					// real mode from the device instead of trusting a guess.
-					atm = null;
+					article_mode = null;
 					logger.Error("При попытке изменить режим артикульной таблица ЭККА произошла ошибка: {0}", (Compact)e);
 				}
 			}
@@ -479,7 +479,7 @@ namespace Brivato.Internal
 		public void SetArticleMode([NonNegative] int ArticleMode)
 		{
 			ekkr.FailSafeCommand("ARMO{0}", ArticleMode);
-			atm = (Data.РежимАртикульнойТаблицы)ArticleMode;
+			article_mode = (Data.РежимАртикульнойТаблицы)ArticleMode;
 		}
 
 		public void SetCurrentCheckDirection([Values(0, 1)] int CheckDirection)
@@ -526,7 +526,7 @@ namespace Brivato.Internal
 			throw new NotSupportedException();
 		}
 
-		Data.РежимАртикульнойТаблицы? atm;
+		Data.РежимАртикульнойТаблицы? article_mode;
 		Data.РежимАртикульнойТаблицы IEkkrConfig.РежимАртикульнойТаблицы { get { return РежимАртикульнойТаблицы(false); } }
 		/// <summary>
 		/// Returns the cached mode unless refresh is true or nothing is cached yet. The mode is one
@@ -534,7 +534,7 @@ namespace Brivato.Internal
 		/// </summary>
 		public Data.РежимАртикульнойТаблицы РежимАртикульнойТаблицы(bool refresh)
 		{
-			if (atm != null && !refresh) return atm.Value;
+			if (article_mode != null && !refresh) return article_mode.Value;
 			var glcn = ekkr.GetValueFailsafe("GLCN");
 			switch (glcn.Length)
 			{
@@ -542,7 +542,7 @@ namespace Brivato.Internal
 				// holds it at index 48. Any other length throws.
 				case 37:
 					var artm = (Data.РежимАртикульнойТаблицы)int.Parse(glcn.Substring(30, 1));
-					atm = artm;
+					article_mode = artm;
 					logger.Info("Режим артикульной таблицы: {0}", artm);
 					return artm;
 
@@ -550,7 +550,7 @@ namespace Brivato.Internal
 				case 55:
 					var artm23 = (Data.РежимАртикульнойТаблицы)int.Parse(glcn.Substring(48, 1));
 					logger.Info("Режим артикульной таблицы: {0}", artm23);
-					atm = artm23;
+					article_mode = artm23;
 					return artm23;
 
 				default:
@@ -1256,7 +1256,7 @@ namespace Brivato.Internal
 			ekkr.Command("CUTR{0}{1}{2}", cutterOn, beepOn, partialCutOn);
 		}
 
-		private volatile PrinterMessageQueue pmq;
+		private volatile PrinterMessageQueue printer_messages;
 
 		/// <summary>
 		/// Waits at most 200 ms for the connection lock. Without it the port is still closed, but
@@ -1264,16 +1264,16 @@ namespace Brivato.Internal
 		/// </summary>
 		public void Done()
 		{
-			bool lw = Monitor.TryEnter(ekkr, 200);
+			bool locked = Monitor.TryEnter(ekkr, 200);
 			try
 			{
-				if (!lw) logger.Warn("Принудительный разрыв соединения с ЭККА");
+				if (!locked) logger.Warn("Принудительный разрыв соединения с ЭККА");
 				// Forces protocol detection again on the next connection, which may be to a
 				// different device.
 				mdmd_version = mdmd_protocol_version.Unknown;
 				try
 				{
-					if (receipt != null && lw)
+					if (receipt != null && locked)
 					{
 						ekkr.Command("CANC");
 						receipt = null;
@@ -1287,7 +1287,7 @@ namespace Brivato.Internal
 			}
 			finally
 			{
-				if (lw)
+				if (locked)
 					Monitor.Exit(ekkr);
 			}
 			PPOBusyForm.HideNow();
@@ -1493,14 +1493,14 @@ namespace Brivato.Internal
 		{
 			if (rs.Text.StartsWith("pset"))
 				last_pset = rs.Text.Substring(4);
-			var q = pmq;
+			var q = printer_messages;
 			if (q != null && rq == q.Request)
 				q.Enqueue(rs);
 		}
 
 		public string LowGetNextPendingPrinterMessage([NonNegative] int TimeoutMilliseconds)
 		{
-			var q = pmq;
+			var q = printer_messages;
 			if (q == null) return null;
 			return q.DequeueOrNull(TimeoutMilliseconds);
 		}
@@ -1512,7 +1512,7 @@ namespace Brivato.Internal
 		/// </summary>
 		public void LowSendMessageToPrinter([NotNull] string TextMessage)
 		{
-			pmq = new PrinterMessageQueue(TextMessage);
+			printer_messages = new PrinterMessageQueue(TextMessage);
 			Task.Factory.StartNew(() => ekkr.Command(TextMessage));
 		}
 
@@ -2062,19 +2062,19 @@ namespace Brivato.Internal
 		/// </summary>
 		void settlement_internal(CancellationToken ct = default(CancellationToken))
 		{
-			var prev_mix = документов_для_дпа_в_очереди();
-			if (prev_mix == 0) { logger.Info("Нет документов для передачи в ДПА"); return; }
+			var prev_queued = документов_для_дпа_в_очереди();
+			if (prev_queued == 0) { logger.Info("Нет документов для передачи в ДПА"); return; }
 			lock (ekkr)
 				while (true)
 				{
 					ct.ThrowIfCancellationRequested();
 					MDMD(35, 0xBB).ThrowIfNotOk(66);
-					var curr_mix = документов_для_дпа_в_очереди();
-					var posted = prev_mix - curr_mix;
+					var curr_queued = документов_для_дпа_в_очереди();
+					var posted = prev_queued - curr_queued;
 					logger.Debug("Отправлено документов в ДПА: {0}", posted);
-					if (curr_mix == 0) { logger.Debug("Все документы отправлены в ДПА"); return; }
+					if (curr_queued == 0) { logger.Debug("Все документы отправлены в ДПА"); return; }
 					if (posted == 0) { logger.Warn("Неизвестная ошибка отправки данных в ДПА"); throw new InvalidOperationException("Ошибка отправки данных в ДПА"); }
-					prev_mix = curr_mix;
+					prev_queued = curr_queued;
 				}
 		}
 

@@ -11,17 +11,17 @@ namespace Brivato.Internal
 	class AddinMethod
 	{
 		public readonly int Index;
-		readonly AddinMethodAttribute A;
+		readonly AddinMethodAttribute attribute;
 		public readonly ParameterInfo[] Parameters;
-		internal readonly MethodInfo M;
+		internal readonly MethodInfo method;
 		public readonly bool HasByRefParams;
 		public readonly bool IsMixIn;
 
 		public AddinMethod(int index, AddinMethodAttribute addinMethodAttribute, MethodInfo methodInfo, bool IsMixIn)
 		{
 			Index = index;
-			A = addinMethodAttribute;
-			M = methodInfo;
+			attribute = addinMethodAttribute;
+			method = methodInfo;
 			Parameters = methodInfo.GetParameters();
 			this.IsMixIn = IsMixIn;
 			HasByRefParams = Parameters.Any(a => a.ParameterType.IsByRef);
@@ -33,10 +33,10 @@ namespace Brivato.Internal
 			{
 				// An attribute with no names falls back to the CLR method name, so PublicNames is
 				// never empty, and Name relies on that.
-				if (A.Names.Any())
-					return A.Names;
+				if (attribute.Names.Any())
+					return attribute.Names;
 				else
-					return new string[] { M.Name };
+					return new string[] { method.Name };
 			}
 		}
 
@@ -48,7 +48,7 @@ namespace Brivato.Internal
 			{
 				// A void method flagged ReturnsTrueOnSuccess still reports a return value to the
 				// host.
-				return M.ReturnType != typeof(void) || A.ReturnsTrueOnSuccess;
+				return method.ReturnType != typeof(void) || attribute.ReturnsTrueOnSuccess;
 			}
 		}
 
@@ -63,9 +63,9 @@ namespace Brivato.Internal
 			return (index < Parameters.Length) ? Parameters[index].ParameterType.IsByRef : false;
 		}
 
-		internal object Invoke(object Target, object[] P)
+		internal object Invoke(object target, object[] args)
 		{
-			return M.Invoke(Target, P);
+			return method.Invoke(target, args);
 		}
 
 		public string Name
@@ -82,7 +82,7 @@ namespace Brivato.Internal
 			{
 				// True only for void methods. A non-void method with the flag returns its own
 				// value.
-				return M.ReturnType == typeof(void) && A.ReturnsTrueOnSuccess;
+				return method.ReturnType == typeof(void) && attribute.ReturnsTrueOnSuccess;
 			}
 		}
 	}

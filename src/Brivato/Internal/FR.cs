@@ -167,16 +167,16 @@ namespace Brivato.Internal
             var Qty = (decimal)Quantity;
             // Price, sum and the НДС rate are rounded to two places, halves away from zero: 2.345
             // gives 2.35.
-            var TotalPrice = Decimal.Round((decimal)Price, 2, MidpointRounding.AwayFromZero);
-            var TotalSum = Decimal.Round((decimal)Sum, 2, MidpointRounding.AwayFromZero);
-            var Dept = (decimal)НДС;
-            var Tax = Decimal.Round(Dept, 2, MidpointRounding.AwayFromZero);
+            var RoundedPrice = Decimal.Round((decimal)Price, 2, MidpointRounding.AwayFromZero);
+            var RoundedSum = Decimal.Round((decimal)Sum, 2, MidpointRounding.AwayFromZero);
+            var Vat = (decimal)НДС;
+            var Tax = Decimal.Round(Vat, 2, MidpointRounding.AwayFromZero);
 
             // Whole quantities are sent as indivisible; fractional ones let the device choose.
             if (Qty % 1 == 0)
-                devices[DeviceID].FiscalLine(Name, Qty, TotalPrice, TotalSum, Tax, null, null, FiscalLineOptions.Indivisible);
+                devices[DeviceID].FiscalLine(Name, Qty, RoundedPrice, RoundedSum, Tax, null, null, FiscalLineOptions.Indivisible);
             else
-                devices[DeviceID].FiscalLine(Name, Qty, TotalPrice, TotalSum, Tax, null, null, FiscalLineOptions.Auto);
+                devices[DeviceID].FiscalLine(Name, Qty, RoundedPrice, RoundedSum, Tax, null, null, FiscalLineOptions.Auto);
         }
 
         [AddinMethod("CloseCheck", "ЗакрытьЧек", ReturnsTrueOnSuccess = true)]

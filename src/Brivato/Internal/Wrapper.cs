@@ -73,17 +73,17 @@ namespace Brivato.Internal
         /// </returns>
         public object Call(int id, object[] P)
         {
-            var P_str = fmt_args(P);
-            Console.WriteLine("{0}.Call(#{1}, {2})", Target.GetType().Name, id, P_str);
+            var args_text = fmt_args(P);
+            Console.WriteLine("{0}.Call(#{1}, {2})", Target.GetType().Name, id, args_text);
             // id indexes Meta.Methods; mix-in methods run on this Wrapper, others on Target.
             var m = Meta.Methods[id];
             if (!m.IsMixIn)
             {
                 try
                 {
-                    Console.WriteLine("{0}.{1}({2})", Target.GetType().Name, m.Name, P_str);
+                    Console.WriteLine("{0}.{1}({2})", Target.GetType().Name, m.Name, args_text);
                     var rv = m.Invoke(Target, P);
-                    Console.WriteLine("{0}.{1}({2}) = {3}", Target.GetType().Name, m.Name, P_str, rv);
+                    Console.WriteLine("{0}.{1}({2}) = {3}", Target.GetType().Name, m.Name, args_text, rv);
                     // Methods marked ReturnsTrueOnSuccess report true to the caller instead of
                     // their own result; failures surface as exceptions.
                     return m.ReturnsTrueOnSuccess ? true : rv;
@@ -93,21 +93,21 @@ namespace Brivato.Internal
                     // Reflection wraps the method's exception, so the inner one is stored for
                     // GetLastError.
                     last_error = (e.InnerException ?? e);
-                    logger.Error("{0}.{1}({2}): {3}, {4}", Target.GetType().Name, m.Name, P_str, last_error.GetType().Name, last_error.Message);
+                    logger.Error("{0}.{1}({2}): {3}, {4}", Target.GetType().Name, m.Name, args_text, last_error.GetType().Name, last_error.Message);
                     throw;
                 }
                 catch (Exception e)
                 {
                     last_error = e;
-                    logger.Fatal("{0}.{1}({2}): {3}, {4}", Target.GetType().Name, m.Name, P_str, last_error.GetType().Name, last_error.Message);
+                    logger.Fatal("{0}.{1}({2}): {3}, {4}", Target.GetType().Name, m.Name, args_text, last_error.GetType().Name, last_error.Message);
                     throw;
                 }
             }
             else
             {
-                Console.WriteLine("{0}.{1}({2})", GetType().Name, m.Name, P_str);
+                Console.WriteLine("{0}.{1}({2})", GetType().Name, m.Name, args_text);
                 var rv = m.Invoke(this, P);
-                Console.WriteLine("{0}.{1}({2}) = {3}", GetType().Name, m.Name, P_str, rv);
+                Console.WriteLine("{0}.{1}({2}) = {3}", GetType().Name, m.Name, args_text, rv);
                 return m.ReturnsTrueOnSuccess ? true : rv;
             }
         }
@@ -135,22 +135,22 @@ namespace Brivato.Internal
         {
             get {
                 // Falls back to the class name when Target has no AddinName attribute.
-                var A = (AddinNameAttribute)Attribute.GetCustomAttribute(Target.GetType(), typeof(AddinNameAttribute));
-                return A != null ? A.Name : Target.GetType().Name;
+                var attribute = (AddinNameAttribute)Attribute.GetCustomAttribute(Target.GetType(), typeof(AddinNameAttribute));
+                return attribute != null ? attribute.Name : Target.GetType().Name;
             }
         }
 
-        static string fmt_args(object[] A)
+        static string fmt_args(object[] args)
         {
-            if (A == null)
+            if (args == null)
                 return null;
             else
-                return String.Join(", ", fmt_args_internal(A).ToArray());
+                return String.Join(", ", fmt_args_internal(args).ToArray());
         }
 
-        static IEnumerable<string> fmt_args_internal(object[] A)
+        static IEnumerable<string> fmt_args_internal(object[] args)
         {
-            foreach (var a in A)
+            foreach (var a in args)
                 if (a != null)
                     yield return String.Format("{0}({1})", a, a.GetType().Name);
                 else

@@ -57,14 +57,14 @@ namespace Brivato.Internal
 
 
 
-        internal static string line_as_hex(BitArray L)
+        internal static string line_as_hex(BitArray bits)
         {
             // Four bits make one hex digit, so 432 bits give 108 characters. Bits past a multiple
             // of 4 are dropped.
-            char[] hex = new char[L.Length >> 2];
+            char[] hex = new char[bits.Length >> 2];
             for (int i = 0; i < hex.Length; i++)
             {
-                int h = get_4_bits(L, i * 4);
+                int h = get_4_bits(bits, i * 4);
                 hex[i] = "0123456789ABCDEF"[h];
             }
             return new string(hex);
@@ -73,23 +73,23 @@ namespace Brivato.Internal
         /// <summary>
         /// Значение четырёх последовательных бит (старший бит первым)
         /// </summary>
-        /// <param name="L"></param>
+        /// <param name="bits"></param>
         /// <param name="ofs"></param>
         /// <returns></returns>
-        private static int get_4_bits(BitArray L, int ofs)
+        private static int get_4_bits(BitArray bits, int ofs)
         {
-            int ghi = 0;
-            if (L[ofs]) ghi += 8;
+            int value = 0;
+            if (bits[ofs]) value += 8;
             ++ofs;
 
-            if (L[ofs]) ghi += 4;
+            if (bits[ofs]) value += 4;
             ++ofs;
 
-            if (L[ofs]) ghi += 2;
+            if (bits[ofs]) value += 2;
             ++ofs;
 
-            if (L[ofs]) ghi += 1;
-            return ghi;
+            if (bits[ofs]) value += 1;
+            return value;
         }
         private BitArray line(int lineNumber)
         {

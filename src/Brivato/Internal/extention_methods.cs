@@ -111,18 +111,18 @@ namespace Brivato.Internal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static T Stub<T>(this Logger logger, T value)
         {
-            var bt = new System.Diagnostics.StackFrame(1);
-            var n = bt.GetMethod();
-            logger.Warn("STUB: {0}.{1}", n.DeclaringType.FullName, n.Name);
+            var frame = new System.Diagnostics.StackFrame(1);
+            var caller = frame.GetMethod();
+            logger.Warn("STUB: {0}.{1}", caller.DeclaringType.FullName, caller.Name);
             return value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Stub(this Logger logger)
         {
-            var bt = new System.Diagnostics.StackFrame(1);
-            var n = bt.GetMethod();
-            logger.Warn("STUB: {0}.{1}", n.DeclaringType.FullName, n.Name);
+            var frame = new System.Diagnostics.StackFrame(1);
+            var caller = frame.GetMethod();
+            logger.Warn("STUB: {0}.{1}", caller.DeclaringType.FullName, caller.Name);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Brivato.Internal
     	protected const int max_basic_PFs = 4;
     	protected const int max_PFs = 20;
 
-    	private readonly int[] s = new int[max_PFs];
+    	private readonly int[] amounts = new int[max_PFs];
     	protected readonly int[] xpf_map = new int[max_PFs];
 
     	private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
@@ -31,30 +31,30 @@ namespace Brivato.Internal
     	}
 
     	public PaymentSet(int p0) {
-    		s[0] = p0;
+    		amounts[0] = p0;
     	}
 
     	public PaymentSet(int p0, int p1) {
-    		s[0] = p0;
-    		s[1] = p1;
+    		amounts[0] = p0;
+    		amounts[1] = p1;
     	}
 
     	public PaymentSet(int p0, int p1, int p2) {
-    		s[0] = p0;
-    		s[1] = p1;
-    		s[2] = p2;
+    		amounts[0] = p0;
+    		amounts[1] = p1;
+    		amounts[2] = p2;
     	}
 
     	public PaymentSet(int p0, int p1, int p2, int p3) {
-    		s[0] = p0;
-    		s[1] = p1;
-    		s[2] = p2;
-    		s[3] = p3;
+    		amounts[0] = p0;
+    		amounts[1] = p1;
+    		amounts[2] = p2;
+    		amounts[3] = p3;
     	}
 
     	public int this[int index] {
-    		get { return s[index]; }
-    		set { s[index] = value; }
+    		get { return amounts[index]; }
+    		set { amounts[index] = value; }
     	}
 
     	/// <summary>
@@ -62,44 +62,44 @@ namespace Brivato.Internal
     	/// meaning the plain basic form.
     	/// </summary>
     	public int this[int index, int? ext_id] {
-    		get { return (xpf_map[index] == ext_id.GetValueOrDefault()) ? s[index] : 0; }
+    		get { return (xpf_map[index] == ext_id.GetValueOrDefault()) ? amounts[index] : 0; }
     		set {
     			// Refuses to overwrite a nonzero amount that belongs to a different extended form,
     			// so two extended forms never share one basic slot; a zero amount may be
     			// reassigned freely.
-    			if (s[index] != 0 && xpf_map[index] != ext_id.GetValueOrDefault()) {
+    			if (amounts[index] != 0 && xpf_map[index] != ext_id.GetValueOrDefault()) {
     				logger.Error("Невозможно одновременно использовать две расширеные формы оплаты ({0} и {1}) с одинаковой основной формой оплаты ({2})", xpf_map[index], ext_id, index);
     				throw new InvalidOperationException("Недопустимая комбинация форм оплаты");
     			}
-    			s[index] = value;
+    			amounts[index] = value;
     			xpf_map[index] = ext_id.GetValueOrDefault();
     		}
     	}
 
     	protected bool HasMappedForms {
-    		get { return Enumerable.Range(0, max_PFs).Any(i => s[i] != 0 && xpf_map[i] != 0); }
+    		get { return Enumerable.Range(0, max_PFs).Any(i => amounts[i] != 0 && xpf_map[i] != 0); }
     	}
 
     	public bool HasExtended {
     		// Slots 4 to 19 are the forms beyond max_basic_PFs; any nonzero amount there switches
     		// COMP to the long format.
-    		get { return Enumerable.Range(4, 16).Any(i => s[i] != 0); }
+    		get { return Enumerable.Range(4, 16).Any(i => amounts[i] != 0); }
     	}
 
     	public string COMP(ulong s1, ulong s2, string rrn) {
     		if (!HasExtended) {
     			// The short format lists the four basic forms in reverse order, slot 3 first, and
     			// appends rrn without a length prefix.
-    			return string.Format("COMP{0:D10}{1:D10}{2:D10}{3:D10}{4:D10}{5:D10}{6}", s1, s2, s[3], s[2], s[1], s[0], rrn);
+    			return string.Format("COMP{0:D10}{1:D10}{2:D10}{3:D10}{4:D10}{5:D10}{6}", s1, s2, amounts[3], amounts[2], amounts[1], amounts[0], rrn);
     		}
 
     		var sb = new StringBuilder();
     		sb.AppendFormat("comp{0:D10}{1:D10}", s1, s2);
     		for (int i=0; i<max_PFs; i++) {
-    			if (s[i] != 0) {
+    			if (amounts[i] != 0) {
     				// Each nonzero slot is written as a two-digit index plus a ten-digit amount,
     				// e.g. slot 5 with 300 gives "050000000300"; zero slots are omitted.
-    				sb.AppendFormat("{0:D2}{1:D10}", i, s[i]);
+    				sb.AppendFormat("{0:D2}{1:D10}", i, amounts[i]);
     			}
     		}
     		// The long format prefixes rrn with its two-digit length; an rrn of 100 characters or
@@ -307,7 +307,7 @@ namespace Brivato.Internal
     	}
 
     	private static string encode128b(string barcode) {
-    		var ea  = barcode.Select(c => {
+    		var values  = barcode.Select(c => {
     			if (c>=' ' && c<= '~') {
     				return (byte)(c-32);
     			}
@@ -315,8 +315,8 @@ namespace Brivato.Internal
     		});
     		// Prepends value 104, the Code 128 Start B symbol; characters map to values by
     		// subtracting 32.
-    		var eab = Enumerable.Repeat((byte)104, 1).Concat(ea);
-    		return Encoding.ASCII.GetString(eab.ToArray());
+    		var with_start = Enumerable.Repeat((byte)104, 1).Concat(values);
+    		return Encoding.ASCII.GetString(with_start.ToArray());
     	}
     }
 
@@ -344,12 +344,12 @@ namespace Brivato.Internal
     		if (image.Height > 160) throw new ArgumentOutOfRangeException("Высота картинки не может превышать 160");
     		// Rows are sent in whole bytes, so width rounds up to a multiple of eight and the
     		// image is centered in the padding; e.g. width 150 gives 19 bytes, 152 bits, offset 1.
-    		var B = (image.Width + 7) / 8;
-    		var W = B*8;
-    		var offset = (W - image.Width)/2;
-    		yield return "GCSZ{1:D2}{2:D2}{3:D3}{4:D3}".FormatWith(null, B, zoom_x, image.Height, zoom_y);
+    		var row_bytes = (image.Width + 7) / 8;
+    		var row_bits = row_bytes*8;
+    		var offset = (row_bits - image.Width)/2;
+    		yield return "GCSZ{1:D2}{2:D2}{3:D3}{4:D3}".FormatWith(null, row_bytes, zoom_x, image.Height, zoom_y);
     		for (int y=0; y<image.Height; y++) {
-    			var bits = new BitArray(W);
+    			var bits = new BitArray(row_bits);
     			var data = image.LockBits(new Rectangle(0, y, image.Width, 1), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
     			var buf = new byte[data.Stride];
     			Marshal.Copy(data.Scan0, buf, 0, buf.Length);

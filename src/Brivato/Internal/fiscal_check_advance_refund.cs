@@ -36,8 +36,8 @@ namespace Brivato.Internal
 			}
 			else
 			{
-				var _t2 = amount * 1000;
-				if (_t2 == Math.Truncate(_t2))
+				var thousandths = amount * 1000;
+				if (thousandths == Math.Truncate(thousandths))
 				{
 					кол = amount.toInt32(6, 3);
 					def = 0;
@@ -49,8 +49,8 @@ namespace Brivato.Internal
 			}
 			// The price is in hundredths and a zero quantity counts as one: price 1999 with amount
 			// 1.5 gives 29.985, rounded away from zero to 29.99.
-			var t = Math.Round((amount == 0M ? 1M : amount) * price * 0.01M, 2, MidpointRounding.AwayFromZero);
-			бабло += t;
+			var line_sum = Math.Round((amount == 0M ? 1M : amount) * price * 0.01M, 2, MidpointRounding.AwayFromZero);
+			бабло += line_sum;
 			int процент = 0;
 			var нуваНаименование = name.Cut(32);
 			command("AVLS{1:D9}{2:D6}{3:D1}{4:D1}{5}", null, цена, кол, def, процент, нуваНаименование);

@@ -39,13 +39,13 @@ namespace Brivato.Internal
 
 		void расчитать_наложеные_налоги(decimal sum, int Tax1Index, int Tax2Index)
 		{
-			decimal noloj = 0;
+			decimal added_taxes = 0;
 			if(наложеный_д(Tax1Index))
-				noloj += Math.Round(sum * taxes_config[Tax1Index].rate * .01m, 2, MidpointRounding.AwayFromZero);
+				added_taxes += Math.Round(sum * taxes_config[Tax1Index].rate * .01m, 2, MidpointRounding.AwayFromZero);
 			if(наложеный_д(Tax2Index))
-				noloj += Math.Round(sum * taxes_config[Tax2Index].rate * .01m, 2, MidpointRounding.AwayFromZero);
+				added_taxes += Math.Round(sum * taxes_config[Tax2Index].rate * .01m, 2, MidpointRounding.AwayFromZero);
 			// The total is stored in kopecks, so 0.50 becomes 50.
-			нн.Add((long)(noloj * 100), ТекущееНаправлениеЧека);
+			нн.Add((long)(added_taxes * 100), ТекущееНаправлениеЧека);
 		}
 
 		bool наложеный_д(int taxindex)

@@ -241,7 +241,7 @@ namespace Brivato.Internal
         [AddinMethod("GetLineLength", "ПолучитьШиринуСтроки", ReturnsTrueOnSuccess = true)]
         public void GetLineLength(string DeviceID, out int LineLength)
         {
-            LineLength = 43;
+            LineLength = EKKR.Consts.MaxLineLength;
         }
 
         [AddinMethod("PrintPReportDate", "НапечататьПериодическийОтчетПоДатам", ReturnsTrueOnSuccess = true)]

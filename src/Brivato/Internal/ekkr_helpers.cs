@@ -83,7 +83,7 @@ namespace Brivato.Internal
     	public bool HasExtended {
     		// Slots 4 to 19 are the forms beyond max_basic_PFs; any nonzero amount there switches
     		// COMP to the long format.
-    		get { return Enumerable.Range(4, 16).Any(i => amounts[i] != 0); }
+    		get { return Enumerable.Range(max_basic_PFs, max_PFs - max_basic_PFs).Any(i => amounts[i] != 0); }
     	}
 
     	public string COMP(ulong s1, ulong s2, string rrn) {
@@ -282,7 +282,7 @@ namespace Brivato.Internal
     		int OJ = PrintOnJornal         == 0 ? 0 : 1;
     		int BS = UseBoldStyle;
     		// Text is cut to 43 characters, the device line limit used here.
-    		return build("TEXT{0}{1}{2}{3}", PB, OJ, BS, TextMessage == null || TextMessage.Length <= 43 ? TextMessage : TextMessage.Substring(0, 43));
+    		return build("TEXT{0}{1}{2}{3}", PB, OJ, BS, TextMessage == null || TextMessage.Length <= Consts.MaxLineLength ? TextMessage : TextMessage.Substring(0, Consts.MaxLineLength));
     	}
 
     	private static string build(string fmt, params object[] parameters) {

@@ -1653,7 +1653,7 @@ namespace Brivato.Internal
 
 		public void SetCheckHeadLine(string CheckText)
 		{
-			ekkr.FailSafeCommand("HEAD{0}", CheckText.Cut(43));
+			ekkr.FailSafeCommand("HEAD{0}", CheckText.Cut(Consts.MaxLineLength));
 		}
 
 		public void SetCheckMessagesMode([Values(0, 1, 2)] int CheckMessagesMode)

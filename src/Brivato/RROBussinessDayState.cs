@@ -1,6 +1,5 @@
 using System;
 using Brivato;
-using System;
 using Brivato.Internal;
 
 using System.Runtime.InteropServices;

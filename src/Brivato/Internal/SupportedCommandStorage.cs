@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Brivato;
-using System.Collections.Generic;
 using Brivato.Internal;
 using NLog;
 

@@ -109,7 +109,7 @@ namespace Brivato {
 			int cashless3 = convert.toInt32(безнал3, 10, 2);
 			// безнал2 goes before безнал1 because that is the parameter order of CloseCheckEx.
 			// Swapping them would book the cashless amounts to the wrong payment slots.
-			var sum = (int)proxy1.CloseCheckEx(Cash, cashless2, cashless1, cashless3, RRN);
+			var sum = proxy1.CloseCheckEx(Cash, cashless2, cashless1, cashless3, RRN);
 			// Converts the int result back to currency units, e.g. 1234 becomes 12.34.
 			return sum * 0.01m;
 		}

@@ -28,18 +28,18 @@ namespace Brivato
 				// An unknown payment type leaves sum at 0, so the indexer returns 0 rather than
 				// throwing.
 				D.TryGetValue(type, out sum);
-				return (decimal)sum * 0.01m;
+				return sum * 0.01m;
 			}
 		}
 
 		public IEnumerator<decimal> GetEnumerator()
 		{
-			return D.Values.Select(a => (decimal)a * 0.01m).GetEnumerator();
+			return D.Values.Select(a => a * 0.01m).GetEnumerator();
 		}
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
-			return D.Values.Select(a => (decimal)a * 0.01m).GetEnumerator();
+			return D.Values.Select(a => a * 0.01m).GetEnumerator();
 		}
 
 		/// <summary>

@@ -32,7 +32,7 @@ namespace Brivato.Internal
             var L = "0АБВГДЕЖЗ";
             var t1 = L[Tax1];
             var t2 = L[Tax2];
-            return String.Format("{0:D9}{1}{2}{3}", (int)Amount, (int)Mode, t1, t2);
+            return String.Format("{0:D9}{1}{2}{3}", Amount, (int)Mode, t1, t2);
         }
     }
 }

@@ -42,8 +42,7 @@ namespace Brivato.Internal
 
 		public override string ToString()
 		{
-			var str = Value.ToString("D");
-			return str;
+			return Value.ToString("D");
 		}
 
 		public string ToString(string fmt)

@@ -663,9 +663,8 @@ namespace Brivato.Internal
 			var quantity = (Quantity == 1 && (options & FiscalLineOptions.HideQuantity) == FiscalLineOptions.HideQuantity)
 				? 0 : (признак_делимости == 1 ? convert.toInt32(Quantity, 6, 3) : convert.toInt32(Quantity, default(int?)));
 			var price = convert.toInt32(Price, 9, 2);
-			var discountName1 = discountName;
 			var discountValue = convert.toInt32(discount, 9, 2);
-			var fiscalLine = open_receipt.AddFiscalLine(name, quantity, price, признак_делимости, налог, 0, artno, type, discountName1, discountValue);
+			var fiscalLine = open_receipt.AddFiscalLine(name, quantity, price, признак_делимости, налог, 0, artno, type, discountName, discountValue);
 			return fiscalLine * 0.01m;
 		}
 

@@ -29,9 +29,9 @@ namespace Brivato.Internal
             // Index 0 maps to '0' and 1..8 to letters, so tax rates must lie in 0..8. Amount is
             // padded to nine digits: 1234 with mode 1, taxes 1 and 0 gives 000001234 1 А 0 run
             // together.
-            var L = "0АБВГДЕЖЗ";
-            var t1 = L[Tax1];
-            var t2 = L[Tax2];
+            var letters = "0АБВГДЕЖЗ";
+            var t1 = letters[Tax1];
+            var t2 = letters[Tax2];
             return String.Format("{0:D9}{1}{2}{3}", Amount, (int)Mode, t1, t2);
         }
     }

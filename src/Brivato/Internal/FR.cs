@@ -51,22 +51,22 @@ namespace Brivato.Internal
         {
             try
             {
-                var frf = open(connectionString);
-                if (frf.ArticleMode != 2)
+                var device = open(connectionString);
+                if (device.ArticleMode != 2)
                     try
                     {
-                        frf.SetArticleMode(2);
+                        device.SetArticleMode(2);
                     }
                     catch (EkkrOperationErrorException x)
                     {
-                        frf.Close();
+                        device.Close();
                         if (x.ContainsMessage("SOFTNREP") && x.ContainsMessage("SOFTPROTOC"))
                             throw new InvalidOperationException("Конфигурация ЭККА не соответствует требованиям. Для работы требуется режим '2' артикульной таблицы");
                         throw;
                     }
                 // The device is added to the pool only after the mode check, so a failed open
                 // leaves nothing registered.
-                DeviceID = devices.Add(frf);
+                DeviceID = devices.Add(device);
             }
             catch (Exception)
             {
@@ -78,13 +78,13 @@ namespace Brivato.Internal
         private static M304ManagerApplication open(string connectionString)
         {
             var cs = new ConnectionString(connectionString);
-            var frf = new M304ManagerApplication()
+            var device = new M304ManagerApplication()
             {
                 ThrowExceptionsOnError = true,
                 ShowErrorMessages = Msgs.Never,
             };
-            frf.Open(cs.Port, cs.OperatorName, cs.Password);
-            return frf;
+            device.Open(cs.Port, cs.OperatorName, cs.Password);
+            return device;
         }
 
         [AddinMethod("Close", "Отключить", ReturnsTrueOnSuccess = true)]
@@ -128,30 +128,30 @@ namespace Brivato.Internal
             out int CheckNumber,
             out int SessionNumber)
         {
-            var frf = devices[DeviceID];
+            var device = devices[DeviceID];
             // отменяем открытый ранее чек
             if (CancelOpenedCheck)
             {
-                frf.AbortCheck();
+                device.AbortCheck();
                 text_documents.Remove(DeviceID);
             }
             if (IsFiscalCheck)
             {
                 if (!IsReturnCheck)
-                    frf.OpenCheck(null);
+                    device.OpenCheck(null);
                 else
-                    frf.OpenReturnCheck(null);
+                    device.OpenReturnCheck(null);
             }
             else
             {
-                frf.OpenTextDocument();
+                device.OpenTextDocument();
                 text_documents.Add(DeviceID);
             }
 
             // Fiscal receipts report the next check number, text documents the next document
             // number.
-            CheckNumber = IsFiscalCheck ? frf.NextCheckNumber : frf.NextDocumentNumber;
-            SessionNumber = frf.NextZNumber;
+            CheckNumber = IsFiscalCheck ? device.NextCheckNumber : device.NextDocumentNumber;
+            SessionNumber = device.NextZNumber;
         }
 
         [AddinMethod("PrintFiscalString", "НапечататьФискСтроку", ReturnsTrueOnSuccess = true)]
@@ -186,15 +186,15 @@ namespace Brivato.Internal
             double PayByCard = 0,
             double PayByCredit = 0)
         {
-            var frf = devices[DeviceID];
+            var device = devices[DeviceID];
             // A text document opened by OpenCheck is closed as one.
             if (text_documents.Contains(DeviceID))
             {
-                frf.CloseTextDocument(0);
+                device.CloseTextDocument(0);
                 text_documents.Remove(DeviceID);
             }
             else
-                frf.CloseCheck((decimal)Cash, (decimal)PayByCard, (decimal)PayByCredit, 0, null);
+                device.CloseCheck((decimal)Cash, (decimal)PayByCard, (decimal)PayByCredit, 0, null);
         }
 
         [AddinMethod("CancelCheck", "ОтменитьЧек", ReturnsTrueOnSuccess = true)]
@@ -226,8 +226,8 @@ namespace Brivato.Internal
                 string PrinterSerialNumber;
                 // Opens a connection of its own outside the pool and disposes it after reading the
                 // serial number.
-                using (var frf = open(ConnectionString))
-                    PrinterSerialNumber = frf.GetPrinterSerialNumber();
+                using (var device = open(ConnectionString))
+                    PrinterSerialNumber = device.GetPrinterSerialNumber();
                 AdditionalDescription = "Тест пройден, з/н: " + PrinterSerialNumber;
                 return true;
             }

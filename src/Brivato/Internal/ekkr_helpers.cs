@@ -86,15 +86,15 @@ namespace Brivato.Internal
     		get { return Enumerable.Range(max_basic_PFs, max_PFs - max_basic_PFs).Any(i => amounts[i] != 0); }
     	}
 
-    	public string COMP(ulong s1, ulong s2, string rrn) {
+    	public string COMP(ulong sale_sum, ulong refund_sum, string rrn) {
     		if (!HasExtended) {
     			// The short format lists the four basic forms in reverse order, slot 3 first, and
     			// appends rrn without a length prefix.
-    			return string.Format("COMP{0:D10}{1:D10}{2:D10}{3:D10}{4:D10}{5:D10}{6}", s1, s2, amounts[3], amounts[2], amounts[1], amounts[0], rrn);
+    			return string.Format("COMP{0:D10}{1:D10}{2:D10}{3:D10}{4:D10}{5:D10}{6}", sale_sum, refund_sum, amounts[3], amounts[2], amounts[1], amounts[0], rrn);
     		}
 
     		var sb = new StringBuilder();
-    		sb.AppendFormat("comp{0:D10}{1:D10}", s1, s2);
+    		sb.AppendFormat("comp{0:D10}{1:D10}", sale_sum, refund_sum);
     		for (int i=0; i<max_PFs; i++) {
     			if (amounts[i] != 0) {
     				// Each nonzero slot is written as a two-digit index plus a ten-digit amount,

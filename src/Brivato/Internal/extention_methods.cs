@@ -212,9 +212,9 @@ namespace Brivato.Internal
                                     IInvocation invocation,
                                     bool allow_missing_parameters = false)
         {
-            var Tm = m.GetParameters();
-            var Ts = invocation.Method.GetParameters();
-            return is_compatible_with(Tm, Ts, allow_missing_parameters);
+            var target_parameters = m.GetParameters();
+            var call_parameters = invocation.Method.GetParameters();
+            return is_compatible_with(target_parameters, call_parameters, allow_missing_parameters);
         }
 
         public static bool is_compatible_with(

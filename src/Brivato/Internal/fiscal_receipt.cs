@@ -372,15 +372,15 @@ namespace Brivato.Internal
                 // Totals go out as 10 digits with 2 decimals. Forced totals win over the
                 // accumulated sums. When the payment set yields an FOPL command, it is sent before
                 // COMP.
-                UInt64 r = convert.toUInt64(ForcedRetailSum ?? this.Sum, 10, 2);
-                UInt64 rr = convert.toUInt64(ForcedReturnSum ?? this.SumReturn, 10, 2);
+                UInt64 sale_sum = convert.toUInt64(ForcedRetailSum ?? this.Sum, 10, 2);
+                UInt64 refund_sum = convert.toUInt64(ForcedReturnSum ?? this.SumReturn, 10, 2);
                 string fopl_cmd = payments.FOPL;
                 if (fopl_cmd != null) ekkr.Command(fopl_cmd);
-                string comp_cmd = payments.COMP(r, rr, RRN);
-                string _COMP = ekkr.Command(comp_cmd).GetMessageStartsWith("COMP").Text.Substring(4);
-                COMP = _COMP;
+                string comp_cmd = payments.COMP(sale_sum, refund_sum, RRN);
+                string answer = ekkr.Command(comp_cmd).GetMessageStartsWith("COMP").Text.Substring(4);
+                COMP = answer;
                 IsOpen = false;
-                return _COMP;
+                return answer;
             }
             catch
             {

@@ -168,7 +168,7 @@ namespace Brivato.Internal
 		/// <summary>
 		/// True when the device's expected commands include PREP or DBEG.
 		/// </summary>
-		public bool ekkr_can_opened_receipt
+		public bool ekkr_can_open_receipt
 		{
 			get
 			{
@@ -461,7 +461,7 @@ namespace Brivato.Internal
 		/// </summary>
 		private void throw_if_already_opened()
 		{
-			if (has_open_receipt && !ekkr_can_opened_receipt)
+			if (has_open_receipt && !ekkr_can_open_receipt)
 				throw new InvalidOperationException("Нельзя открыть новый чек, пока не закрыт предыдущий");
 		}
 

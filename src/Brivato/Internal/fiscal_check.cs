@@ -198,7 +198,7 @@ namespace Brivato.Internal
 
 		public virtual void close_goods_group(string DiscountTotalsName, string UpcountTotalsName)
 		{
-			command("GREN{0}{1}", System.extention_methods.ForceLength(DiscountTotalsName, 22), UpcountTotalsName);
+			command("GREN{0}{1}", DiscountTotalsName.ForceLength(22), UpcountTotalsName);
 		}
 		
 		public virtual void print_barcode(int BarcodeType, int PlaceBelowFiscalPart, int PrintOnJornal, string Barcode)

@@ -51,22 +51,22 @@ namespace Brivato.Internal
         {
             try
             {
-                var frf = open(connectionString);
-                if (frf.ArticleMode != 2)
+                var device = open(connectionString);
+                if (device.ArticleMode != 2)
                     try
                     {
-                        frf.SetArticleMode(2);
+                        device.SetArticleMode(2);
                     }
                     catch (EkkrOperationErrorException x)
                     {
-                        frf.Close();
+                        device.Close();
                         if (x.ContainsMessage("SOFTNREP") && x.ContainsMessage("SOFTPROTOC"))
                             throw new InvalidOperationException("Конфигурация ЭККА не соответствует требованиям. Для работы требуется режим '2' артикульной таблицы");
                         throw;
                     }
                 // The device is added to the pool only after the mode check, so a failed open
                 // leaves nothing registered.
-                DeviceID = devices.Add(frf);
+                DeviceID = devices.Add(device);
             }
             catch (Exception)
             {
@@ -78,13 +78,13 @@ namespace Brivato.Internal
         private static M304ManagerApplication open(string connectionString)
         {
             var cs = new ConnectionString(connectionString);
-            var frf = new M304ManagerApplication()
+            var device = new M304ManagerApplication()
             {
                 ThrowExceptionsOnError = true,
                 ShowErrorMessages = Msgs.Never,
             };
-            frf.Open(cs.Port, cs.OperatorName, cs.Password);
-            return frf;
+            device.Open(cs.Port, cs.OperatorName, cs.Password);
+            return device;
         }
 
         [AddinMethod("Close", "Отключить", ReturnsTrueOnSuccess = true)]
@@ -128,30 +128,30 @@ namespace Brivato.Internal
             out int CheckNumber,
             out int SessionNumber)
         {
-            var frf = devices[DeviceID];
+            var device = devices[DeviceID];
             // отменяем открытый ранее чек
             if (CancelOpenedCheck)
             {
-                frf.AbortCheck();
+                device.AbortCheck();
                 text_documents.Remove(DeviceID);
             }
             if (IsFiscalCheck)
             {
                 if (!IsReturnCheck)
-                    frf.OpenCheck(null);
+                    device.OpenCheck(null);
                 else
-                    frf.OpenReturnCheck(null);
+                    device.OpenReturnCheck(null);
             }
             else
             {
-                frf.OpenTextDocument();
+                device.OpenTextDocument();
                 text_documents.Add(DeviceID);
             }
 
             // Fiscal receipts report the next check number, text documents the next document
             // number.
-            CheckNumber = IsFiscalCheck ? frf.NextCheckNumber : frf.NextDocumentNumber;
-            SessionNumber = frf.NextZNumber;
+            CheckNumber = IsFiscalCheck ? device.NextCheckNumber : device.NextDocumentNumber;
+            SessionNumber = device.NextZNumber;
         }
 
         [AddinMethod("PrintFiscalString", "НапечататьФискСтроку", ReturnsTrueOnSuccess = true)]
@@ -167,16 +167,16 @@ namespace Brivato.Internal
             var Qty = (decimal)Quantity;
             // Price, sum and the НДС rate are rounded to two places, halves away from zero: 2.345
             // gives 2.35.
-            var TotalPrice = Decimal.Round((decimal)Price, 2, MidpointRounding.AwayFromZero);
-            var TotalSum = Decimal.Round((decimal)Sum, 2, MidpointRounding.AwayFromZero);
-            var Dept = (decimal)НДС;
-            var Tax = Decimal.Round(Dept, 2, MidpointRounding.AwayFromZero);
+            var RoundedPrice = Decimal.Round((decimal)Price, 2, MidpointRounding.AwayFromZero);
+            var RoundedSum = Decimal.Round((decimal)Sum, 2, MidpointRounding.AwayFromZero);
+            var Vat = (decimal)НДС;
+            var Tax = Decimal.Round(Vat, 2, MidpointRounding.AwayFromZero);
 
             // Whole quantities are sent as indivisible; fractional ones let the device choose.
             if (Qty % 1 == 0)
-                devices[DeviceID].FiscalLine(Name, Qty, TotalPrice, TotalSum, Tax, null, null, FiscalLineOptions.Indivisible);
+                devices[DeviceID].FiscalLine(Name, Qty, RoundedPrice, RoundedSum, Tax, null, null, FiscalLineOptions.Indivisible);
             else
-                devices[DeviceID].FiscalLine(Name, Qty, TotalPrice, TotalSum, Tax, null, null, FiscalLineOptions.Auto);
+                devices[DeviceID].FiscalLine(Name, Qty, RoundedPrice, RoundedSum, Tax, null, null, FiscalLineOptions.Auto);
         }
 
         [AddinMethod("CloseCheck", "ЗакрытьЧек", ReturnsTrueOnSuccess = true)]
@@ -186,15 +186,15 @@ namespace Brivato.Internal
             double PayByCard = 0,
             double PayByCredit = 0)
         {
-            var frf = devices[DeviceID];
+            var device = devices[DeviceID];
             // A text document opened by OpenCheck is closed as one.
             if (text_documents.Contains(DeviceID))
             {
-                frf.CloseTextDocument(0);
+                device.CloseTextDocument(0);
                 text_documents.Remove(DeviceID);
             }
             else
-                frf.CloseCheck((decimal)Cash, (decimal)PayByCard, (decimal)PayByCredit, 0, null);
+                device.CloseCheck((decimal)Cash, (decimal)PayByCard, (decimal)PayByCredit, 0, null);
         }
 
         [AddinMethod("CancelCheck", "ОтменитьЧек", ReturnsTrueOnSuccess = true)]
@@ -226,8 +226,8 @@ namespace Brivato.Internal
                 string PrinterSerialNumber;
                 // Opens a connection of its own outside the pool and disposes it after reading the
                 // serial number.
-                using (var frf = open(ConnectionString))
-                    PrinterSerialNumber = frf.GetPrinterSerialNumber();
+                using (var device = open(ConnectionString))
+                    PrinterSerialNumber = device.GetPrinterSerialNumber();
                 AdditionalDescription = "Тест пройден, з/н: " + PrinterSerialNumber;
                 return true;
             }
@@ -241,7 +241,7 @@ namespace Brivato.Internal
         [AddinMethod("GetLineLength", "ПолучитьШиринуСтроки", ReturnsTrueOnSuccess = true)]
         public void GetLineLength(string DeviceID, out int LineLength)
         {
-            LineLength = 43;
+            LineLength = EKKR.Consts.MaxLineLength;
         }
 
         [AddinMethod("PrintPReportDate", "НапечататьПериодическийОтчетПоДатам", ReturnsTrueOnSuccess = true)]

@@ -11,16 +11,16 @@ namespace Brivato.Internal
 	abstract class fiscal_check
 	{
 		protected static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
-		static readonly XPaymentAdjustment d = new Discount() ;
-		static readonly XPaymentAdjustment ba = new BonusAccount();
-		static readonly XPaymentAdjustment gc = new GiftCertificate();
-		static readonly XPaymentAdjustment cc = new ClubCard();
-		static readonly XPaymentAdjustment a = new Advance();
+		static readonly XPaymentAdjustment discount = new Discount() ;
+		static readonly XPaymentAdjustment bonus_account = new BonusAccount();
+		static readonly XPaymentAdjustment gift_certificate = new GiftCertificate();
+		static readonly XPaymentAdjustment club_card = new ClubCard();
+		static readonly XPaymentAdjustment advance = new Advance();
 		static readonly XPaymentAdjustment goods_sold = new GoodsSold();
 
 		protected readonly Brivato.EKKR.Connection ekkr;
 		protected readonly IEkkrConfig ekkr_config;
-		protected readonly fiscalline_generator CG;
+		protected readonly fiscalline_generator line_generator;
 		protected bool has_xpayments;
 		
 		protected bool has_xlines;
@@ -29,7 +29,7 @@ namespace Brivato.Internal
 		
 		internal abstract ResponseMessageList command(string cmd);
 
-		public bool ARMO2 {get { return CG is armo2_generator; }}
+		public bool ARMO2 {get { return line_generator is armo2_generator; }}
 
 		#region fiscal command
 		protected abstract int add_fiscal_line(string GoodsName, int Qty, int Price, int GoodsDividual,
@@ -55,8 +55,8 @@ namespace Brivato.Internal
 			// chosen.
 			switch (config.РежимАртикульнойТаблицы) 
 			{
-				case РежимАртикульнойТаблицы.РегистрацияНовых4: CG = new armo0_generator(ekkr_config); break;
-				case РежимАртикульнойТаблицы.РегистрацияНовых9: CG = new armo2_generator(ekkr_config); break;
+				case РежимАртикульнойТаблицы.РегистрацияНовых4: line_generator = new armo0_generator(ekkr_config); break;
+				case РежимАртикульнойТаблицы.РегистрацияНовых9: line_generator = new armo2_generator(ekkr_config); break;
 				default: throw new InvalidOperationException("Неподдерживаемый режим артикульной таблицы ЭККА");
 			}
 
@@ -198,7 +198,7 @@ namespace Brivato.Internal
 
 		public virtual void close_goods_group(string DiscountTotalsName, string UpcountTotalsName)
 		{
-			command("GREN{0}{1}", System.extension_methods.ForceLength(DiscountTotalsName, 22), UpcountTotalsName);
+			command("GREN{0}{1}", DiscountTotalsName.ForceLength(22), UpcountTotalsName);
 		}
 		
 		public virtual void print_barcode(int BarcodeType, int PlaceBelowFiscalPart, int PrintOnJornal, string Barcode)
@@ -263,18 +263,18 @@ namespace Brivato.Internal
 				}
 				
 				// Fixed ten-digit fields of the COMP reply: sale total at 10, its added-on taxes at
-				// 20 and sale-included taxes at 40, then the same three of the return at 50, 60 and
+				// 20 and its subtracted taxes at 40, then the same three of the return at 50, 60 and
 				// 80. The result is the net of both sides: a sale of 1000 with no taxes and no
 				// return gives 1000.
-				var sum = long.Parse(COMP.Substring(10, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var recv = long.Parse(COMP.Substring(20, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var change = long.Parse(COMP.Substring(40, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var p0 = long.Parse(COMP.Substring(50, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var p1 = long.Parse(COMP.Substring(60, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var p2 = long.Parse(COMP.Substring(80, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
-				var r1 = sum + recv - change;
-				var r2 = p0 + p1 - p2;
-				return Math.Abs(r1 - r2);
+				var sale = long.Parse(COMP.Substring(10, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var sale_added_taxes = long.Parse(COMP.Substring(20, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var sale_subtracted_taxes = long.Parse(COMP.Substring(40, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var refund = long.Parse(COMP.Substring(50, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var refund_added_taxes = long.Parse(COMP.Substring(60, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var refund_subtracted_taxes = long.Parse(COMP.Substring(80, 10), NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+				var sale_total = sale + sale_added_taxes - sale_subtracted_taxes;
+				var refund_total = refund + refund_added_taxes - refund_subtracted_taxes;
+				return Math.Abs(sale_total - refund_total);
 			}
 		}
 		
@@ -327,11 +327,11 @@ namespace Brivato.Internal
 		{
 			switch (t)
 			{
-					case XPA.Bonus: return ba.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.Advance: return a.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.ClubCard: return cc.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.Discount: return d.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.GiftCertificate: return gc.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
+					case XPA.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
 					case XPA.GoodsSold: return goods_sold.CreateCommand(sum,descr,vat1,vat2);
 					default: throw new InvalidOperationException("Недопустимая форма оплаты");
 			}

@@ -24,15 +24,15 @@ namespace Brivato.Internal
         /// These adjustment builders are shared by every receipt. create_command picks one per XPA
         /// value.
         /// </summary>
-        private static readonly XPaymentAdjustment d = new Discount();
-        private static readonly XPaymentAdjustment ba = new BonusAccount();
-        private static readonly XPaymentAdjustment gc = new GiftCertificate();
-        private static readonly XPaymentAdjustment cc = new ClubCard();
-        private static readonly XPaymentAdjustment a = new Advance();
+        private static readonly XPaymentAdjustment discount = new Discount();
+        private static readonly XPaymentAdjustment bonus_account = new BonusAccount();
+        private static readonly XPaymentAdjustment gift_certificate = new GiftCertificate();
+        private static readonly XPaymentAdjustment club_card = new ClubCard();
+        private static readonly XPaymentAdjustment advance = new Advance();
         private static readonly XPaymentAdjustment goods_sold = new GoodsSold();
         protected readonly Connection ekkr;
         protected readonly IEkkrConfig ekkr_config;
-        protected readonly fiscalline_generator CG;
+        protected readonly fiscalline_generator line_generator;
         protected bool has_adjustments;
         protected bool has_xlines;
         internal abstract ResponseMessageList command(string cmd);
@@ -56,7 +56,7 @@ namespace Brivato.Internal
         /// <summary>
         /// Драйвер ЭККА работает в режиме выдачи артикулов?
         /// </summary>
-        public bool ARMO2 { get { return CG is armo2_generator; } }
+        public bool ARMO2 { get { return line_generator is armo2_generator; } }
         //
         protected taxes_config taxes_config { get { return ekkr_config.Taxes; } }
         //
@@ -75,8 +75,8 @@ namespace Brivato.Internal
             // receipt command is sent.
             switch (config.РежимАртикульнойТаблицы)
             {
-                case РежимАртикульнойТаблицы.РегистрацияНовых4: CG = new armo0_generator(ekkr_config); break;
-                case РежимАртикульнойТаблицы.РегистрацияНовых9: CG = new armo2_generator(ekkr_config); break;
+                case РежимАртикульнойТаблицы.РегистрацияНовых4: line_generator = new armo0_generator(ekkr_config); break;
+                case РежимАртикульнойТаблицы.РегистрацияНовых9: line_generator = new armo2_generator(ekkr_config); break;
                 default:
                     throw new InvalidOperationException("Неподдерживаемый режим артикульной таблицы ЭККА");
             }
@@ -105,18 +105,18 @@ namespace Brivato.Internal
                 // The close reply holds fixed 10-digit fields at offsets 10, 20, 40, 50, 60 and
                 // 80. NumberStyles.None rejects signs and spaces. A reply shorter than 90
                 // characters throws.
-                Int64 cash = Int64.Parse(COMP.Substring(10, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 noncash = Int64.Parse(COMP.Substring(20, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 back_c = Int64.Parse(COMP.Substring(40, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 back_n = Int64.Parse(COMP.Substring(50, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 dontknow_c = Int64.Parse(COMP.Substring(60, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                Int64 dontknow_n = Int64.Parse(COMP.Substring(80, 10), NumberStyles.None, CultureInfo.InvariantCulture);
-                // Result is |(cash + noncash - back_c) - (back_n + dontknow_c - dontknow_n)|. For
+                Int64 sale = Int64.Parse(COMP.Substring(10, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 sale_added_taxes = Int64.Parse(COMP.Substring(20, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 sale_subtracted_taxes = Int64.Parse(COMP.Substring(40, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 refund = Int64.Parse(COMP.Substring(50, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 refund_added_taxes = Int64.Parse(COMP.Substring(60, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                Int64 refund_subtracted_taxes = Int64.Parse(COMP.Substring(80, 10), NumberStyles.None, CultureInfo.InvariantCulture);
+                // Result is |(sale + sale_added_taxes - sale_subtracted_taxes) - (refund + refund_added_taxes - refund_subtracted_taxes)|. For
                 // example, 1500, 500 and 200 with the rest 0 gives 1800. The sign is dropped, so a
                 // net refund reads the same as a sale of that size.
-                Int64 sell = cash + noncash - back_c;
-                Int64 back = back_n + dontknow_c - dontknow_n;
-                return Math.Abs(sell - back);
+                Int64 sale_total = sale + sale_added_taxes - sale_subtracted_taxes;
+                Int64 refund_total = refund + refund_added_taxes - refund_subtracted_taxes;
+                return Math.Abs(sale_total - refund_total);
             }
         }
         /// <summary>
@@ -281,11 +281,11 @@ namespace Brivato.Internal
         {
             switch (t)
             {
-                case XPA.Bonus: return ba.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.Advance: return a.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.ClubCard: return cc.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.Discount: return d.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.GiftCertificate: return gc.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
+                case XPA.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
                 case XPA.GoodsSold: return goods_sold.CreateCommand(sum, descr, vat1, vat2);
                 default:
                     throw new InvalidOperationException("Недопустимая форма оплаты");
@@ -372,15 +372,15 @@ namespace Brivato.Internal
                 // Totals go out as 10 digits with 2 decimals. Forced totals win over the
                 // accumulated sums. When the payment set yields an FOPL command, it is sent before
                 // COMP.
-                UInt64 r = convert.toUInt64(ForcedRetailSum ?? this.Sum, 10, 2);
-                UInt64 rr = convert.toUInt64(ForcedReturnSum ?? this.SumReturn, 10, 2);
+                UInt64 sale_sum = convert.toUInt64(ForcedRetailSum ?? this.Sum, 10, 2);
+                UInt64 refund_sum = convert.toUInt64(ForcedReturnSum ?? this.SumReturn, 10, 2);
                 string fopl_cmd = payments.FOPL;
                 if (fopl_cmd != null) ekkr.Command(fopl_cmd);
-                string comp_cmd = payments.COMP(r, rr, RRN);
-                string _COMP = ekkr.Command(comp_cmd).GetMessageStartsWith("COMP").Text.Substring(4);
-                COMP = _COMP;
+                string comp_cmd = payments.COMP(sale_sum, refund_sum, RRN);
+                string answer = ekkr.Command(comp_cmd).GetMessageStartsWith("COMP").Text.Substring(4);
+                COMP = answer;
                 IsOpen = false;
-                return _COMP;
+                return answer;
             }
             catch
             {

@@ -141,12 +141,12 @@ namespace Brivato
       /// The payload is cp1251 text framed as =XMLFILE=...=EOFXMLFILE=. The 9 is the length of the
       /// opening marker. Any other shape raises EkkrDataException.
       /// </summary>
-      private static string extract_xml(ResponseMessageList A)
+      private static string extract_xml(ResponseMessageList response)
       {
-         var B = A.GetMessageStartsWith("DONE");
-         if (B.xdata != null)
+         var done = response.GetMessageStartsWith("DONE");
+         if (done.xdata != null)
          {
-            var xml = cp1251.GetString(B.xdata);
+            var xml = cp1251.GetString(done.xdata);
             if (xml.StartsWith("=XMLFILE="))
             {
                var i = xml.IndexOf("=EOFXMLFILE=");

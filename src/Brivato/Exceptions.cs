@@ -122,7 +122,7 @@ namespace Brivato
             Response = response;
         }
 
-        public EkkrOperationErrorException(string request, ResponseMessageList response) : base(fmt(request, response))
+        public EkkrOperationErrorException(string request, ResponseMessageList response) : base(FormatMessage(request, response))
         {
             Request = request;
             Response = response;
@@ -131,26 +131,26 @@ namespace Brivato
         /// Builds the message from the error responses. Errors other than SOFTPAPER come first and
         /// SOFTPAPER is listed last. Non-error responses are left out.
         /// </summary>
-        private static string fmt(string Request, ResponseMessageList Response)
+        private static string FormatMessage(string request, ResponseMessageList response)
         {
-            if (Request == null && Response == null)
+            if (request == null && response == null)
                 return "Ошибка при выполнении операции с ЭККР";
 
             IEnumerable<string> errs;
-            if (Response != null)
+            if (response != null)
             {
-                errs = from r in Response where r.IsError && r.Text != "SOFTPAPER" select r.ToString(false, true);
-                IEnumerable<string> warns = from r in Response where r.IsError && r.Text == "SOFTPAPER" select r.ToString(false, true);
+                errs = from r in response where r.IsError && r.Text != "SOFTPAPER" select r.ToString(false, true);
+                IEnumerable<string> warns = from r in response where r.IsError && r.Text == "SOFTPAPER" select r.ToString(false, true);
                 IEnumerable<string> merged = errs.Concat(warns);
-                string code = merged.Join(", ");
+                string messages = merged.Join(", ");
                 // Only the first 4 characters of the request, the command code, go into the
                 // message. Requests shorter than 4 characters are shown without a code.
-                if (Request != null && Request != null && Request.Length >= 4)
-                    return string.Format("Ошибка при обработке команды '{0}': {1}", Request.Substring(0, 4), code);
-                return string.Format("Ошибка при обработке команды: {0}", code);
+                if (request != null && request.Length >= 4)
+                    return string.Format("Ошибка при обработке команды '{0}': {1}", request.Substring(0, 4), messages);
+                return string.Format("Ошибка при обработке команды: {0}", messages);
             }
-            if (Request != null && Request != null && Request.Length >= 4)
-                return string.Format("Ошибка при обработке команды '{0}'", Request.Substring(0, 4));
+            if (request != null && request.Length >= 4)
+                return string.Format("Ошибка при обработке команды '{0}'", request.Substring(0, 4));
             return "Ошибка при обработке команды";
         }
 

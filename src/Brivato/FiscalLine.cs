@@ -101,11 +101,11 @@ namespace Brivato
 				var id = Id;
 				// Discounts (D) and surcharges (S) are sibling elements of this line. Each is tied
 				// to the line by NI equal to the line's N attribute.
-				var dd = P.Parent.Elements("D").Where(D => D.AttributeValue<int>("NI") == id).Select(D => D.AttributeValue<int>("SM"));
-				var ss = P.Parent.Elements("S").Where(D => D.AttributeValue<int>("NI") == id).Select(D => D.AttributeValue<int>("SM"));
+				var discounts = P.Parent.Elements("D").Where(D => D.AttributeValue<int>("NI") == id).Select(D => D.AttributeValue<int>("SM"));
+				var surcharges = P.Parent.Elements("S").Where(S => S.AttributeValue<int>("NI") == id).Select(S => S.AttributeValue<int>("SM"));
 				// D totals minus S totals, so a positive value is a discount and a negative value
 				// is a surcharge. For example, D 500 and S 200 give 3.00.
-				return 0.01m * (dd.Sum() - ss.Sum());
+				return 0.01m * (discounts.Sum() - surcharges.Sum());
 			}
 		}
 

@@ -57,7 +57,7 @@ namespace Brivato.Internal
 						// Centres the block by its longest line within 43 columns: a longest line
 						// of 23 gives padding 20, so every line gets 10 leading spaces; lines of
 						// 43 or more get none.
-						int padding = 0x2B - longest_line;
+						int padding = Consts.MaxLineLength - longest_line;
 						string pad = new string(' ', padding > 0 ? padding / 2 : 0);
 						foreach (string s in lines)
 							ekkr.Command("TEXT000" + pad + s);

@@ -71,17 +71,17 @@ namespace Brivato.Internal {
 			// Rates go to the device as integers scaled by 10^8 and truncated. Example: 27.5
 			// becomes 2750000000, sent as "002750000000". A 12-digit field only fits rates below
 			// 10000.
-			var x = (long) (buyrate  * 100000000);
-			var y = (long) (sellrate * 100000000);
-			var z = (long) (regrate  * 100000000);
-			ekkr.FailSafeCommand("CVLP1{0:D3}{1:D12}{2:D12}{3:D12}", (int)cc, x, y, z);
+			var buy = (long) (buyrate  * 100000000);
+			var sell = (long) (sellrate * 100000000);
+			var reg = (long) (regrate  * 100000000);
+			ekkr.FailSafeCommand("CVLP1{0:D3}{1:D12}{2:D12}{3:D12}", (int)cc, buy, sell, reg);
 		}
 
 		/// <summary> Уcтановить курс между валютами типа cc1/cc2 (т.е. сколько cc2 = 1 cc1) </summary>
 		public void SetExchangeRate([CC] CurrencyCode cc1, CurrencyCode cc2, [NonNegative] decimal rate)
 		{
-			var x = (long) (rate * 100000000);
-			ekkr.FailSafeCommand("CVLP2{0:D3}{1:D3}{2:D12}", (int)cc1, (int)cc2, x);
+			var scaled_rate = (long) (rate * 100000000);
+			ekkr.FailSafeCommand("CVLP2{0:D3}{1:D3}{2:D12}", (int)cc1, (int)cc2, scaled_rate);
 		}
 
 		/// <summary> Получить курс обмена для валюты относительно национальной валюты </summary>
@@ -420,7 +420,7 @@ namespace Brivato.Internal {
 
 		/// <summary> Добавить валюту в УРРО или изменить значение </summary>
 		/// <param name="index">Позиция в списке</param>
-		/// <param name="CC">Код валюты</param>
+		/// <param name="cc">Код валюты</param>
 		/// <param name="literal_currency_code">Буквенное обозначение. Можно указать null, если указан код из перечня</param>
 		/// <param name="name">Название валюты. Можно указать null, если указан код из перечня</param>
 		public void AddCurrency([Range(1, 33)]int index, [CC]CurrencyCode cc, [String(3, 3, CanBeNull = true)]string literal_currency_code, [String(32, CanBeNull=true)]string name)

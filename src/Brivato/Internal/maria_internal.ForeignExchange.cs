@@ -227,7 +227,7 @@ namespace Brivato.Internal {
 
 		private void registerExchange6(decimal sum1, CurrencyCode cc1, decimal sum2, CurrencyCode cc2, decimal fee, string client_id)
 		{
-			const int opcode = 6;
+			const int opcode = (int)OperationType.Conversion;
 			int CC1 = (int) cc1,
 			    CC2 = (int) cc2;
 			long s1  = (long) (sum1 * 100),
@@ -239,7 +239,7 @@ namespace Brivato.Internal {
 
 		private void registerExchange8(decimal sum1, CurrencyCode cc1, decimal sum2, CurrencyCode cc2, decimal fee, decimal xr, string client_id)
 		{
-			const int opcode = 8;
+			const int opcode = (int)OperationType.ConversionReversal;
 			int CC1 = (int)cc1,
 			    CC2 = (int)cc2;
 			long s1  = (long) (sum1 * 100),

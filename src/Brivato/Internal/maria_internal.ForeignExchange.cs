@@ -18,8 +18,6 @@ using Brivato.Internal.Properties;
 using Brivato.Internal.Validation;
 using Brivato.Internal.XML;
 
-using CT = System.Runtime.InteropServices.ComVisibleAttribute;
-
 namespace Brivato.Internal {
 	internal sealed partial class maria_internal : IDisposable {
 

@@ -24,9 +24,9 @@ namespace Brivato.Internal
 		protected abstract void validate_parameters(MethodInfo intercepted, MethodInfo target,
 												   object[] actual_parameters);
 
-		protected abstract MethodInfo findMethod(IInvocation invocation);
+		protected abstract MethodInfo resolve_method(IInvocation invocation);
 		private readonly
-			ConcurrentDictionary<MethodInfo, MethodInfo> findMethod_cache
+			ConcurrentDictionary<MethodInfo, MethodInfo> method_cache
 			= new ConcurrentDictionary<MethodInfo, MethodInfo>();
 
 		public proxy_interceptor( maria_internal target, object ccw )
@@ -40,17 +40,17 @@ namespace Brivato.Internal
 		{
 			// If two threads resolve the same call at once, the first cached mapping is kept and
 			// the value found later is ignored.
-			findMethod_cache.AddOrUpdate( invocation.Method, method, ( a, b ) => b );
+			method_cache.AddOrUpdate( invocation.Method, method, ( a, b ) => b );
 			return method;
 		}
 
 		protected MethodInfo FindMethod( IInvocation invocation )
 		{
 			MethodInfo res;
-			if( findMethod_cache.TryGetValue( invocation.Method, out res ) )
+			if( method_cache.TryGetValue( invocation.Method, out res ) )
 				return res;
 
-			res = findMethod( invocation );
+			res = resolve_method( invocation );
 			if( res != null )
 				return add_to_cache( res, invocation );
 

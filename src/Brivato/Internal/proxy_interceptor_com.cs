@@ -17,7 +17,7 @@ namespace Brivato.Internal
         /// The exact match first, else the overload with the fewest parameters that the call's
         /// parameters begin.
         /// </summary>
-        protected override MethodInfo findMethod(IInvocation invocation)
+        protected override MethodInfo resolve_method(IInvocation invocation)
         {
             return find_exact_match(invocation)
                 ?? typeof(maria_internal).GetMethods()

@@ -17,7 +17,7 @@ namespace Brivato.Internal
         /// match, property accessor renamed to Get/Set, the ProxyHint name, then a stub. Null means
         /// no handler was found.
         /// </summary>
-        protected override MethodInfo findMethod(IInvocation invocation)
+        protected override MethodInfo resolve_method(IInvocation invocation)
         {
             // Сначала ищем точное совпадение имени и сигнатуры метода в реализации
             MethodInfo mi = find_exact_match(invocation);

@@ -13,17 +13,17 @@ namespace Brivato.Internal
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         public readonly Task Task;
-        readonly CancellationTokenSource ct;
+        readonly CancellationTokenSource cts;
 
         public CancellationToken CancellationToken
         {
-            get { return ct.Token; }
+            get { return cts.Token; }
         }
 
-        public SettlementTask(Task task, CancellationTokenSource ct)
+        public SettlementTask(Task task, CancellationTokenSource cts)
         {
             Task = task;
-            this.ct = ct;
+            this.cts = cts;
         }
 
         public TaskStatus Status
@@ -33,7 +33,7 @@ namespace Brivato.Internal
 
         internal void Cancel()
         {
-            ct.Cancel();
+            cts.Cancel();
         }
 
         public SettlementState SettlementState

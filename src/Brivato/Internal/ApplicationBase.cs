@@ -39,7 +39,7 @@ namespace Brivato.Internal
 			logger.Debug("Создание объекта M301Manager.Application, Version=4.1.{0}", Properties.Resources.buildtime.Trim());
 
 			target = new maria_internal();
-			var proxies = maria_internal.ProxyGenerator;
+			var generator = maria_internal.ProxyGenerator;
 			var proxy_interceptor = new proxy_interceptor_ole(target, this);
 			var first_inter = typeof(IM301Manager2013);
 			// Null means "only IM301Manager2014". An empty array is passed through unchanged, so
@@ -62,7 +62,7 @@ namespace Brivato.Internal
 			// One interface-less proxy implements IM301Manager2013 plus every extra interface, so
 			// the casts to proxy1 and proxy2 below succeed on the same object and every call goes
 			// through proxy_interceptor_ole, which holds target and this.
-			var proxy = proxies.CreateInterfaceProxyWithoutTarget(first_inter, additional_interfaces, proxy_interceptor);
+			var proxy = generator.CreateInterfaceProxyWithoutTarget(first_inter, additional_interfaces, proxy_interceptor);
 			proxy_obj = proxy;
 			proxy1 = (IM301Manager2013)proxy;
 			proxy2 = (IM301Manager2014)proxy;

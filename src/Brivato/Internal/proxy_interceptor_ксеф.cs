@@ -55,9 +55,9 @@ namespace Brivato.Internal
                 // response or errors, the code is left as set before.
                 if (ex is EkkrOperationErrorException)
                 {
-                    var ekkr = (EkkrOperationErrorException)ex;
-                    if (ekkr.Response != null && ekkr.Response.Errors.Any())
-                        target.SetLastErrorCode(ekkr.Response.Errors[0].Text);
+                    var operation_error = (EkkrOperationErrorException)ex;
+                    if (operation_error.Response != null && operation_error.Response.Errors.Any())
+                        target.SetLastErrorCode(operation_error.Response.Errors[0].Text);
                 }
                 else if (ex is CustomErrorCodeException)
                 {

@@ -20,12 +20,12 @@ namespace Brivato.Internal.Gma.QrCodeNet.Encoding.Common
 
       internal int Width
       {
-         get { return m_Bytes.GetLength(1); ; }
+         get { return m_Bytes.GetLength(1); }
       }
 
       internal int Height
       {
-         get { return m_Bytes.GetLength(0); ; }
+         get { return m_Bytes.GetLength(0); }
       }
 
       internal ByteMatrix(int width, int height)

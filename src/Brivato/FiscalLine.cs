@@ -76,7 +76,7 @@ namespace Brivato
 				var q = P.Attribute("Q");
 				// Q is in thousandths, so 1500 means 1.5. When Q is missing, the quantity is one
 				// unit.
-				return q != null ? decimal.Parse(q.Value) * (decimal)0.001 : decimal.One;
+				return q != null ? decimal.Parse(q.Value) * 0.001m : decimal.One;
 			}
 		}
 

@@ -19,9 +19,9 @@ namespace Brivato.Internal
             {
                 // Null, DBNull and Missing items are skipped, so COM optional arguments count as
                 // absent.
-                var ii = array_of_int(indexes);
+                var numbers = array_of_int(indexes);
                 var АРПД = false;
-                foreach (int i in ii)
+                foreach (int i in numbers)
                 {
                     switch (i)
                     {

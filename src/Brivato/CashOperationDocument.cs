@@ -19,8 +19,8 @@ namespace Brivato
 		{
 			this.C = C;
 
-			var incomes = C.Elements("I").Select(I => new { I, SM = I.AttributeValue<int>("SM") }).Select(a => a.SM);
-			var expenses = C.Elements("O").Select(O => new { O, SM = O.AttributeValue<int>("SM") }).Select(a => a.SM);
+			var incomes = C.Elements("I").Select(I => I.AttributeValue<int>("SM"));
+			var expenses = C.Elements("O").Select(O => O.AttributeValue<int>("SM"));
 			var inSum = incomes.Sum();
 			var outSum = expenses.Sum();
 			if (inSum >= outSum)

@@ -91,7 +91,7 @@ namespace Brivato
             {
                // T values 0 and 1 are checks, and 2 is a cash operation. Other values fall back to
                // the base type, holding DAT.
-               switch (DAT.Element("C").AttributeValue<string>("T"))
+               switch (C.AttributeValue<string>("T"))
                {
                   case "0":
                   case "1":

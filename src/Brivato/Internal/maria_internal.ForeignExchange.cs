@@ -315,7 +315,7 @@ namespace Brivato.Internal {
 			    CC   =   (int)cc1;
 			var exa = (long)(exchange_rate * 100000000);
 			var exd = exchange_rate_date;
-			int n =   (int)(num_documents);
+			int n =   num_documents;
 			var f =   (long)(fsum * 100);
 			var d =   (long)(nsum * 100);
 			var v1 =  (long)(vat1 * 100);
@@ -330,7 +330,7 @@ namespace Brivato.Internal {
 			    CC   =   (int)cc1;
 			var exa = (long)(exchange_rate * 100000000);
 			var exd = exchange_rate_date;
-			int n =   (int)(num_documents);
+			int n =   num_documents;
 			var f =   (long)(fsum * 100);
 			var d =   (long)(nsum * 100);
 			ekkr.Command("RESP{0:D1}{1:D3}{2:D12}{3:yyyyMMddHHmm}{4:D4}{5:D10}{6:D10}", opcode, CC, exa, exd, n, f, d);
@@ -342,7 +342,7 @@ namespace Brivato.Internal {
 			    CC1  =   (int)cc1;
 			var exa = (long)(exchange_rate * 100000000);
 			var exd = d;
-			int n =   (int)(num_documents);
+			int n =   num_documents;
 			int CC2= (int)cc2;
 			var s1 =  (long)(sum1 * 100);
 			var s2 =  (long)(sum2 * 100);

@@ -26,14 +26,14 @@ namespace Brivato {
         public Currency(int code) {
             var cc_name = Enum.GetName(typeof(CurrencyCode), code);
             if (cc_name != null) {
-                var cc_fi = typeof(CurrencyCode).GetField(cc_name,
+                var cc_field = typeof(CurrencyCode).GetField(cc_name,
                                                           BindingFlags.Public | BindingFlags.Static);
-                if (cc_fi != null) {
-                    var cc_da = cc_fi.GetAttribute<DescriptionAttribute>();
-                    if (cc_da != null) {
+                if (cc_field != null) {
+                    var cc_attribute = cc_field.GetAttribute<DescriptionAttribute>();
+                    if (cc_attribute != null) {
                         Code = code;
                         LiteralCode = cc_name;
-                        Name = cc_da.Description;
+                        Name = cc_attribute.Description;
                         return;
                     }
                 }

@@ -18,8 +18,6 @@ using Brivato.Internal.Properties;
 using Brivato.Internal.Validation;
 using Brivato.Internal.XML;
 
-using CT = System.Runtime.InteropServices.ComVisibleAttribute;
-
 namespace Brivato.Internal {
 	internal sealed partial class maria_internal : IDisposable {
 
@@ -71,17 +69,17 @@ namespace Brivato.Internal {
 			// Rates go to the device as integers scaled by 10^8 and truncated. Example: 27.5
 			// becomes 2750000000, sent as "002750000000". A 12-digit field only fits rates below
 			// 10000.
-			var x = (long) (buyrate  * 100000000);
-			var y = (long) (sellrate * 100000000);
-			var z = (long) (regrate  * 100000000);
-			ekkr.FailSafeCommand("CVLP1{0:D3}{1:D12}{2:D12}{3:D12}", (int)cc, x, y, z);
+			var buy = (long) (buyrate  * 100000000);
+			var sell = (long) (sellrate * 100000000);
+			var reg = (long) (regrate  * 100000000);
+			ekkr.FailSafeCommand("CVLP1{0:D3}{1:D12}{2:D12}{3:D12}", (int)cc, buy, sell, reg);
 		}
 
 		/// <summary> Уcтановить курс между валютами типа cc1/cc2 (т.е. сколько cc2 = 1 cc1) </summary>
 		public void SetExchangeRate([CC] CurrencyCode cc1, CurrencyCode cc2, [NonNegative] decimal rate)
 		{
-			var x = (long) (rate * 100000000);
-			ekkr.FailSafeCommand("CVLP2{0:D3}{1:D3}{2:D12}", (int)cc1, (int)cc2, x);
+			var scaled_rate = (long) (rate * 100000000);
+			ekkr.FailSafeCommand("CVLP2{0:D3}{1:D3}{2:D12}", (int)cc1, (int)cc2, scaled_rate);
 		}
 
 		/// <summary> Получить курс обмена для валюты относительно национальной валюты </summary>
@@ -227,7 +225,7 @@ namespace Brivato.Internal {
 
 		private void registerExchange6(decimal sum1, CurrencyCode cc1, decimal sum2, CurrencyCode cc2, decimal fee, string client_id)
 		{
-			const int opcode = 6;
+			const int opcode = (int)OperationType.Conversion;
 			int CC1 = (int) cc1,
 			    CC2 = (int) cc2;
 			long s1  = (long) (sum1 * 100),
@@ -239,7 +237,7 @@ namespace Brivato.Internal {
 
 		private void registerExchange8(decimal sum1, CurrencyCode cc1, decimal sum2, CurrencyCode cc2, decimal fee, decimal xr, string client_id)
 		{
-			const int opcode = 8;
+			const int opcode = (int)OperationType.ConversionReversal;
 			int CC1 = (int)cc1,
 			    CC2 = (int)cc2;
 			long s1  = (long) (sum1 * 100),
@@ -317,7 +315,7 @@ namespace Brivato.Internal {
 			    CC   =   (int)cc1;
 			var exa = (long)(exchange_rate * 100000000);
 			var exd = exchange_rate_date;
-			int n =   (int)(num_documents);
+			int n =   num_documents;
 			var f =   (long)(fsum * 100);
 			var d =   (long)(nsum * 100);
 			var v1 =  (long)(vat1 * 100);
@@ -332,7 +330,7 @@ namespace Brivato.Internal {
 			    CC   =   (int)cc1;
 			var exa = (long)(exchange_rate * 100000000);
 			var exd = exchange_rate_date;
-			int n =   (int)(num_documents);
+			int n =   num_documents;
 			var f =   (long)(fsum * 100);
 			var d =   (long)(nsum * 100);
 			ekkr.Command("RESP{0:D1}{1:D3}{2:D12}{3:yyyyMMddHHmm}{4:D4}{5:D10}{6:D10}", opcode, CC, exa, exd, n, f, d);
@@ -344,7 +342,7 @@ namespace Brivato.Internal {
 			    CC1  =   (int)cc1;
 			var exa = (long)(exchange_rate * 100000000);
 			var exd = d;
-			int n =   (int)(num_documents);
+			int n =   num_documents;
 			int CC2= (int)cc2;
 			var s1 =  (long)(sum1 * 100);
 			var s2 =  (long)(sum2 * 100);
@@ -420,7 +418,7 @@ namespace Brivato.Internal {
 
 		/// <summary> Добавить валюту в УРРО или изменить значение </summary>
 		/// <param name="index">Позиция в списке</param>
-		/// <param name="CC">Код валюты</param>
+		/// <param name="cc">Код валюты</param>
 		/// <param name="literal_currency_code">Буквенное обозначение. Можно указать null, если указан код из перечня</param>
 		/// <param name="name">Название валюты. Можно указать null, если указан код из перечня</param>
 		public void AddCurrency([Range(1, 33)]int index, [CC]CurrencyCode cc, [String(3, 3, CanBeNull = true)]string literal_currency_code, [String(32, CanBeNull=true)]string name)

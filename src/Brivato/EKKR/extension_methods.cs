@@ -8,7 +8,7 @@ namespace Brivato.EKKR
 {
     enum SerialPortMode { Disable_DataReceived_Event }
 
-    static class extention_methods
+    static class extension_methods
     {
         /// <summary>
         /// Disable_DataReceived_Event: the port raises no DataReceived, since its threshold is never reached.

@@ -16,7 +16,7 @@ using System.Xml.Linq;
 namespace Brivato.Internal
 {
     [System.Diagnostics.DebuggerStepThrough]
-    static class extention_methods
+    static class extension_methods
     {
         /// <summary>
         /// Compiled once from an expression tree so HResult is read through a delegate; building

@@ -5,7 +5,7 @@ namespace Brivato
     /// <summary>
     /// The attribute ties this class to the Bonus payment kind.
     /// </summary>
-    [XPaymentAdjustmentType(XPA.Bonus)]
+    [XPaymentAdjustmentType(XPaymentAdjustmentType.Bonus)]
     sealed class BonusAccount : XPaymentAdjustment
     {
         internal BonusAccount() { }

@@ -5,7 +5,7 @@ namespace Brivato
     /// <summary>
     /// The attribute ties this class to the ClubCard payment kind.
     /// </summary>
-    [XPaymentAdjustmentType(XPA.ClubCard)]
+    [XPaymentAdjustmentType(XPaymentAdjustmentType.ClubCard)]
     sealed class ClubCard : XPaymentAdjustment
     {
         internal ClubCard() { }

@@ -354,34 +354,34 @@ namespace Brivato {
 		/// Type codes exposed as read-only properties so that late-bound callers can use names
 		/// instead of numbers. Bonuses and BonusAccount share code 2.
 		/// </summary>
-		public int Discount { get { return 1; } }
-		public int BonusAccount { get { return 2; } }
-		public int Bonuses { get { return 2; } }
-		public int GiftCertificate { get { return 3; } }
-		public int ClubCard { get { return 4; } }
-		public int Advance { get { return 5; } }
-		public int GoodsSold { get { return 6; } }
+		public int Discount { get { return (int)XPaymentAdjustmentType.Discount; } }
+		public int BonusAccount { get { return (int)XPaymentAdjustmentType.Bonus; } }
+		public int Bonuses { get { return (int)XPaymentAdjustmentType.Bonus; } }
+		public int GiftCertificate { get { return (int)XPaymentAdjustmentType.GiftCertificate; } }
+		public int ClubCard { get { return (int)XPaymentAdjustmentType.ClubCard; } }
+		public int Advance { get { return (int)XPaymentAdjustmentType.Advance; } }
+		public int GoodsSold { get { return (int)XPaymentAdjustmentType.GoodsSold; } }
 
 		/// <summary>
 		/// Russian and Ukrainian aliases of the codes above. Each must return the same number as
 		/// its English counterpart: 1 discount, 2 bonuses, 3 gift certificate, 4 club card, 5
 		/// advance, 6 goods received.
 		/// </summary>
-		public int Аванс { get { return 5; } }
-		public int GiftCard { get { return 3; } }
-		public int ПодарочныйСертификат { get { return 3; } }
-		public int ПодарунковийСертифікат { get { return 3; } }
-		public int КлубнаяКарта { get { return 4; } }
-		public int КлубнаКартка { get { return 4; } }
-		public int КлюбнаКартка { get { return 4; } }
-		public int БонусныйСчёт { get { return 2; } }
-		public int Бонусы { get { return 2; } }
-		public int Бонуси { get { return 2; } }
-		public int БонуснийРахунок { get { return 2; } }
-		public int Скидка { get { return 1; } }
-		public int Знижка { get { return 1; } }
-		public int ПолученоТоваров { get { return 6; } }
-		public int ОтриманоТоварів { get { return 6; } }
+		public int Аванс { get { return (int)XPaymentAdjustmentType.Advance; } }
+		public int GiftCard { get { return (int)XPaymentAdjustmentType.GiftCertificate; } }
+		public int ПодарочныйСертификат { get { return (int)XPaymentAdjustmentType.GiftCertificate; } }
+		public int ПодарунковийСертифікат { get { return (int)XPaymentAdjustmentType.GiftCertificate; } }
+		public int КлубнаяКарта { get { return (int)XPaymentAdjustmentType.ClubCard; } }
+		public int КлубнаКартка { get { return (int)XPaymentAdjustmentType.ClubCard; } }
+		public int КлюбнаКартка { get { return (int)XPaymentAdjustmentType.ClubCard; } }
+		public int БонусныйСчёт { get { return (int)XPaymentAdjustmentType.Bonus; } }
+		public int Бонусы { get { return (int)XPaymentAdjustmentType.Bonus; } }
+		public int Бонуси { get { return (int)XPaymentAdjustmentType.Bonus; } }
+		public int БонуснийРахунок { get { return (int)XPaymentAdjustmentType.Bonus; } }
+		public int Скидка { get { return (int)XPaymentAdjustmentType.Discount; } }
+		public int Знижка { get { return (int)XPaymentAdjustmentType.Discount; } }
+		public int ПолученоТоваров { get { return (int)XPaymentAdjustmentType.GoodsSold; } }
+		public int ОтриманоТоварів { get { return (int)XPaymentAdjustmentType.GoodsSold; } }
 
 		public int OpenAdvanceCheck(string отдел = null) {
 			return (int)proxy2.OpenAdvanceCheck(отдел);
@@ -404,16 +404,16 @@ namespace Brivato {
 		}
 
 		public int AdjustTotals(int сумма, int тип_операции, string описание = null, int налог1 = 0, int налог2 = 0) {
-			// The operation type is cast straight to XPA, so the caller supplies the numeric value
+			// The operation type is cast straight to XPaymentAdjustmentType, so the caller supplies the numeric value
 			// of that enum.
-			return (int)proxy2.AdjustTotals(сумма, (XPA)тип_операции, описание, налог1, налог2);
+			return (int)proxy2.AdjustTotals(сумма, (XPaymentAdjustmentType)тип_операции, описание, налог1, налог2);
 		}
 
 		/// <summary>
 		/// Russian alias of AdjustTotals with the same behaviour.
 		/// </summary>
 		public int УчётПлатежа(int сумма, int тип_платежа, string описание = null, int налог1 = 0, int налог2 = 0) {
-			return (int)proxy2.AdjustTotals(сумма, (XPA)тип_платежа, описание, налог1, налог2);
+			return (int)proxy2.AdjustTotals(сумма, (XPaymentAdjustmentType)тип_платежа, описание, налог1, налог2);
 		}
 
 		/// <summary>

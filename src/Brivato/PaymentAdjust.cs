@@ -7,7 +7,7 @@ namespace Brivato
 	/// Discount only applies to payment; asking it for a crediting command throws
 	/// NotSupportedException, so callers must not request one.
 	/// </summary>
-	[XPaymentAdjustmentType(XPA.Discount)]
+	[XPaymentAdjustmentType(XPaymentAdjustmentType.Discount)]
 	sealed class Discount : XPaymentAdjustment
 	{
 		internal Discount() { }
@@ -31,7 +31,7 @@ namespace Brivato
 	/// <summary>
 	/// Gift certificate has both a crediting command and a payment command.
 	/// </summary>
-	[XPaymentAdjustmentType(XPA.GiftCertificate)]
+	[XPaymentAdjustmentType(XPaymentAdjustmentType.GiftCertificate)]
 	sealed class GiftCertificate : XPaymentAdjustment
 	{
 		internal GiftCertificate() { }

@@ -3,7 +3,7 @@ namespace Brivato.Internal
 	/// <summary>
 	/// Kinds of total adjustment; M301ManagerApplication casts the caller's number to it.
 	/// </summary>
-	internal enum XPA
+	internal enum XPaymentAdjustmentType
 	{
 		Discount = 1,
 		Bonus = 2,

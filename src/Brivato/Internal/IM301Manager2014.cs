@@ -11,7 +11,7 @@ namespace Brivato.Internal
 
 		int AddPayment(int sum, int paymentType, int? xpayment_id);
 		OperationResult AddDiscount(int sum, string description, int vat1, int vat2);
-		OperationResult AdjustTotals(int sum, XPA type, string description, int vat1, int vat2);
+		OperationResult AdjustTotals(int sum, XPaymentAdjustmentType type, string description, int vat1, int vat2);
 		OperationResult SetCheckTotals(long сумма_реализации, long сумма_возврата);
 		OperationResult SetRRN(string rrn);
 		OperationResult SetExternalTransactionNumber(string number);

@@ -197,7 +197,7 @@ namespace Brivato.Internal
 
     }
 
-    [XPaymentAdjustmentType(XPA.Advance)]
+    [XPaymentAdjustmentType(XPaymentAdjustmentType.Advance)]
     internal sealed class Advance : XPaymentAdjustment
     {
     	internal Advance() {}
@@ -380,8 +380,8 @@ namespace Brivato.Internal
 
     [AttributeUsage(AttributeTargets.Class)]
     internal sealed class XPaymentAdjustmentTypeAttribute : Attribute {
-    	public readonly XPA Value;
-    	public XPaymentAdjustmentTypeAttribute(XPA value) { Value = value; }
+    	public readonly XPaymentAdjustmentType Value;
+    	public XPaymentAdjustmentTypeAttribute(XPaymentAdjustmentType value) { Value = value; }
     }
 
     internal abstract class XPaymentAdjustment

@@ -308,7 +308,7 @@ namespace Brivato.Internal
 			command("NLPR{0}{1}", taxes[Tax1Index-1], taxes[Tax2Index-1]);
 		}
 
-		internal virtual void AdjustTotals(int sum, XPA t, string описание, int налог1, int налог2)
+		internal virtual void AdjustTotals(int sum, XPaymentAdjustmentType t, string описание, int налог1, int налог2)
 		{
 			has_xpayments = true;
 			var cmd = create_command(t, sum, описание, налог1, налог2);
@@ -323,16 +323,16 @@ namespace Brivato.Internal
 			}
 		}
 
-		protected virtual string create_command(XPA t, int sum, string descr, int vat1, int vat2)
+		protected virtual string create_command(XPaymentAdjustmentType t, int sum, string descr, int vat1, int vat2)
 		{
 			switch (t)
 			{
-					case XPA.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
-					case XPA.GoodsSold: return goods_sold.CreateCommand(sum,descr,vat1,vat2);
+					case XPaymentAdjustmentType.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
+					case XPaymentAdjustmentType.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
+					case XPaymentAdjustmentType.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
+					case XPaymentAdjustmentType.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
+					case XPaymentAdjustmentType.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
+					case XPaymentAdjustmentType.GoodsSold: return goods_sold.CreateCommand(sum,descr,vat1,vat2);
 					default: throw new InvalidOperationException("Недопустимая форма оплаты");
 			}
 		}

@@ -111,9 +111,9 @@ namespace Brivato.Internal
 		/// <summary>
 		/// Only advance adjustments get the refund command; every other kind uses the base command.
 		/// </summary>
-		protected override string create_command(XPA t, int sum, string описание, int налог1, int налог2)
+		protected override string create_command(XPaymentAdjustmentType t, int sum, string описание, int налог1, int налог2)
 		{
-			if (t != XPA.Advance)
+			if (t != XPaymentAdjustmentType.Advance)
 				return base.create_command(t, sum, описание, налог1, налог2);
 			else
 				return refund_advance.CreateCommand(sum, описание, налог1, налог2);

@@ -21,7 +21,7 @@ namespace Brivato.Internal
     {
         protected static readonly Logger logger = LogManager.GetCurrentClassLogger();
         /// <summary>
-        /// These adjustment builders are shared by every receipt. create_command picks one per XPA
+        /// These adjustment builders are shared by every receipt. create_command picks one per XPaymentAdjustmentType
         /// value.
         /// </summary>
         private static readonly XPaymentAdjustment discount = new Discount();
@@ -263,7 +263,7 @@ namespace Brivato.Internal
         /// <summary>
         /// Корректировка итогов чека (скидки, бонусы, сертификаты, авансы)
         /// </summary>
-        internal virtual void AdjustTotals(int sum, XPA t, string описание, int налог1, int налог2)
+        internal virtual void AdjustTotals(int sum, XPaymentAdjustmentType t, string описание, int налог1, int налог2)
         {
             // The flag is set before sending, so a failed adjustment still lets close_check
             // proceed. The sum is in hundredths: 250 adds 2.50 to the current direction's total.
@@ -277,16 +277,16 @@ namespace Brivato.Internal
                 SumReturn += s;
         }
 
-        protected virtual string create_command(XPA t, int sum, string descr, int vat1, int vat2)
+        protected virtual string create_command(XPaymentAdjustmentType t, int sum, string descr, int vat1, int vat2)
         {
             switch (t)
             {
-                case XPA.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
-                case XPA.GoodsSold: return goods_sold.CreateCommand(sum, descr, vat1, vat2);
+                case XPaymentAdjustmentType.Bonus: return bonus_account.CreateCommand(sum, descr, vat1, vat2);
+                case XPaymentAdjustmentType.Advance: return advance.CreateCommand(sum, descr, vat1, vat2);
+                case XPaymentAdjustmentType.ClubCard: return club_card.CreateCommand(sum, descr, vat1, vat2);
+                case XPaymentAdjustmentType.Discount: return discount.CreateCommand(sum, descr, vat1, vat2);
+                case XPaymentAdjustmentType.GiftCertificate: return gift_certificate.CreateCommand(sum, descr, vat1, vat2);
+                case XPaymentAdjustmentType.GoodsSold: return goods_sold.CreateCommand(sum, descr, vat1, vat2);
                 default:
                     throw new InvalidOperationException("Недопустимая форма оплаты");
             }

@@ -704,12 +704,12 @@ namespace Brivato.Internal
 		public void AddDiscount([Range(1, 999999999)] int sum, string description, [Range(0, 8)] int vat1, [Range(0, 8)] int vat2)
 		{
 			if (sum > 0)
-				open_receipt.AdjustTotals(-sum, XPA.Discount, description, vat1, vat2);
+				open_receipt.AdjustTotals(-sum, XPaymentAdjustmentType.Discount, description, vat1, vat2);
 			else if (sum < 0)
 				throw new InvalidOperationException("Недопустимая сумма скидки");
 		}
 
-		public void AdjustTotals(int sum, XPA p, string описание, int налог1, int налог2)
+		public void AdjustTotals(int sum, XPaymentAdjustmentType p, string описание, int налог1, int налог2)
 		{
 			open_receipt.AdjustTotals(sum, p, описание, налог1, налог2);
 		}

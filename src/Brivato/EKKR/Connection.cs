@@ -408,15 +408,15 @@ namespace Brivato.EKKR
 			{
 				if (port.StartsWith("tcp://"))
 					port = port.Substring("tcp://".Length);
-				var host = port.Split(new[] { ':' }, 2);
-				switch (host.Length)
+				var host_and_port = port.Split(new[] { ':' }, 2);
+				switch (host_and_port.Length)
 				{
 				case 1:
-					return () => new TcpTransport(host[0], 4545);
+					return () => new TcpTransport(host_and_port[0], 4545);
 				case 2:
 					ushort tcpport;
-					if (ushort.TryParse(host[1], out tcpport))
-						return () => new TcpTransport(host[0], tcpport);
+					if (ushort.TryParse(host_and_port[1], out tcpport))
+						return () => new TcpTransport(host_and_port[0], tcpport);
 					break;
 				}
 				logger.Warn("Указан недопустимый адрес/порт ЭККА");
@@ -720,13 +720,13 @@ namespace Brivato.EKKR
 						((IDisposable)conn).Dispose();
 					// Device errors such as a wrong password are not retried; only link failures
 					// are retried until the timeout.
-					var eoee = e as EkkrOperationErrorException;
-					if (eoee != null)
+					var operation_error = e as EkkrOperationErrorException;
+					if (operation_error != null)
 					{
 						// bad password
-						if (eoee.ContainsMessage("SOFTUPAS"))
+						if (operation_error.ContainsMessage("SOFTUPAS"))
 						{
-							throw new EkkrOperationErrorException("Неверный пароль подключения", eoee);
+							throw new EkkrOperationErrorException("Неверный пароль подключения", operation_error);
 						}
 						throw;
 					}

@@ -469,14 +469,14 @@ namespace Brivato.EKKR
 
 			// если определено несколько портов
 			var cts = new CancellationTokenSource();
-			var list = port_list
+			var probes = port_list
 				.Select(p => new Task<SerialPort>(() => TryOpenAndHandshake(p, this.PortRate ?? 115200, cts.Token), cts.Token))
 				.ToList();
 			var total_elapsed = System.Diagnostics.Stopwatch.StartNew();
 			// Probes start one at a time: each wait that times out starts the next port still in
 			// Created state. With hints the first port gets 1000 ms before the others start, e.g.
 			// 1000, 100, 100, ...
-			list.First().Start();
+			probes.First().Start();
 			var time_factory = porthints.Any() ? new_timeout_factory(1000, 100) : new_timeout_factory(100);
 			try
 			{
@@ -484,9 +484,9 @@ namespace Brivato.EKKR
 				{
 					var remaining_ms = MaxConnectTime - total_elapsed.Elapsed;
 					// Gives up once every probe has failed or MaxConnectTime has passed in total.
-					if (!list.Any() || remaining_ms <= TimeSpan.Zero)
+					if (!probes.Any() || remaining_ms <= TimeSpan.Zero)
 						throw new InvalidOperationException("Соединение с ЭККА не установлено");
-					var tasks = list.ToArray();
+					var tasks = probes.ToArray();
 					int idx = Task.WaitAny(tasks, min(timeout, remaining_ms));
 					if (idx != -1)
 					{
@@ -500,7 +500,7 @@ namespace Brivato.EKKR
 							// the winning port is reused without a second handshake; a port that
 							// another probe has opened by then or opens later is closed here.
 							cts.Cancel();
-							foreach (var other in list.Where(t => t != task))
+							foreach (var other in probes.Where(t => t != task))
 								other.ContinueWith(t => { if (t.Result != null) t.Result.Close(); });
 							var conn_cts = new CancellationTokenSource();
 							this.cts = conn_cts;
@@ -512,12 +512,12 @@ namespace Brivato.EKKR
 						else
 						{
 							logger.Warn("Задача неожиданно завершилась ({0})", task.Status);
-							list.Remove(task);
+							probes.Remove(task);
 						}
 					}
 					else
 					{
-						var next_task = list.FirstOrDefault(a => a.Status == TaskStatus.Created);
+						var next_task = probes.FirstOrDefault(a => a.Status == TaskStatus.Created);
 						if (next_task != null)
 							next_task.Start();
 					}

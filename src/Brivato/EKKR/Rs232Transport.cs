@@ -170,7 +170,7 @@ namespace Brivato.EKKR
 		public static bool try_read_ready(SerialPort serial_port, CancellationToken ct = default(CancellationToken), int timeout0 = 50, int timeout1 = 30)
 		{
 			bool ready = false;
-			MemoryStream b = null;
+			MemoryStream frame = null;
 			serial_port.ReadTimeout = timeout0;
 			var stm = serial_port.BaseStream;
 			while (true)
@@ -195,28 +195,28 @@ namespace Brivato.EKKR
 				// A new START byte drops any half-built frame and starts again.
 				if (x == Message.StartByte)
 				{
-					b = new MemoryStream(32);
-					b.WriteByte(Message.StartByte);
+					frame = new MemoryStream(32);
+					frame.WriteByte(Message.StartByte);
 				}
 				else if (x == Message.StopByte)
 				{
-					if (b != null)
+					if (frame != null)
 					{
-						b.WriteByte((byte)x);
+						frame.WriteByte((byte)x);
 						// Only a frame of exactly the ready length with identical bytes counts;
 						// any other finished frame is thrown away.
-						if (b.Position == Rs232Transport.ready.Length && b.ToArray().Compare(Rs232Transport.ready))
+						if (frame.Position == Rs232Transport.ready.Length && frame.ToArray().Compare(Rs232Transport.ready))
 						{
 							ready = true;
 							break;
 						}
-						b = null;
+						frame = null;
 					}
 				}
 				else
 				{
-					if (b != null)
-						b.WriteByte((byte)x);
+					if (frame != null)
+						frame.WriteByte((byte)x);
 				}
 			}
 			return ready;
@@ -411,19 +411,19 @@ namespace Brivato.EKKR
 					var n = buf[p - 1];
 					if (n != 0)
 					{
-						var b = p - n - 1;
-						if (b >= ofs && buf[b] == Message.StartByte)
+						var start = p - n - 1;
+						if (start >= ofs && buf[start] == Message.StartByte)
 						{
 							// The CRC over the frame plus its two checksum bytes must come out to
 							// zero.
-							if (crc && Message.ComputeCRC(buf, b, p - b + 3) != 0)
+							if (crc && Message.ComputeCRC(buf, start, p - start + 3) != 0)
 							{
 								// коммуникационная ошибка
 								throw new EkkrCrcException();
 							}
 							else
 							{
-								m = new ArraySegment<byte>(buf, b, p - b + (crc ? 3 : 1));
+								m = new ArraySegment<byte>(buf, start, p - start + (crc ? 3 : 1));
 								return true;
 							}
 						}

@@ -78,7 +78,7 @@ namespace Brivato.EKKR
 				logger.Trace("send: {0}", BitConverter.ToString(wbuf, 0, n));
 				stm.Write(wbuf, 0, n);
 
-				var r = new ResponseMessageList();
+				var messages = new ResponseMessageList();
 				// Allows 5 s for the first reply; once a reply has arrived the limit becomes 5
 				// minutes.
 				client.ReceiveTimeout = 5000; //! таймаут ожидания первого ответа на команду
@@ -87,13 +87,13 @@ namespace Brivato.EKKR
 					a => a != ResponseMessage.WAIT, 
 					a => logger.Warn("Неожиданный ответ: {0}", a)))
 				{
-					r.Add(msg);
+					messages.Add(msg);
 					OnResponseReceived(cmd, msg);
 					client.ReceiveTimeout = 300000;
 					if (msg == ResponseMessage.READY)
 					{
 						timer.Change(1000, Timeout.Infinite);
-						return r;
+						return messages;
 					}
 				}
 
@@ -223,10 +223,10 @@ namespace Brivato.EKKR
 		{
 			try
 			{
-				SocketError sc;
-				int received = s.EndReceive(iar, out sc);
-				logger.Trace("Peek()={0},{1}", received, sc);
-				if (received == 0 || sc != SocketError.Success)
+				SocketError socket_error;
+				int received = s.EndReceive(iar, out socket_error);
+				logger.Trace("Peek()={0},{1}", received, socket_error);
+				if (received == 0 || socket_error != SocketError.Success)
 				{
 					OnConnectionLost();
 				}

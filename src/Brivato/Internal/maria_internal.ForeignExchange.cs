@@ -472,7 +472,7 @@ namespace Brivato.Internal {
 			var x = options & (FreeTextLineOptions.PlaceBeforeFiscalLines | FreeTextLineOptions.PlaceAfterFiscalLines);
 			int Part = x == FreeTextLineOptions.PlaceBeforeFiscalLines ? 0 :
 			           x == FreeTextLineOptions.PlaceAfterFiscalLines ? 1 : 0;
-			int Font = (int) options & 3;
+			int Font = (int) (options & FreeTextLineOptions.DoubleWidthHeight);
 			ekkr.Command("TEXT" + Part + 0 + Font + text);
 		}
 

@@ -46,8 +46,8 @@ namespace Brivato.EKKR
                 {
                     // Each byte selects a 2-byte UTF-16 entry in the table, so byte b maps to
                     // offset 2*b.
-                    int cbyte = br.ReadByte() * 2;
-                    Array.Copy(GetStringMap, cbyte, temp, 2 * i, 2);
+                    int offset = br.ReadByte() * 2;
+                    Array.Copy(GetStringMap, offset, temp, 2 * i, 2);
                 }
 
                 return System.Text.Encoding.Unicode.GetChars(temp, 0, temp.Length, chars, charIndex);

@@ -463,8 +463,8 @@ namespace Brivato.EKKR
 	internal class SerialPortX : SerialPort
 	{
 		static Logger logger = LogManager.GetCurrentClassLogger();
-		public SerialPortX(string Port, int Rate, Parity parity, int p, StopBits stopBits)
-			: base(Port, Rate, parity, p, stopBits)
+		public SerialPortX(string Port, int Rate, Parity parity, int dataBits, StopBits stopBits)
+			: base(Port, Rate, parity, dataBits, stopBits)
 		{
 		}
 		protected override void Dispose(bool disposing)

@@ -48,9 +48,9 @@ namespace Brivato
         /// the COM overload called without a currency.
         /// </summary>
         [ComVisible(false)]
-        public OperationResult AddServiceOperationItem(decimal sum) { return fx.AddServiceOperationItem(sum, (object)default(CurrencyCode)); }
+        public OperationResult AddServiceOperationItem(decimal sum) { return fx.AddServiceOperationItem(sum, default(CurrencyCode)); }
         [ComVisible(false)]
-        public OperationResult AddServiceOperationItem(decimal sum, CurrencyCode currency_code) { return fx.AddServiceOperationItem(sum, (object)currency_code); }
+        public OperationResult AddServiceOperationItem(decimal sum, CurrencyCode currency_code) { return fx.AddServiceOperationItem(sum, currency_code); }
         public OperationResult ClearAllCurrencies() { return fx.ClearAllCurrencies(); }
         public OperationResult CloseServiceOperation() { return fx.CloseServiceOperation(); }
         public OperationResult CloseSummary() { return fx.CloseSummary(); }
@@ -103,7 +103,7 @@ namespace Brivato
         { return RegisterExchange(operationType, fsum, currency_code, nsum, exchange_rate, (string)null); }
         [ComVisible(false)]
         public OperationResult RegisterExchange(OperationType operationType, decimal fsum, CurrencyCode currency_code, decimal nsum, decimal exchange_rate, string client_id)
-        { return fx.RegisterExchange(operationType, fsum, currency_code, nsum, null, null, (object)exchange_rate, client_id); }
+        { return fx.RegisterExchange(operationType, fsum, currency_code, nsum, null, null, exchange_rate, client_id); }
         /// <summary>
         /// Conversion form: second currency and fee set, rate left to the proxy.
         /// </summary>
@@ -112,7 +112,7 @@ namespace Brivato
         { return RegisterExchange(operationType, sum1, cc1, sum2, cc2, fee, (string)null); }
         [ComVisible(false)]
         public OperationResult RegisterExchange(OperationType operationType, decimal sum1, CurrencyCode cc1, decimal sum2, CurrencyCode cc2, decimal fee, string client_id)
-        { return fx.RegisterExchange(operationType, sum1, cc1, sum2, (object)cc2, (object)fee, null, client_id); }
+        { return fx.RegisterExchange(operationType, sum1, cc1, sum2, cc2, fee, null, client_id); }
         /// <summary>
         /// exchange_rate_date is object so COM callers can pass a VARIANT date or omit it.
         /// </summary>

@@ -22,7 +22,7 @@ namespace Brivato.Internal
         /// Compiled once from an expression tree so HResult is read through a delegate; building
         /// the lambda is deferred to first use and runs on one thread only.
         /// </summary>
-        static readonly Lazy<Func<Exception, int>> getter = new Lazy<Func<Exception, int>>(
+        static readonly Lazy<Func<Exception, int>> hresult_getter = new Lazy<Func<Exception, int>>(
             () =>
             {
                 var E = System.Linq.Expressions.Expression.Parameter(typeof(Exception), "E");
@@ -36,7 +36,7 @@ namespace Brivato.Internal
 
         public static int GetHResult(this Exception E)
         {
-            return getter.Value(E);
+            return hresult_getter.Value(E);
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace Brivato.Internal
         /// tax only one index may be set; with two, both must be set, differ, and match in either
         /// order.
         /// </summary>
-        internal static bool Equalz(this Tax[] tax, int vat1index, int vat2index)
+        internal static bool Matches(this Tax[] tax, int vat1index, int vat2index)
         {
             switch (tax.Length)
             {

@@ -1000,7 +1000,7 @@ namespace Brivato.Internal
 			try
 			{
 				var r = ekkr.GetValue<ARTD>(code.ToString("D9"));
-				if (same_name24(r.Name, name) && r.Делимость == делимость && r.Taxes.Equalz(vat1, vat2))
+				if (same_name24(r.Name, name) && r.Делимость == делимость && r.Taxes.Matches(vat1, vat2))
 					return true;
 				if (r.Amount == 0 && r.Sum == 0)//Артикул создан, но ни разу не проведён
 					return true;

@@ -22,7 +22,7 @@ namespace Brivato.Internal
             // The quantity field is D5, so anything above 99999 would not fit.
             if (Qty > 99999)
                 throw new CustomErrorCodeException("TOOBIGQTY", "Слишком большое количество товара '" + GoodsName + "' в строке чека");
-            taxmap txt = new taxmap(taxes_config, Tax1Index, Tax2Index);
+            taxmap map = new taxmap(taxes_config, Tax1Index, Tax2Index);
             // The first 12 characters of the name fill the fixed field, and up to 31 more go at
             // the end. A 50-character name loses its last 7. Indivisible goods send 1 and
             // divisible goods 0. A negative DiscountValue is sent as 0.
@@ -34,14 +34,14 @@ namespace Brivato.Internal
                     convert.toInt32(price, 9, 2),
                     Qty, делимость ? 0 : 1,
                     0,
-                    convert.ToFISCparam(txt.А),
-                    convert.ToFISCparam(txt.Б),
-                    convert.ToFISCparam(txt.В),
-                    convert.ToFISCparam(txt.Г),
-                    convert.ToFISCparam(txt.Д),
-                    convert.ToFISCparam(txt.Е),
-                    convert.ToFISCparam(txt.Ж),
-                    convert.ToFISCparam(txt.З),
+                    convert.ToFISCparam(map.А),
+                    convert.ToFISCparam(map.Б),
+                    convert.ToFISCparam(map.В),
+                    convert.ToFISCparam(map.Г),
+                    convert.ToFISCparam(map.Д),
+                    convert.ToFISCparam(map.Е),
+                    convert.ToFISCparam(map.Ж),
+                    convert.ToFISCparam(map.З),
                     M4CACConverter.Convert(Article),
                     Translator.TranslateFrom(DiscountDirection, new int[] { -1, 0, 1 }).To<char>('0', '0', '-', '+'),
                     DiscountName.ForceLength(13),

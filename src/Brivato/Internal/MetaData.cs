@@ -16,15 +16,15 @@ namespace Brivato.Internal {
 		/// Index counts attributed methods in order, the declared type first and then mixins as
 		/// passed; the flag marks mixin methods. Reordering mixins renumbers what hosts see.
 		/// </summary>
-		private static AddinMethod[] get_methods(Type T, Type[] mixins) {
+		private static AddinMethod[] get_methods(Type declared_type, Type[] mixins) {
 			return
-				(from t in new[] {T}.Concat(mixins) from m in t.GetMethods()
+				(from t in new[] {declared_type}.Concat(mixins) from m in t.GetMethods()
 					select Tuple.Create(t, m)
 					into a
 					select Tuple.Create(a, Attribute.GetCustomAttribute(a.Item2, typeof (AddinMethodAttribute)))
 					into a
 					where a.Item2 != null
-					select Tuple.Create(a.Item1.Item2, (AddinMethodAttribute) a.Item2, !ReferenceEquals(a.Item1.Item1, T)))
+					select Tuple.Create(a.Item1.Item2, (AddinMethodAttribute) a.Item2, !ReferenceEquals(a.Item1.Item1, declared_type)))
 					.Select((a, index) => new AddinMethod(index, a.Item2, a.Item1, a.Item3)).ToArray();
 		}
 

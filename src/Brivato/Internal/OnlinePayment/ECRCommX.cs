@@ -210,31 +210,31 @@ namespace Brivato.Internal.OnlinePayment
 		public event Action<string> StatusChanged;
 
 		/// <summary>
-		/// Runs a driver command and confirms it; FTnc below runs one without confirmation, as used
+		/// Runs a driver command and confirms it; run_unconfirmed below runs one without confirmation, as used
 		/// for Void.
 		/// </summary>
-		ECRCommXTransactionInfo FT(string memberName, params object[] args)
+		ECRCommXTransactionInfo run_transaction(string memberName, params object[] args)
 		{
 			var rcw = this.rcw;
 			var type = rcw.GetType();
 		
 			Action cmd = () => type.InvokeMember(memberName, BindingFlags.InvokeMethod, null, rcw, args);
 		
-			return FT(cmd, true);
+			return run_transaction(cmd, true);
 		}
 
 		// ReSharper disable once InconsistentNaming
-		ECRCommXTransactionInfo FTnc(string memberName, params object[] args)
+		ECRCommXTransactionInfo run_unconfirmed(string memberName, params object[] args)
 		{
 			var rcw = this.rcw;
 			var type = rcw.GetType();
 		
 			Action cmd = () => type.InvokeMember(memberName, BindingFlags.InvokeMethod, null, rcw, args);
 		
-			return FT(cmd, false);
+			return run_transaction(cmd, false);
 		}
 
-		ECRCommXTransactionInfo FT(Action cmd, bool confirm = true)
+		ECRCommXTransactionInfo run_transaction(Action cmd, bool confirm = true)
 		{
 			lock (this)
 			{
@@ -298,21 +298,21 @@ namespace Brivato.Internal.OnlinePayment
 		public TransactionInfo Purchase(decimal amount, decimal add_amount = 0)
 		{
 			logger.Debug("Purchase({0}, {1})", amount, add_amount);
-			return FT("Purchase", convert.to_коп(amount), convert.to_коп(add_amount), Merchant_id);
+			return run_transaction("Purchase", convert.to_коп(amount), convert.to_коп(add_amount), Merchant_id);
 		}
 
 		public TransactionInfo Refund(decimal amount, string RRN)
 		{
 			logger.Debug("Refunc({0}, '{1}')", amount, RRN);
 
-			return FT("Refund", convert.to_коп(amount), 0, Merchant_id, RRN);
+			return run_transaction("Refund", convert.to_коп(amount), 0, Merchant_id, RRN);
 		}
 
 		public TransactionInfo Void(TransactionInfo orig)
 		{
 			logger.Debug("Void({0})", orig);
 			// Only the invoice number of the original is sent; orig must come from this class.
-			return FTnc("Void", ((ECRCommXTransactionInfo)orig).InvoiceNumber, Merchant_id);
+			return run_unconfirmed("Void", ((ECRCommXTransactionInfo)orig).InvoiceNumber, Merchant_id);
 		}
 
 		public void CheckConnection()

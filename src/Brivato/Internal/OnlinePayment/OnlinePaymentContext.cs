@@ -72,7 +72,7 @@ namespace Brivato.Internal.OnlinePayment {
 
 		TransactionInfo perform_online_transaction(Func<TransactionInfo> operation) {
 
-			ManualResetEvent showed=null;
+			ManualResetEvent handle_created=null;
 
 			// HACK: Не показываем окно оплаты при работе через GBS-сервер
 			// Mono answers UserInteractive false always; there a display stands for an operator.
@@ -89,8 +89,8 @@ namespace Brivato.Internal.OnlinePayment {
 					this.form.StatusText2=status;
 				};
 
-				showed=new ManualResetEvent(false);
-				form.HandleCreated+=(o, e) => showed.Set();
+				handle_created=new ManualResetEvent(false);
+				form.HandleCreated+=(o, e) => handle_created.Set();
 			}
 
 			Func<TransactionInfo> perform=() => {
@@ -102,7 +102,7 @@ namespace Brivato.Internal.OnlinePayment {
 						// The worker starts before the GUI thread runs the form, so it waits here
 						// until the form's handle exists; status updates before that would have no
 						// window to reach.
-						showed.WaitOne();
+						handle_created.WaitOne();
 						form.StatusText="Оплата через терминал...";
 					}
 

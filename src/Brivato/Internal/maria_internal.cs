@@ -2033,15 +2033,15 @@ namespace Brivato.Internal
 				logger.Warn("Другая операция отправки данных в ДПА уже выполняется");
 				return;
 			}
-			var ct = new CancellationTokenSource();
-			var t = Task.Factory.StartNew(() => settlement_internal(ct.Token));
+			var cts = new CancellationTokenSource();
+			var t = Task.Factory.StartNew(() => settlement_internal(cts.Token));
 			// Cancellation is expected after AbortSettlementAsync and is not logged as an error.
 			t.ContinueWith(a =>
 			{
 				if (!(a.Exception.InnerException is OperationCanceledException))
 					logger.Error("Ошибка при фоновой отправке данных в ДПА: {0}", (Compact)a.Exception.InnerException);
 			}, TaskContinuationOptions.OnlyOnFaulted);
-			_current_settlement_async_task = new SettlementTask(t, ct);
+			_current_settlement_async_task = new SettlementTask(t, cts);
 		}
 
 		bool IsSettlementAlreadyRunning

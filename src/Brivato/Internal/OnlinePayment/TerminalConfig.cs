@@ -151,8 +151,7 @@ namespace Brivato.Internal.OnlinePayment
                 switch (key.ToLower())
                 {
                     case "device":
-                        var x = (PaymentTerminalType)Enum.Parse(typeof(PaymentTerminalType), value, true);
-                        r.Type = x;
+                        r.Type = (PaymentTerminalType)Enum.Parse(typeof(PaymentTerminalType), value, true);
                         break;
                     case "port":
                         if (value.StartsWith("COM"))

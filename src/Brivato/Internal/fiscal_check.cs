@@ -233,9 +233,9 @@ namespace Brivato.Internal
 			{
 				// Forced totals from set_receipt_totals replace the running sums. Amounts are sent
 				// as ten-digit fields in hundredths.
-				ulong sum1 = convert.toUInt64(ForcedRetailSum ?? Sum, 10, 2);
-				ulong sum2 = convert.toUInt64(ForcedReturnSum ?? SumReturn, 10, 2);
-				string comp = ekkr.GetValue("COMP{1:D10}{2:D10}{3:D10}{4:D10}{5:D10}{6:D10}{7}", null, sum1, sum2, P3, P2, P1, P0, RRN);
+				ulong sale_sum = convert.toUInt64(ForcedRetailSum ?? Sum, 10, 2);
+				ulong refund_sum = convert.toUInt64(ForcedReturnSum ?? SumReturn, 10, 2);
+				string comp = ekkr.GetValue("COMP{1:D10}{2:D10}{3:D10}{4:D10}{5:D10}{6:D10}{7}", null, sale_sum, refund_sum, P3, P2, P1, P0, RRN);
 				COMP = comp;
 				IsOpen = false;
 				return comp;
@@ -281,8 +281,8 @@ namespace Brivato.Internal
 		internal void LongName(string Name)
 		{
 			// Names are cut to 86 characters before FINF; null is passed on as is.
-			var s = Name != null && Name.Length > 86 ? Name.Substring(0, 86) : Name;
-			command("FINF{0}", s);
+			var cut_name = Name != null && Name.Length > 86 ? Name.Substring(0, 86) : Name;
+			command("FINF{0}", cut_name);
 		}
 
 		internal void AddPayment(int s, int paymentType)

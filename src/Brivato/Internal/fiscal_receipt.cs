@@ -126,8 +126,8 @@ namespace Brivato.Internal
         internal void LongName(string Name)
         {
             // The name is capped at 86 characters. Null is passed on unchanged.
-            string Name1 = Name == null || Name.Length <= 86 ? Name : Name.Substring(0, 86);
-            command("FINF{0}", Name1);
+            string cut_name = Name == null || Name.Length <= 86 ? Name : Name.Substring(0, 86);
+            command("FINF{0}", cut_name);
         }
         /// <summary>
         /// Оплата чека

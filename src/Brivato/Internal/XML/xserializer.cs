@@ -12,7 +12,7 @@ namespace Brivato.Internal.XML
             /// Read once per serializer instance; a type without XmlPathAttribute leaves this null
             /// and ToXD(T) then throws.
             /// </summary>
-            private readonly XmlPathAttribute XPA = typeof(T).GetAttribute<XmlPathAttribute>();
+            private readonly XmlPathAttribute xml_path = typeof(T).GetAttribute<XmlPathAttribute>();
 
             public System.Collections.Generic.IEnumerable<System.Xml.Linq.XAttribute> get_attributes(T obj)
             {
@@ -34,10 +34,10 @@ namespace Brivato.Internal.XML
             {
                 // With an item name the attributes land on root/item, for example "r" and "i" give
                 // <r><i a=".."/></r>; otherwise they sit on the root element itself.
-                if (this.XPA.itemName != null)
-                    return this.ToXD(obj, this.XPA.rootName, this.XPA.itemName);
+                if (this.xml_path.itemName != null)
+                    return this.ToXD(obj, this.xml_path.rootName, this.xml_path.itemName);
 
-                return this.ToXD(obj, this.XPA.rootName);
+                return this.ToXD(obj, this.xml_path.rootName);
             }
 
             private System.Xml.Linq.XDocument ToXD(T obj, params string[] tree)

@@ -175,18 +175,18 @@ namespace Brivato
 		/// Only messages carrying xdata count; none is an error, and with several only the first is
 		/// used after a warning.
 		/// </summary>
-		static string extract_xml(ResponseMessageList A)
+		static string extract_xml(ResponseMessageList response)
 		{
-			var A1 = A.Where(a => a.xdata != null).ToArray();
-			switch (A1.Length)
+			var documents = response.Where(a => a.xdata != null).ToArray();
+			switch (documents.Length)
 			{
 				case 0:
 					throw new EkkrDataException("Получен некорректный ответ на команду");
 				case 1:
-					return extract_xml(A1[0]);
+					return extract_xml(documents[0]);
 				default:
-					logger.Warn(String.Format("Ответ на команду содержит несколько документов ({0})", A1.Length));
-					return extract_xml(A1[0]);
+					logger.Warn(String.Format("Ответ на команду содержит несколько документов ({0})", documents.Length));
+					return extract_xml(documents[0]);
 			}
 		}
 
@@ -212,10 +212,10 @@ namespace Brivato
 
 		string XMLCMD(string cmd)
 		{
-			ResponseMessageList A;
+			ResponseMessageList response;
 			try
 			{
-				A = ekkr.Command(cmd);
+				response = ekkr.Command(cmd);
 			}
 			catch (EkkrOperationErrorException ex)
 			{
@@ -227,7 +227,7 @@ namespace Brivato
 				throw;
 			}
 
-			return extract_xml(A);
+			return extract_xml(response);
 		}
 
 		public override string ToString()

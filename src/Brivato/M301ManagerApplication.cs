@@ -147,8 +147,8 @@ namespace Brivato {
 		public int FiscalLine(string название, int количество, int цена, int делимость = 0, int налог1 = 0, int налог2 = 0, object код_артикула = null) {
 			// COM callers pass the article code as a VARIANT, so it may arrive as a number, a
 			// string or nothing at all. It is converted to a nullable int before being handed on.
-			var ka = Internal.BLToolkit.Common.ConvertTo<int?>.From(код_артикула);
-			return proxy1.FiscalLine(название, количество, цена, делимость, налог1, налог2, ka);
+			var article_code = Internal.BLToolkit.Common.ConvertTo<int?>.From(код_артикула);
+			return proxy1.FiscalLine(название, количество, цена, делимость, налог1, налог2, article_code);
 		}
 
 		[ComVisible(false)]
@@ -172,8 +172,8 @@ namespace Brivato {
 		[ComVisible(true)]
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public int FiscalLineEx(string название, int количество, int цена, int делимость, int налог1, int налог2, object код_артикула = null, int направление_скидки = -1, string название_скидки = null, int сумма_скидки = 0) {
-			var ka = Internal.BLToolkit.Common.ConvertTo<int?>.From(код_артикула);
-			return proxy1.FiscalLineEx(название, количество, цена, делимость, налог1, налог2, ka, направление_скидки, название_скидки, сумма_скидки);
+			var article_code = Internal.BLToolkit.Common.ConvertTo<int?>.From(код_артикула);
+			return proxy1.FiscalLineEx(название, количество, цена, делимость, налог1, налог2, article_code, направление_скидки, название_скидки, сумма_скидки);
 		}
 
 		[ComVisible(false)]

@@ -12,11 +12,11 @@ namespace Brivato
 	public sealed class Payments : IEnumerable<decimal>
 	{
 		// Payment.Type, Amount
-		readonly Dictionary<int, int> D;
+		readonly Dictionary<int, int> amounts;
 
-		Payments(Dictionary<int, int> D)
+		Payments(Dictionary<int, int> amounts)
 		{
-			this.D = D;
+			this.amounts = amounts;
 		}
 
 		public decimal this[int type]
@@ -27,19 +27,19 @@ namespace Brivato
 				int sum;
 				// An unknown payment type leaves sum at 0, so the indexer returns 0 rather than
 				// throwing.
-				D.TryGetValue(type, out sum);
+				amounts.TryGetValue(type, out sum);
 				return sum * 0.01m;
 			}
 		}
 
 		public IEnumerator<decimal> GetEnumerator()
 		{
-			return D.Values.Select(a => a * 0.01m).GetEnumerator();
+			return amounts.Values.Select(a => a * 0.01m).GetEnumerator();
 		}
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
-			return D.Values.Select(a => a * 0.01m).GetEnumerator();
+			return amounts.Values.Select(a => a * 0.01m).GetEnumerator();
 		}
 
 		/// <summary>

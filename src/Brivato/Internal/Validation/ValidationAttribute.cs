@@ -87,8 +87,8 @@ namespace Brivato.Internal.Validation
             }
 
             // For example lengths 3/2/4 give 2, so only the first two arguments are checked.
-            int l = System.Math.Min(p.Length, System.Math.Min(m_params.Length, cm_params.Length));
-            for (int i = 0; i < l; i++)
+            int count = System.Math.Min(p.Length, System.Math.Min(m_params.Length, cm_params.Length));
+            for (int i = 0; i < count; i++)
             {
                 // Attributes are read from the proxied method, but the intercepted method's
                 // parameter goes into messages and enum lookups; GetCustomAttribute throws if

@@ -9,9 +9,9 @@ namespace Brivato.Internal.KKM
     {
         protected LLP x_iState = LLP.LLP_STATE_CONNECT;
         protected byte[] x_pBuf = new byte[4096];
-        protected byte[] x_pBufforLength = new byte[2];
+        protected byte[] x_pLengthBuf = new byte[2];
         protected int x_iBufLen;
-        protected DateTime x_iTimer1;
+        protected DateTime x_dtTimer1;
         protected int x_LengthofLength;
         protected int x_PacketLength;
         protected Rs232 x_rs232;
@@ -82,7 +82,7 @@ namespace Brivato.Internal.KKM
                 x_iBufLen = 0;
                 x_PacketLength = 0;
                 x_LengthofLength = 0;
-                x_pBufforLength = new byte[2];
+                x_pLengthBuf = new byte[2];
             }
 
             if (LLP.LLP_STATE_RECEIVE_LENGTH == x_iState)
@@ -92,14 +92,14 @@ namespace Brivato.Internal.KKM
 
                 if (iLen == 1)
                 {
-                    x_pBufforLength[x_LengthofLength++] = pucRxBuf[0];
+                    x_pLengthBuf[x_LengthofLength++] = pucRxBuf[0];
                     if (x_LengthofLength == 2)
                     {
                         // The length is two bytes, high byte first, and counts the STX byte plus
                         // the payload. For example, 0x00 0x05 means STX followed by 4 payload
                         // bytes. The Int16 cast turns values of 0x8000 and above negative, so the
                         // check below rejects them.
-                        x_PacketLength = (Int16)((x_pBufforLength[0] << 8) | x_pBufforLength[1]);
+                        x_PacketLength = (Int16)((x_pLengthBuf[0] << 8) | x_pLengthBuf[1]);
                         // Needs at least one payload byte, and the payload (length minus 1) must
                         // fit in the 4096-byte buffer. Otherwise the frame is dropped with -3016.
                         if (x_PacketLength < 2 || x_PacketLength - 1 > x_pBuf.Length)
@@ -109,7 +109,7 @@ namespace Brivato.Internal.KKM
                             return -3016;
                         }
                         x_iState = LLP.LLP_STATE_RECEIVE_STX;
-                        x_iTimer1 = DateTime.Now;
+                        x_dtTimer1 = DateTime.Now;
                         x_iBufLen = 0;
                     }
                 }
@@ -125,7 +125,7 @@ namespace Brivato.Internal.KKM
                     if (pucRxBuf[0] == PosConst.STX)
                     {
                         x_iState = LLP.LLP_STATE_RECEIVE_PACKET;
-                        x_iTimer1 = DateTime.Now;
+                        x_dtTimer1 = DateTime.Now;
                         x_iBufLen = 0;
                     }
                     else if (pucRxBuf[0] == PosConst.EOT)
@@ -145,7 +145,7 @@ namespace Brivato.Internal.KKM
             {
                 // Five seconds are allowed from the moment STX arrived, not per byte. On timeout
                 // the partial packet is dropped and the next call starts a new frame.
-                TimeSpan t = DateTime.Now.Subtract(x_iTimer1);
+                TimeSpan t = DateTime.Now.Subtract(x_dtTimer1);
                 if (t.TotalMilliseconds > 5000)
                 {
                     x_iState = LLP.LLP_STATE_RECEIVE;
@@ -198,12 +198,12 @@ namespace Brivato.Internal.KKM
             nReturn = x_rs232.Transmit(pPacket, iLen - 1, ref iTxLen);
             if (nReturn != 0) return nReturn;
 
-            x_iTimer1 = DateTime.Now;
+            x_dtTimer1 = DateTime.Now;
             byte[] Rxbuffer = new byte[3];
             int buflen = 0;
             while (true)
             {
-                TimeSpan t = DateTime.Now.Subtract(x_iTimer1);
+                TimeSpan t = DateTime.Now.Subtract(x_dtTimer1);
                 if (t.TotalMilliseconds > 5000)
                     return -3013;
 
@@ -248,7 +248,7 @@ namespace Brivato.Internal.KKM
             x_rs232.Transmit(pPacket, 3, ref iTxLen);
 
             // Receive Response
-            x_iTimer1 = DateTime.Now;
+            x_dtTimer1 = DateTime.Now;
             byte[] pCmd = new byte[3];
             int buflen = 0;
             Int16 nReturn = 0;
@@ -256,7 +256,7 @@ namespace Brivato.Internal.KKM
 
             while (true)
             {
-                TimeSpan t = DateTime.Now.Subtract(x_iTimer1);
+                TimeSpan t = DateTime.Now.Subtract(x_dtTimer1);
                 if (t.TotalMilliseconds > 5000)
                     return -3013;
 
